@@ -1,0 +1,11 @@
+namespace PELRELOR.Avalonia.Services;
+
+internal interface IMacKeyboardSources
+{
+    (string Identifier, bool RightToLeft) Current { get; }
+    /// <summary>
+    /// Returns null when the key produces no characters in the current layout.
+    /// </summary>
+    string? CurrentCharacters(ushort keyCode, bool shift);
+    MacInstalledLayout? Installed(string id);
+}

@@ -1,0 +1,25 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using PELRELOR.Avalonia.Media;
+using PELRELOR.Avalonia.Services;
+using PELRELOR.Infrastructure.Execution;
+using PELRELOR.Script;
+using PELRELOR.ViewModel.Navigation;
+using PELRELOR.ViewModel.Sessions;
+using Lantevel;
+
+namespace PELRELOR.Avalonia.ViewModels;
+
+/// <summary>
+/// Kinds of document a workspace tab can hold; each tab shows one of these.
+/// </summary>
+public enum WorkspaceDocumentKind
+{
+    Welcome,
+    Connection,
+    TextFile,
+    PowerShell,
+    BinaryFile,
+    MapFile,
+    BinaryDiff
+}

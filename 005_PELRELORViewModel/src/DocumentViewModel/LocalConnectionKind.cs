@@ -1,0 +1,10 @@
+namespace PELRELOR.ViewModel.DocumentViewModel;
+
+/// <summary>
+/// Local connection types.
+/// </summary>
+public enum LocalConnectionKind
+{
+    Serial,
+    Tcp
+}

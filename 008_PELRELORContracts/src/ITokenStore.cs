@@ -1,0 +1,12 @@
+namespace PELRELOR.Contracts;
+
+/// <summary>
+/// TryRemove reports failure through error instead of throwing, unlike Remove.
+/// </summary>
+public interface ITokenStore
+{
+    Task SetAsync(string accessToken, string refreshToken);
+    Task<(string accessToken, string refreshToken)> GetAsync();
+    void Remove();
+    bool TryRemove(out Exception? error);
+}
