@@ -61,7 +61,7 @@ internal class Program
                 Environment.ProcessId);
             await ScriptWorkerProtocol.WriteAsync(
                 pipe,
-                WorkerFrame.Authenticate,
+                WorkerFrame.Hello,
                 authentication,
                 startup.Token);
             // Receiving the request has no timeout; the expected contract kind follows the
@@ -69,7 +69,7 @@ internal class Program
             var request = await ScriptWorkerProtocol.ReceiveRequestAsync(
                 pipe,
                 CancellationToken.None,
-                tcpMode ? ScriptContractKind.Tcp : ScriptContractKind.Sender);
+                tcpMode ? ScriptContractKind.TcpTest : ScriptContractKind.Sender);
             var output = tcpMode
                 ? await ExecuteTcpAsync(request.Stage, request.Input, pipe)
                 : await ExecuteAsync(request.Stage, request.Input);
@@ -153,18 +153,18 @@ internal class Program
         catch (Exception exception)
         {
             throw new ScriptWorkerException(
-                ScriptFailureKind.Exception,
+                ScriptFailureKind.Script,
                 exception.Message,
-                exceptionDetails: exception);
+                innerException: exception);
         }
         if (result is null)
             throw new ScriptWorkerException(
-                ScriptFailureKind.InvalidOutput,
+                ScriptFailureKind.NoResult,
                 "Script returned no byte array.");
         // The limit is inclusive: exactly 1048576 bytes passes.
         if (result.Length > 1048576)
             throw new ScriptWorkerException(
-                ScriptFailureKind.TooLarge,
+                ScriptFailureKind.OutputTooLarge,
                 "Script output exceeds the 1 MiB packet limit.");
         // A copy is returned so later changes the script makes to its own array do not affect the
         // result that is sent.
@@ -176,7 +176,7 @@ internal class Program
         byte[] input,
         Stream pipe)
     {
-        if (stage.Contract != ScriptContractKind.Tcp)
+        if (stage.Contract != ScriptContractKind.TcpTest)
             throw new InvalidDataException("A TCP contract is required.");
         var settings = JsonSerializer.Deserialize<TcpTests.TcpTestSettings>(input)
             ?? throw new InvalidDataException("TCP settings are missing.");

@@ -61,7 +61,7 @@ public sealed partial class ProcessSenderScriptExecutor : ISenderScriptExecutor,
         ArgumentNullException.ThrowIfNull(stage);
         // A TCP-test executor accepts only TcpTest stages, and a normal executor accepts only
         // non-TCP stages.
-        if (_tcpRun != (stage.Contract == ScriptContract.TcpTest))
+        if (_tcpRun != (stage.Contract == ScriptContractKind.TcpTest))
         {
             throw new ArgumentException(
                 "The worker executor and compiled script contract differ.",
@@ -382,8 +382,7 @@ public sealed partial class ProcessSenderScriptExecutor : ISenderScriptExecutor,
             {
                 try
                 {
-                    await DeleteOwnedDirectoryAsync(working,
-                        workingParent!).ConfigureAwait(false);
+                    DeleteOwnedDirectory(working, workingParent!);
                 }
                 catch (Exception exception)
                 {

@@ -88,7 +88,7 @@ public sealed class RoslynScriptDiagnosticsService : IScriptDiagnosticsService
                 // Hitting the cap ends the whole scan, not just this item.
                 if (result.Count == MaximumDiagnostics) return;
                 if (diagnostic.IsSuppressed || diagnostic.Severity == DiagnosticSeverity.Hidden) continue;
-                var severity = diagnostic.Severity == DiagnosticSeverity.Error ? ScriptDiagnosticSeverity.Error : diagnostic.Severity == DiagnosticSeverity.Warning ? ScriptDiagnosticSeverity.Warning : ScriptDiagnosticSeverity.Information;
+                var severity = diagnostic.Severity == DiagnosticSeverity.Error ? ScriptDiagnosticSeverity.Error : diagnostic.Severity == DiagnosticSeverity.Warning ? ScriptDiagnosticSeverity.Warning : ScriptDiagnosticSeverity.Info;
                 // A diagnostic with no source location gets the default span, so it reports offset
                 // 0, length 0, line 1, column 1.
                 var span = diagnostic.Location.IsInSource ? diagnostic.Location.SourceSpan : default;

@@ -9,13 +9,3 @@ public enum ScriptDiagnosticSeverity
     Warning,
     Error,
 }
-
-public enum ScriptEditorEditCommand
-{
-    Indent,
-    Unindent,
-    InsertNewLine,
-    CommentLines,
-    UncommentLines,
-    FormatDocument
-}

@@ -284,12 +284,12 @@ public class {ClassName}
                 TcpTestLogKind.TestStarted => null,
                 TcpTestLogKind.Connected => string.Format(
                     Properties.Resource.ConnectedToServer, settings.Host, settings.Port),
-                TcpTestLogKind.Disconnected => Properties.Resource.ConnectionClosed,
-                TcpTestLogKind.DelayStarted => string.Format(
+                TcpTestLogKind.Completed => Properties.Resource.ConnectionClosed,
+                TcpTestLogKind.Waiting => string.Format(
                     Properties.Resource.WaitingBeforeNextProcess, settings.DelayMilliseconds),
                 TcpTestLogKind.Error => string.Format(
                     CultureInfo.CurrentCulture, Properties.Resource.TcpRun_Error, entry.Message),
-                TcpTestLogKind.ResponseOmitted => Properties.Resource.TcpRun_OutputOmitted,
+                TcpTestLogKind.OutputOmitted => Properties.Resource.TcpRun_OutputOmitted,
                 _ => entry.Message
             };
             if (display is not null)

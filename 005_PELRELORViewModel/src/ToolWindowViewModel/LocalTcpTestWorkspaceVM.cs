@@ -456,7 +456,7 @@ public sealed partial class LocalTcpTestWorkspaceVM :
             }
             // 동시 완료 성공/실패는 한 짝만 집계하며 overflow fallback은 즉시 반영합니다.
             var completion = (entry.ClientId, entry.Iteration);
-            if (entry.Kind == TcpTestLogKind.IterationFailed)
+            if (entry.Kind == TcpTestLogKind.Error)
             {
                 Interlocked.Increment(ref _observedFailed);
                 if (_failedCompletions.Add(completion))
@@ -464,10 +464,10 @@ public sealed partial class LocalTcpTestWorkspaceVM :
                     Interlocked.Increment(ref _observedCompleted);
                 }
             }
-            // ClientClosed counts as a completion only when no failure for the same pair already
+            // Completed counts as a completion only when no failure for the same pair already
             // counted it, so one failed attempt adds 1 to completed and 1 to failed, never 2 to
             // completed.
-            if (entry.Kind == TcpTestLogKind.ClientClosed && !_failedCompletions.Remove(completion))
+            if (entry.Kind == TcpTestLogKind.Completed && !_failedCompletions.Remove(completion))
             {
                 Interlocked.Increment(ref _observedCompleted);
             }
@@ -555,8 +555,8 @@ public sealed partial class LocalTcpTestWorkspaceVM :
             Resource.ConnectedToServer,
             settings.Host.Trim(),
             settings.Port),
-        TcpTestLogKind.ClientClosed => Resource.ConnectionClosed,
-        TcpTestLogKind.WaitingBeforeNextIteration => string.Format(
+        TcpTestLogKind.Completed => Resource.ConnectionClosed,
+        TcpTestLogKind.Waiting => string.Format(
             CultureInfo.CurrentCulture,
             Resource.WaitingBeforeNextProcess,
             settings.DelayMilliseconds),

@@ -13,14 +13,14 @@ internal static class ScriptFailureText
         {
             return worker.Kind switch
             {
-                ScriptFailureKind.ThrewException => string.Format(
+                ScriptFailureKind.Script => string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     Resource.Mgr_ScriptThrewException,
                     worker.Message),
-                ScriptFailureKind.NoPacket => Resource.Mgr_PreprocessNoByteArrayResult,
-                ScriptFailureKind.TooLarge => Resource.Vm_SenderPayloadOver1MiB,
-                ScriptFailureKind.SubprocessDamaged => Resource.Mgr_ScriptRunnerDamaged,
-                ScriptFailureKind.WorkFolderUnavailable => string.Format(
+                ScriptFailureKind.NoResult => Resource.Mgr_PreprocessNoByteArrayResult,
+                ScriptFailureKind.OutputTooLarge => Resource.Vm_SenderPayloadOver1MiB,
+                ScriptFailureKind.RunnerDamaged => Resource.Mgr_ScriptRunnerDamaged,
+                ScriptFailureKind.WorkFolderUnusable => string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     Resource.Mgr_ScriptWorkFolderUnusable,
                     worker.WorkFolder),
@@ -32,7 +32,7 @@ internal static class ScriptFailureText
                     System.Globalization.CultureInfo.CurrentCulture,
                     Resource.Mgr_ScriptTimedOut,
                     worker.Limit),
-                ScriptFailureKind.OutputTooLarge => string.Format(
+                ScriptFailureKind.ConsoleOutputTooLarge => string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     Resource.Mgr_ScriptConsoleOutputTooLarge,
                     worker.Limit),

@@ -19,7 +19,7 @@ public sealed class ProcessTcpTestExecutor : ITcpTestExecutor, IAsyncDisposable
         {
             ExecutionTimeout = Timeout.InfiniteTimeSpan,
             MaximumConsoleBytes = 1024 * 1024
-        }, allowBoundedTcp: true);
+        }, tcpRun: true);
     }
 
     public async Task<TcpTestRunResult> ExecuteAsync(
