@@ -6,7 +6,7 @@ namespace PELRELOR.Contracts;
 public interface ITokenStore
 {
     Task SetAsync(string accessToken, string refreshToken);
-    Task<(string accessToken, string refreshToken)> GetAsync();
+    Task<(string AccessToken, string RefreshToken)> GetAsync();
     void Remove();
     bool TryRemove(out Exception? error);
 }

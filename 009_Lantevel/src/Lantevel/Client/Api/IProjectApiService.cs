@@ -1,3 +1,4 @@
+using Lantevel.Client.Auth;
 using Lantevel.Client.Models.Dtos;
 using Lantevel.Client.Models.Requests;
 using Lantevel.Client.Models.Responses;

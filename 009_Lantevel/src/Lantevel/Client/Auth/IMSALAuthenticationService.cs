@@ -1,6 +1,6 @@
 using Microsoft.Identity.Client;
 using Lantevel.Client.Models.Responses;
-using static Supabase.Gotrue.Constants;
+using Supabase.Gotrue.Constants;
 
 namespace Lantevel.Client.Auth;
 

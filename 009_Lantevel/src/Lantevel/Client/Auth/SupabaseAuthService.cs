@@ -6,6 +6,7 @@ using Lantevel.Client.Extensions;
 using Lantevel.Client.Models.Responses;
 using Lantevel.Client.Services;
 using Supabase.Gotrue;
+using Constants = Supabase.Gotrue.Constants;
 
 namespace Lantevel.Client.Auth;
 
