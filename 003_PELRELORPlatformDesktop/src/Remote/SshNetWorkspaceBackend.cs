@@ -118,7 +118,7 @@ public sealed class SshNetWorkspaceBackend : ISshWorkspaceBackend, IAsyncDisposa
             context,
             async client =>
         {
-            var budget = new OutputBudget(_options.MaximumOutputBytes, context);
+            var budget = new OutputBudget(_options.MaximumCommandOutputBytes, context);
             using var command = ((SshClient)client).CreateCommand(commandText);
             // The command timeout applies on top of cancellation through the context token.
             command.CommandTimeout = TimeSpan.FromMilliseconds(SystemTimeout.Milliseconds(_options.CommandTimeout));
@@ -162,9 +162,10 @@ public sealed class SshNetWorkspaceBackend : ISshWorkspaceBackend, IAsyncDisposa
             // only by the output budget, which has already thrown above.
             context.OriginalToken.ThrowIfCancellationRequested();
             return new SshCommandSnapshot(
-                command.ExitStatus,
                 output.Result,
-                error.Result);
+                error.Result,
+                command.ExitStatus,
+                command.ExitSignal);
         }),
             cancellationToken);
     }

@@ -95,6 +95,8 @@ internal static class CommonStrings
 
     public static string Com_SshHostKeyChanged => GetString("Com_SshHostKeyChanged");
 
+    public static string Com_SshHostKeyPinFailed => GetString("Com_SshHostKeyPinFailed");
+
     public static string Com_SshHostNotFound => GetString("Com_SshHostNotFound");
 
     public static string Com_SshOperationCleanupFailed => GetString("Com_SshOperationCleanupFailed");

@@ -557,8 +557,8 @@ public sealed class SerialTranscriptMetadata
             var unit = Unit;
             // PreparedTextUnit is changed on a copy, which is then stored in the new span, so the
             // span being replaced is left unchanged.
-            unit.Length -= count;
-            unit.B0 += count;
+            unit = unit with { Length = unit.Length - count };
+            unit = unit with { B0 = unit.B0 + count };
             return new TextSpan(Start + count, unit, Text, TextOffset + count);
         }
 
