@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Text;
 using PELRELOR.ViewModel.ToolWindowViewModel;
+using Lantevel.Integrity;
 
 namespace PELRELOR.ViewModel.Control;
 

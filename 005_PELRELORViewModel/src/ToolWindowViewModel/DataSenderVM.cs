@@ -17,6 +17,8 @@ using PELRELOR.Script;
 using PELRELOR.ViewModel.DocumentViewModel;
 using PELRELOR.ViewModel.Message;
 using PELRELOR.ViewModel.Message.PowerShellMessages;
+using Lantevel;
+using Lantevel.IO;
 
 namespace PELRELOR.ViewModel.ToolWindowViewModel
 {

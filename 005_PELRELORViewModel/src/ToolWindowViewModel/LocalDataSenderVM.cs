@@ -18,6 +18,7 @@ using PELRELOR.Shared.Messages;
 using PELRELOR.Shared.Services;
 using PELRELOR.ViewModel.DocumentViewModel;
 using PELRELOR.ViewModel.Properties;
+using Lantevel.Integrity;
 
 namespace PELRELOR.ViewModel.ToolWindowViewModel;
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using PELRELOR.ViewModel.Properties;
+using Lantevel.Integrity;
 
 namespace PELRELOR.ViewModel.ToolWindowViewModel;
 

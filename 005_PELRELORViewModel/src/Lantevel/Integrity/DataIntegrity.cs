@@ -1,4 +1,5 @@
 using PELRELOR.ViewModel.Properties;
+using PELRELOR.ViewModel.ToolWindowViewModel;
 using Lantevel.Integrity.CRC;
 using Lantevel.Integrity.Checksum;
 using Newtonsoft.Json;
