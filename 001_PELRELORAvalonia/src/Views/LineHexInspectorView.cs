@@ -423,6 +423,37 @@ public sealed partial class LineHexInspectorView : UserControl, IDisposable
         return line.ToString();
     }
 
+    /// <summary>
+    /// One row: the offset in at least four hex digits, two spaces, sixteen three-character hex
+    /// cells with one extra space after the eighth (missing bytes left blank), then " │ " and the
+    /// bytes as visible characters. These are the columns the colorizer and the byte highlights
+    /// read back.
+    /// </summary>
+    private static void AppendRow(StringBuilder text, ReadOnlySpan<byte> bytes, int offset)
+    {
+        text.Append(offset.ToString("X4", CultureInfo.InvariantCulture)).Append("  ");
+        for (var column = 0; column < BytesPerRow; column++)
+        {
+            if (column == 8)
+            {
+                text.Append(' ');
+            }
+            if (column < bytes.Length)
+            {
+                text.Append(bytes[column].ToString("X2", CultureInfo.InvariantCulture)).Append(' ');
+            }
+            else
+            {
+                text.Append("   ");
+            }
+        }
+        text.Append(" │ ");
+        foreach (var value in bytes)
+        {
+            text.Append(MapToVisibleChar(value));
+        }
+    }
+
     private sealed class InspectorColorizer : DocumentColorizingTransformer
     {
         private static readonly IBrush Title = Brush("#9CDCFE");

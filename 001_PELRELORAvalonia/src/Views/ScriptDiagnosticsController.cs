@@ -34,6 +34,30 @@ internal sealed class ScriptDiagnosticsController : IBackgroundRenderer, IAsyncD
 
     public KnownLayer Layer => KnownLayer.Selection;
 
+    /// <summary>
+    /// Takes the hooks DisposeAsync removes; the first analysis starts once the editor is attached.
+    /// </summary>
+    internal ScriptDiagnosticsController(CSharpScriptEditor editor, IScriptDiagnosticsService service)
+    {
+        _editor = editor;
+        _service = service ?? throw new ArgumentNullException(nameof(service));
+        _textView = editor.TextArea.TextView;
+        Tooltip = new global::Avalonia.Controls.ToolTip { Name = "ScriptDiagnosticsTooltip" };
+        _textView.BackgroundRenderers.Add(this);
+        editor.TextChanged += SourceChanged;
+        editor.AttachedToVisualTree += Attached;
+        editor.DetachedFromVisualTree += Detached;
+        editor.PropertyChanged += EditorChanged;
+        editor.ActualThemeVariantChanged += PresentationChanged;
+        // Tunnel, so the tooltip closes before the text area handles the key or the press.
+        editor.AddHandler(global::Avalonia.Input.InputElement.KeyDownEvent, KeyDown, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        editor.AddHandler(global::Avalonia.Input.InputElement.PointerPressedEvent, PointerPressed, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        _textView.PointerHover += Hover;
+        _textView.AddHandler(TextView.PointerHoverStoppedEvent, HoverStopped);
+        _textView.PointerExited += PointerLeft;
+        _textView.ScrollOffsetChanged += PresentationChanged;
+    }
+
     internal IReadOnlyList<ScriptDiagnostic> Items { get; private set; } = [];
 
     internal event EventHandler? DiagnosticsChanged;

@@ -33,6 +33,34 @@ internal sealed class ScriptQuickInfoController : IAsyncDisposable
     private bool _disposed;
     private Task? _disposeTask;
 
+    /// <summary>
+    /// Takes the hooks DisposeAsync removes. The card is opened and closed only by this
+    /// controller, so the text view's own tooltip service stays off until disposal restores it.
+    /// </summary>
+    internal ScriptQuickInfoController(CSharpScriptEditor editor, IScriptQuickInfoService service)
+    {
+        _editor = editor;
+        _service = service ?? throw new ArgumentNullException(nameof(service));
+        _textView = editor.TextArea.TextView;
+        Tooltip = new ToolTip { Name = "ScriptQuickInfoTooltip" };
+        _previousToolTipService = ToolTip.GetServiceEnabled(_textView);
+        _previousTip = ToolTip.GetTip(_textView);
+        ToolTip.SetServiceEnabled(_textView, false);
+        _textView.PointerHover += Hover;
+        _textView.AddHandler(TextView.PointerHoverStoppedEvent, HoverStopped);
+        _textView.PointerExited += PointerExited;
+        _textView.ScrollOffsetChanged += ScrollChanged;
+        _textView.VisualLinesChanged += LayoutChanged;
+        editor.TextChanged += SourceChanged;
+        editor.PropertyChanged += EditorChanged;
+        editor.ActualThemeVariantChanged += ThemeChanged;
+        editor.AttachedToVisualTree += Attached;
+        editor.DetachedFromVisualTree += Detached;
+        // Tunnel, so the card closes before the text area handles the press or the key.
+        editor.AddHandler(InputElement.PointerPressedEvent, PointerPressed, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        editor.AddHandler(InputElement.KeyDownEvent, KeyDown, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+    }
+
     internal ToolTip Tooltip { get; }
     internal Task? PendingRequest { get; private set; }
     internal ScriptQuickInfoResult? CurrentInfo { get; private set; }

@@ -157,7 +157,7 @@ public sealed class WorkspaceDocumentView : UserControl, IWorkspaceMonitorPresen
         _monitorDocument?.DetachMonitorPresentation(this);
         _monitorDocument = null;
         _monitorTextReadout = _monitorHexReadout = null;
-        foreach (var readout in _transcriptReadouts) readout.Dispose();
+        foreach (var transcriptReadout in _transcriptReadouts) transcriptReadout.Dispose();
         _transcriptReadouts.Clear();
         foreach (var editor in _nativeEditors) editor.Dispose();
         _nativeEditors.Clear();
@@ -437,7 +437,7 @@ public sealed class WorkspaceDocumentView : UserControl, IWorkspaceMonitorPresen
             size.ValueChanged += (_, _) => { if (Available() && size.Value is { } value) document.TranscriptFontSize = (double)value; };
             panel.Children.Add(size);
             panel.Children.Add(new TextBlock { Text = Strings.Work_Font });
-            var family = new ComboBox { ItemsSource = PELRELOR.Avalonia.Services.InstalledFonts.FamilyNames, MaxDropDownHeight = 300, HorizontalAlignment = HorizontalAlignment.Stretch };
+            var family = new ComboBox { ItemsSource = InstalledFonts.FamilyNames, MaxDropDownHeight = 300, HorizontalAlignment = HorizontalAlignment.Stretch };
             family.SelectionChanged += (_, _) =>
             {
                 if (!Available() || family.SelectedItem is not string name) return;
@@ -591,8 +591,8 @@ public sealed class WorkspaceDocumentView : UserControl, IWorkspaceMonitorPresen
             var info = document.MonitorMetadata.GetLineInfo(hex, offset, length);
             return info.Bytes.Length == 0 ? null : new MonitorRawLine(info.Bytes, info.IsPartial, info.Source switch
             {
-                SerialMonitorDataSource.Receive => Strings.Work_Received,
-                SerialMonitorDataSource.Transmit => Strings.Work_Sent,
+                SerialMonitorDataSource.Received => Strings.Work_Received,
+                SerialMonitorDataSource.Sent => Strings.Work_Sent,
                 SerialMonitorDataSource.Macro => Strings.Work_Macro,
                 SerialMonitorDataSource.Mixed => Strings.Work_Mixed,
                 _ => Strings.Work_Data

@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using AvaloniaEdit;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Highlighting;
+using PELRELOR.Avalonia.Properties;
+using PELRELOR.Script;
+
+namespace PELRELOR.Avalonia.Views;
+
+/// <summary>
+/// The C# script editor. It hosts <see cref="CSharpScriptSearchPanel"/> and, for each script
+/// service it is given, the matching controller: completion, diagnostics, quick info, signature
+/// help and folding. Source edits made through it are one undo step each and refuse a stale
+/// version, read-only text and ranges that split a surrogate pair.
+/// </summary>
+public sealed partial class CSharpScriptEditor : TextEditor, IAsyncDisposable
+{
+    private readonly IDisposable? _trace;
+    private Task? _disposeTask;
+
+    public CSharpScriptEditor() : this(null, null, null, null, null)
+    {
+    }
+
+    /// <summary>
+    /// A service left null leaves its feature off.
+    /// </summary>
+    public CSharpScriptEditor(
+        IScriptCompletionService? completion,
+        IScriptDiagnosticsService? diagnostics,
+        IScriptQuickInfoService? quickInfo,
+        IScriptSignatureHelpService? signatureHelp,
+        IScriptFoldingService? folding)
+    {
+        SyntaxHighlighting = HighlightingManager.Instance.GetDefinition("C#");
+        ShowLineNumbers = true;
+        ScriptSearch = new CSharpScriptSearchPanel(this);
+        if (completion is not null) Completion = new ScriptCompletionController(this, completion);
+        if (diagnostics is not null) Diagnostics = new ScriptDiagnosticsController(this, diagnostics);
+        if (quickInfo is not null) QuickInfo = new ScriptQuickInfoController(this, quickInfo);
+        if (signatureHelp is not null)
+        {
+            SignatureHelp = new ScriptSignatureHelpController(this, signatureHelp);
+            // As a logical child the popup takes the editor's theme and resources.
+            LogicalChildren.Add(SignatureHelp.Popup);
+        }
+        if (folding is not null) Folding = new ScriptFoldingController(this, folding);
+        // The trace follows both tooltips, so it needs both controllers.
+        if (Diagnostics is not null && QuickInfo is not null) _trace = ScriptTooltipTrace.Attach(this);
+        TextArea.AddHandler(KeyDownEvent, SearchKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>
+    /// The subclass uses the stock editor theme; without this it would find no template.
+    /// </summary>
+    protected override Type StyleKeyOverride => typeof(TextEditor);
+
+    public CSharpScriptSearchPanel ScriptSearch { get; }
+
+    internal ScriptCompletionController? Completion { get; }
+    internal ScriptDiagnosticsController? Diagnostics { get; }
+    internal ScriptQuickInfoController? QuickInfo { get; }
+    internal ScriptSignatureHelpController? SignatureHelp { get; }
+    internal ScriptFoldingController? Folding { get; }
+
+    /// <summary>
+    /// Set by the completion controller while its popup is shown; the tooltips stay closed then.
+    /// </summary>
+    public bool IsCompletionOpen { get; internal set; }
+
+    /// <summary>
+    /// Why the last source edit was refused, or null when it succeeded or there is no specific
+    /// reason.
+    /// </summary>
+    public string? EditErrorMessage { get; private set; }
+
+    /// <summary>
+    /// One replacement in the coordinates of the text before any of its batch is applied.
+    /// </summary>
+    internal sealed record SourceEdit(int Offset, int Length, string Text);
+
+    /// <summary>
+    /// False only for an offset strictly between the two halves of a surrogate pair.
+    /// </summary>
+    internal static bool IsBoundary(TextDocument document, int offset) =>
+        offset <= 0 || offset >= document.TextLength
+        || !char.IsHighSurrogate(document.GetCharAt(offset - 1)) || !char.IsLowSurrogate(document.GetCharAt(offset));
+
+    public bool TrySelectRange(int offset, int length, Func<bool> isCurrent)
+    {
+        var document = Document;
+        if (_disposeTask is not null || offset < 0 || length < 0 || offset > document.TextLength - length
+            || !IsBoundary(document, offset) || !IsBoundary(document, offset + length) || !isCurrent()) return false;
+        Select(offset, length);
+        return isCurrent() && SelectionStart == offset && SelectionLength == length;
+    }
+
+    public void RevealSelection()
+    {
+        var location = Document.GetLocation(Math.Min(SelectionStart, Document.TextLength));
+        ScrollTo(location.Line, location.Column);
+        TextArea.Caret.BringCaretToView();
+    }
+
+    public bool TryReplaceSourceRange(int offset, int length, string text, object? version = null) =>
+        TryApplySourceEdits([new SourceEdit(offset, length, text)], version);
+
+    /// <summary>
+    /// Applies ascending, non-overlapping edits as one undo step and leaves the caret after the
+    /// last one. With a version, the document must still be at exactly that version.
+    /// </summary>
+    internal bool TryApplySourceEdits(IReadOnlyList<SourceEdit> edits, object? version)
+    {
+        EditErrorMessage = null;
+        var document = Document;
+        if (_disposeTask is not null || IsReadOnly || edits.Count == 0) return false;
+        if (version is not null && !ReferenceEquals(document.Version, version))
+        {
+            EditErrorMessage = Strings.Script_SourceChangedSearchAgain;
+            return false;
+        }
+        var originalLength = document.TextLength;
+        long newLength = originalLength;
+        var end = 0;
+        foreach (var edit in edits)
+        {
+            if (edit.Text is null || edit.Offset < end || edit.Length < 0 || edit.Offset > originalLength - edit.Length
+                || !IsBoundary(document, edit.Offset) || !IsBoundary(document, edit.Offset + edit.Length)) return false;
+            end = edit.Offset + edit.Length;
+            newLength += edit.Text.Length - edit.Length;
+        }
+        if (newLength > ScriptEditorEditService.MaximumSourceCharacters)
+        {
+            EditErrorMessage = Strings.Script_ReplacementTooLong;
+            return false;
+        }
+        // From the last edit back, so the earlier offsets still hold; the update is one undo group.
+        document.BeginUpdate();
+        try
+        {
+            for (var index = edits.Count - 1; index >= 0; index--)
+                document.Replace(edits[index].Offset, edits[index].Length, edits[index].Text);
+        }
+        finally
+        {
+            document.EndUpdate();
+        }
+        // The text after the last edit is unchanged, so its length places the caret.
+        CaretOffset = (int)newLength - (originalLength - end);
+        return true;
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_disposeTask is not null) return new ValueTask(_disposeTask);
+        TextArea.RemoveHandler(KeyDownEvent, SearchKeyDown);
+        _trace?.Dispose();
+        ScriptSearch.Dispose();
+        // Every controller unhooks at once; the task ends when their running requests have.
+        var controllers = new IAsyncDisposable?[] { Completion, SignatureHelp, QuickInfo, Diagnostics, Folding };
+        _disposeTask = Task.WhenAll(controllers.OfType<IAsyncDisposable>().Select(controller => controller.DisposeAsync().AsTask()));
+        if (SignatureHelp is not null) LogicalChildren.Remove(SignatureHelp.Popup);
+        return new ValueTask(_disposeTask);
+    }
+
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        // ScriptSearch replaces the stock search panel and its Ctrl+F binding.
+        SearchPanel?.Uninstall();
+    }
+
+    /// <summary>
+    /// Ctrl/Cmd+F opens the search; Ctrl/Cmd+H opens it with the replace row.
+    /// </summary>
+    private void SearchKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Handled || e.Key is not (Key.F or Key.H) || e.KeyModifiers is not (KeyModifiers.Control or KeyModifiers.Meta)) return;
+        if (e.Key == Key.H && IsReadOnly) return;
+        ScriptSearch.Open(replace: e.Key == Key.H);
+        e.Handled = true;
+    }
+}
