@@ -595,7 +595,7 @@ public sealed class BinaryDiffView : UserControl
         // asynchronous navigation. A page block is found among the loaded rows.
         tree.SelectionChanged += async (_, _) =>
         {
-            if (_updatingDifferenceTree || !IsAttachedToVisualTree || _document is not { CanOperate: true } document || tree.SelectedItem is null)
+            if (_updatingDifferenceTree || !this.IsAttachedToVisualTree() || _document is not { CanOperate: true } document || tree.SelectedItem is null)
             {
                 return;
             }
@@ -626,7 +626,7 @@ public sealed class BinaryDiffView : UserControl
             // the restore if anything changed in the meantime.
             Dispatcher.UIThread.Post(() =>
             {
-                if (!IsAttachedToVisualTree || selectionEpoch != _presentationEpoch || _document != document || document.SelectedRow != row || _differenceTree != tree) return;
+                if (!this.IsAttachedToVisualTree() || selectionEpoch != _presentationEpoch || _document != document || document.SelectedRow != row || _differenceTree != tree) return;
                 if (leftX is { } x && _leftScroll == leftScroll) leftScroll.SetCurrentValue(ScrollViewer.OffsetProperty, new Vector(x, leftScroll.Offset.Y));
                 if (rightX is { } y && _rightScroll == rightScroll) rightScroll.SetCurrentValue(ScrollViewer.OffsetProperty, new Vector(y, rightScroll.Offset.Y));
             }, DispatcherPriority.Background);
@@ -695,7 +695,7 @@ public sealed class BinaryDiffView : UserControl
         catch (OperationCanceledException) { return; }
         catch (Exception exception)
         {
-            if (navigationEpoch == _differenceNavigationEpoch && _document == document && IsAttachedToVisualTree)
+            if (navigationEpoch == _differenceNavigationEpoch && _document == document && this.IsAttachedToVisualTree())
             {
                 document.ErrorText = exception.Message;
             }
@@ -705,7 +705,7 @@ public sealed class BinaryDiffView : UserControl
 
         // The byte is selected only if nothing changed while waiting, and if the document really
         // landed on this block's offset.
-        if (!IsAttachedToVisualTree || navigationEpoch != _differenceNavigationEpoch
+        if (!this.IsAttachedToVisualTree() || navigationEpoch != _differenceNavigationEpoch
             || _document != document || _differenceTree != tree
             || tree.SelectedItem != block || document.FoundDifferenceOffset != block.Offset)
         {
@@ -716,7 +716,7 @@ public sealed class BinaryDiffView : UserControl
         var presentationEpoch = _presentationEpoch;
         Dispatcher.UIThread.Post(() =>
         {
-            if (!IsAttachedToVisualTree || navigationEpoch != _differenceNavigationEpoch || presentationEpoch != _presentationEpoch
+            if (!this.IsAttachedToVisualTree() || navigationEpoch != _differenceNavigationEpoch || presentationEpoch != _presentationEpoch
                 || _document != document || _differenceTree != tree || SelectedByteOffset != block.Offset)
             {
                 return;
@@ -773,7 +773,7 @@ public sealed class BinaryDiffView : UserControl
     /// </summary>
     void SubscribeDocument()
     {
-        if (_subscribed || !IsAttachedToVisualTree || _document is null) return;
+        if (_subscribed || !this.IsAttachedToVisualTree() || _document is null) return;
         _document.PropertyChanged += DocumentChanged;
         _subscribed = true;
         RebuildDifferenceTree();
@@ -941,7 +941,7 @@ public sealed class BinaryDiffView : UserControl
             // happened in between.
             Dispatcher.UIThread.Post(() =>
             {
-                if (!IsAttachedToVisualTree || epoch != _presentationEpoch
+                if (!this.IsAttachedToVisualTree() || epoch != _presentationEpoch
                     || _document != document || SelectedByteOffset != offset)
                 {
                     return;
@@ -957,7 +957,7 @@ public sealed class BinaryDiffView : UserControl
 
     void SelectInputRow(ListBox rows, object source)
     {
-        if (!IsAttachedToVisualTree || _document is not { CanOperate: true } ||
+        if (!this.IsAttachedToVisualTree() || _document is not { CanOperate: true } ||
             source is not Visual visual)
             return;
 
@@ -1139,7 +1139,7 @@ public sealed class BinaryDiffView : UserControl
     /// </summary>
     void ConnectScrollViewers()
     {
-        if (!IsAttachedToVisualTree) return;
+        if (!this.IsAttachedToVisualTree()) return;
 
         if (!ReferenceEquals(_leftScroll, _leftRows?.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault()))
         {
@@ -1361,6 +1361,18 @@ public sealed class BinaryDiffView : UserControl
         }
 
         protected override Size MeasureOverride(Size availableSize) => default;
+
+        /// <summary>Paints each byte's hex and ASCII cell: difference highlight, then the cursor.</summary>
+        public override void Render(DrawingContext context)
+        {
+            for (var index = 0; index < _row.Cells.Count; index++)
+            {
+                var cell = _row.Cells[index];
+                var selected = SelectedByteOffset == cell.Offset;
+                Paint(context, CellRectangle(index, false), cell.IsDifferent, selected, 2);
+                Paint(context, CellRectangle(index, true), cell.IsDifferent, selected, 2);
+            }
+        }
 
         internal Rect? CellRectangle(int index, bool ascii)
         {

@@ -221,7 +221,7 @@ public sealed partial class BinaryFileView : UserControl
         });
         // The key, text and pointer handlers are attached in the tunnel phase, so they run before
         // the ListBox's own handling of the same input.
-        rows.AddHandler(KeyDownEvent, HandleEditorKey, RoutingStrategies.Tunnel);
+        rows.AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         rows.AddHandler(TextInputEvent, HandleEditorText, RoutingStrategies.Tunnel);
         rows.AddHandler(PointerMovedEvent, HandleSelectionDrag, RoutingStrategies.Tunnel);
         // If pointer capture is lost, for example when focus moves away, drag selection stops, so

@@ -510,7 +510,7 @@ public sealed partial class BinaryFileView : UserControl
         CreateBulkButton(
             "BinaryFindReplaceAll",
             Strings.Hex_ReplaceAll,
-            token => ReplaceAllFromEditorAsync(document, token),
+            token => ReplaceAllAsync(document, token),
             true);
 
         results.SelectionChanged += async (_, _) =>

@@ -104,7 +104,7 @@ public sealed partial class BinaryFileView : UserControl
         var macNavigation = MacNavigationKey(args);
         var normalized = macNavigation ?? (args.Key, args.KeyModifiers);
         var key = normalized.Key;
-        var modifiers = normalized.KeyModifiers;
+        var modifiers = normalized.Modifiers;
         bool accelerator = modifiers.HasFlag(KeyModifiers.Control) || modifiers.HasFlag(KeyModifiers.Meta);
         bool shift = modifiers.HasFlag(KeyModifiers.Shift);
         try
@@ -228,7 +228,7 @@ public sealed partial class BinaryFileView : UserControl
         long count;
         try {
             count = await document.ReplaceAllAsync(
-                needle, replacement, scope.Start, scope.Length, token);
+                needle, replacement, scope.Offset, scope.Length, token);
         }
         finally {
             // The flag is cleared only if the same document and search generation are still

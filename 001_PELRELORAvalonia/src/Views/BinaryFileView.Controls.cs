@@ -27,11 +27,11 @@ public sealed partial class BinaryFileView
         WrapPanel actions,
         PagedBinaryFileVM document)
     {
-        Button(actions, "BinaryFindAll", UI.Hex_FindAll,
+        CreateBulkButton(actions, "BinaryFindAll", UI.Hex_FindAll,
             token => FindAllFromEditorAsync(document, token),
             false);
-        Button(actions, "BinaryReplaceAll", UI.Hex_ReplaceAll,
-            token => ReplaceAllFromEditorAsync(document, token),
+        CreateBulkButton(actions, "BinaryReplaceAll", UI.Hex_ReplaceAll,
+            token => ReplaceAllAsync(document, token),
             true);
         _bulkSelectionOnly = new CheckBox
         {

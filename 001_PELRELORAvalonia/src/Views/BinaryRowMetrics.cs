@@ -55,7 +55,7 @@ internal readonly record struct BinaryRowMetrics(
         Control values,
         string asciiText,
         FontFamily font,
-        IReadOnlyList<DocumentViewModel.DifferenceByteCell>? differences = null,
+        IReadOnlyList<ViewModel.DocumentViewModel.DifferenceByteCell>? differences = null,
         int? byteCount = null)
     {
         var hexWidth = byteCount.HasValue ? HexWidthFor(byteCount.Value) : HexWidth;
