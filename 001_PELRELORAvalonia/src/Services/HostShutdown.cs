@@ -22,7 +22,7 @@ public static class HostShutdown
 
         // Open prompts must close first. If any fails to close, shutdown stops right here and
         // nothing has been disposed yet.
-        foreach (var dialog in ownedServices.OfType<AvaloniaDialogService>().Distinct(
+        foreach (var dialog in ownedServices.OfType<AvaloniaDialogService>().Distinct<AvaloniaDialogService>(
             ReferenceEqualityComparer.Instance))
         {
             try { await dialog.ClosePromptsAsync(); }
@@ -34,7 +34,7 @@ public static class HostShutdown
 
         // Shells prepare for shutdown one at a time, and a failure here also aborts before any
         // disposal.
-        foreach (var shell in ownedServices.OfType<AvaloniaShellVM>().Distinct(
+        foreach (var shell in ownedServices.OfType<AvaloniaShellVM>().Distinct<AvaloniaShellVM>(
             ReferenceEqualityComparer.Instance))
         {
             await shell.PrepareShutdownAsync();
@@ -103,7 +103,7 @@ public static class HostShutdown
 
         // Shells are disposed sequentially, overlapping with the control cleanup already started
         // above.
-        foreach (var shell in ownedServices.OfType<AvaloniaShellVM>().Distinct(
+        foreach (var shell in ownedServices.OfType<AvaloniaShellVM>().Distinct<AvaloniaShellVM>(
             ReferenceEqualityComparer.Instance))
         {
             try { await shell.DisposeAsync(); }

@@ -41,15 +41,6 @@ internal interface IMacWindowServer
     void OrderOut(nint window);
 }
 
-internal interface IMacApplicationCommands
-{
-    void ShowAbout();
-    void Hide();
-    void HideOthers();
-    void ShowAll();
-    void KeepOwnFullScreenMenuItemOnly();
-}
-
 internal interface IMacKeyRouting
 {
     /// <summary>

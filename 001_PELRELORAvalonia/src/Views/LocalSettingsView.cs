@@ -27,6 +27,7 @@ using PELRELOR.ViewModel.DialogViewModel;
 using CustomizingSettings = PELRELOR.ViewModel.DialogViewModel.CustomizingSettings;
 using CustomizingVM = PELRELOR.ViewModel.DialogViewModel.CustomizingVM;
 using Resource = PELRELOR.ViewModel.Properties.Resource;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PELRELOR.Avalonia.Views;
 

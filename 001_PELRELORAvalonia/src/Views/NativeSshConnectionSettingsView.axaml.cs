@@ -23,6 +23,7 @@ using PELRELOR.Avalonia.Properties;
 using PELRELOR.Avalonia.Services;
 using PELRELOR.ViewModel.DocumentViewModel;
 using PELRELOR.ViewModel.Properties;
+using Path = Avalonia.Controls.Shapes.Path;
 namespace PELRELOR.Avalonia.Views;
 
 public sealed class NativeSshConnectionSettingsView : 

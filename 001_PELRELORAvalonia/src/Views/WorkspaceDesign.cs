@@ -95,7 +95,7 @@ public static class WorkspaceDesign
     /// Binds through a dynamic resource, so the value follows theme switches instead of being read
     /// once.
     /// </summary>
-    public static void UseResource(StyledElement element, AvaloniaProperty property, string resourceKey)
+    public static void UseResource(this StyledElement element, AvaloniaProperty property, string resourceKey)
     {
         element.Bind(property, new DynamicResourceExtension(resourceKey));
     }

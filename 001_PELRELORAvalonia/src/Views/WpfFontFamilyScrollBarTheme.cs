@@ -13,6 +13,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using PELRELOR.Avalonia.Properties;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PELRELOR.Avalonia.Views;
 

@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using ActiproSoftware.UI.Avalonia.Themes;
 using PELRELOR.Avalonia.Properties;
+using Avalonia.Data;
 
 namespace PELRELOR.Avalonia.Views;
 
