@@ -16,11 +16,10 @@ using PELRELOR.Shared.Messages;
 using PELRELOR.ViewModel.Auth;
 using PELRELOR.ViewModel.Collaboration;
 using PELRELOR.ViewModel.Control;
-using PELRELOR.ViewModel.Controls;
 using PELRELOR.ViewModel.DialogViewModel;
 using PELRELOR.ViewModel.DocumentViewModel;
-using PELRELOR.ViewModel.Layouts;
 using PELRELOR.ViewModel.Message;
+using PowerShellMessages = PELRELOR.ViewModel.Message.PowerShellMessages;
 using PELRELOR.ViewModel.Messages;
 using PELRELOR.ViewModel.ToolWindowViewModel;
 using Metalama.Framework.Aspects;
@@ -458,13 +457,13 @@ public partial class MainWindowVM : ObservableObject, IDisposable
             var links = await Task.Run(() => clients.GetStatus(url));
             if (shouldRegister)
             {
-                // ACTIVE/OBSERVED 클라이언트가 있으면 등록한다.
-                if (links.Any(l => l.State == McpClientLinkState.Active || l.State == McpClientLinkState.Observed))
+                // Registers when any client is installed, whether or not it already points at this URL.
+                if (links.Any(l => l.State == McpClientLinkState.Connected || l.State == McpClientLinkState.NotConnected))
                 {
                     links = await clients.RegisterAsync(url);
                 }
             }
-            else if (links.Any(l => l.State == McpClientLinkState.ObservedOnly)
+            else if (links.Any(l => l.State == McpClientLinkState.Connected)
                      && !await IsMcpUrlServedAsync(url))
             {
                 // 서버가 꺼져 있고 해당 URL 에 응답하는 서버도 없으면 등록을 해제한다.
@@ -493,7 +492,7 @@ public partial class MainWindowVM : ObservableObject, IDisposable
         try
         {
             var config = Ioc.Default.GetService<PELRELOR.Contracts.AppConfiguration>();
-            return config != null && PELRELOR.Common.Configuration.McpEnabledSetting.Load(config.McpConfigFilePath);
+            return config != null && McpEnabledSetting.Load(config.McpConfigFilePath);
         }
         catch
         {
@@ -513,7 +512,7 @@ public partial class MainWindowVM : ObservableObject, IDisposable
             var config = Ioc.Default.GetService<PELRELOR.Contracts.AppConfiguration>();
             if (config != null)
             {
-                await PELRELOR.Common.Configuration.McpEnabledSetting.SaveAsync(config.McpConfigFilePath, enabled);
+                await McpEnabledSetting.SaveAsync(config.McpConfigFilePath, enabled);
             }
         }
         catch
@@ -1768,7 +1767,7 @@ public partial class MainWindowVM : ObservableObject, IDisposable
     [RelayCommand]
     public void Open()
     {
-        FileDialogMessage fileDialogMessage = new FileDialogMessage(FileDialogType.Select, Properties.Resource.SelectFile);
+        FileDialogMessage fileDialogMessage = new FileDialogMessage(FileDialogType.Open, Properties.Resource.SelectFile, "");
         WeakReferenceMessenger.Default.Send(fileDialogMessage);
         if (string.IsNullOrEmpty(fileDialogMessage.FileFullPath)) return;
 
@@ -1898,7 +1897,7 @@ public partial class MainWindowVM : ObservableObject, IDisposable
     [RelayCommand]
     private async Task AnalysisMapFile()
     {
-        FileDialogMessage fileDialogMessage = new FileDialogMessage(FileDialogType.Select, Properties.Resource.SelectFile);
+        FileDialogMessage fileDialogMessage = new FileDialogMessage(FileDialogType.Open, Properties.Resource.SelectFile, "");
         WeakReferenceMessenger.Default.Send(fileDialogMessage);
         if (string.IsNullOrEmpty(fileDialogMessage.FileFullPath)) return;
 
@@ -1954,25 +1953,25 @@ public partial class MainWindowVM : ObservableObject, IDisposable
     [RelayCommand]
     private void OpenNewStringSender()
     {
-        DataSenderContainer.OpenNewDataSender(isHex: false);
+        DataSenderContainer.OpenNewDataSender(hexMode: false);
     }
 
     [RelayCommand]
     private void OpenNewHexSender()
     {
-        DataSenderContainer.OpenNewDataSender(isHex: true);
+        DataSenderContainer.OpenNewDataSender(hexMode: true);
     }
 
     [RelayCommand]
     private void OpenExistingStringSender()
     {
-        DataSenderContainer.OpenExistingDataSender(isHex: false);
+        DataSenderContainer.OpenExistingDataSender(hexMode: false);
     }
 
     [RelayCommand]
     private void OpenExistingHexSender()
     {
-        DataSenderContainer.OpenExistingDataSender(isHex: true);
+        DataSenderContainer.OpenExistingDataSender(hexMode: true);
     }
 
     [RelayCommand]
@@ -2047,7 +2046,7 @@ public partial class MainWindowVM : ObservableObject, IDisposable
     [RelayCommand]
     private void SendFeedback()
     {
-        WeakReferenceMessenger.Default.Send(new DefaultMessage(MessageType.Feedback));
+        WeakReferenceMessenger.Default.Send(new DefaultMessage(MessageType.SendFeedback));
     }
 
     [RelayCommand]

@@ -34,11 +34,10 @@ public sealed class UIThreadAttribute : OverrideMethodAspect
             return await meta.ProceedAsync();
         }
 
-        // InvokeAsync only starts the inner task on the UI thread, so the inner task has to be
-        // awaited a second time to get its result.
-        var task = (Task<dynamic?>)(await dispatcher.InvokeAsync(
-            () => (Task<dynamic>)meta.ProceedAsync(),
-            global::PELRELOR.Contracts.UI.UiPriority.Normal))!;
-        return await task;
+        // InvokeAsync runs the method on the UI thread and awaits it there; the result is then read
+        // from the finished task.
+        Task<dynamic?>? task = null;
+        await dispatcher.InvokeAsync(() => task = meta.ProceedAsync());
+        return await task!;
     }
 }

@@ -397,7 +397,7 @@ public sealed class RoslynScriptQuickInfoService : IScriptQuickInfoService
         miscellaneousOptions: SymbolDisplayMiscellaneousOptions.UseSpecialTypes | SymbolDisplayMiscellaneousOptions.EscapeKeywordIdentifiers | SymbolDisplayMiscellaneousOptions.IncludeNullableReferenceTypeModifier);
 
     /// <summary>The symbol's declaration as presented in the hover.</summary>
-    private static string Signature(ISymbol symbol)
+    internal static string Signature(ISymbol symbol)
     {
         if (symbol is IAliasSymbol alias)
         {
@@ -441,7 +441,7 @@ public sealed class RoslynScriptQuickInfoService : IScriptQuickInfoService
     }
 
     /// <summary>The plain-text classification label.</summary>
-    private static string Kind(ISymbol symbol) => symbol switch
+    internal static string Kind(ISymbol symbol) => symbol switch
     {
         INamespaceSymbol => ScriptStrings.Ed_QuickInfoKindNamespace,
         ITypeParameterSymbol => ScriptStrings.Ed_QuickInfoKindTypeParameter,
@@ -462,7 +462,7 @@ public sealed class RoslynScriptQuickInfoService : IScriptQuickInfoService
     /// A parameter has no documentation comment of its own, so a parameter hover reads the matching
     /// parameter section of its containing symbol's documentation comment.
     /// </remarks>
-    private static string? Documentation(ISymbol symbol, CancellationToken cancellationToken)
+    internal static string? Documentation(ISymbol symbol, CancellationToken cancellationToken)
     {
         var documented = symbol is IParameterSymbol parameter ? parameter.ContainingSymbol : symbol;
         // Only symbols declared in the script carry comment text here; symbols from referenced
@@ -662,7 +662,7 @@ public sealed class RoslynScriptQuickInfoService : IScriptQuickInfoService
     }
 
     /// <summary>Truncates <paramref name="value"/> to fit <paramref name="maximumCharacters"/>, never splitting a surrogate pair.</summary>
-    private static string Bound(string value, int maximumCharacters)
+    internal static string Bound(string value, int maximumCharacters)
     {
         if (value.Length <= maximumCharacters)
         {

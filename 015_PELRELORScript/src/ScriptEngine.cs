@@ -71,9 +71,10 @@ public class MethodExecuteResult
     }
 }
 
-public class CSharpScriptExt
+/// <summary>Builds user script code and runs its methods; callers use both the static and the extension form.</summary>
+public static class CSharpScriptExt
 {
-    public static async Task<BuildResult> BuildAsync(string userCode)
+    public static async Task<BuildResult> BuildAsync(this string userCode)
     {
 
         // The using directives are read from the user's code and added as imports too, so a
@@ -127,7 +128,7 @@ public class CSharpScriptExt
         return buildResult;
     }
 
-    public static async Task<MethodExecuteResult> ExecuteUserMethod(BuildResult buildResult, string className, string methodName, object[] parameters)
+    public static async Task<MethodExecuteResult> ExecuteUserMethod(this BuildResult buildResult, string className, string methodName, params object[] parameters)
     {
         try
         {

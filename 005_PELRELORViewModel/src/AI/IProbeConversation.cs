@@ -25,4 +25,8 @@ public enum ProbeStreamKind
     FunctionCall,
     FunctionResult,
     Error,
+    /// <summary>A chart drawn as text; the chat only starts a new paragraph after it.</summary>
+    AsciiChart,
+    /// <summary>A Vega-Lite chart; the chat only starts a new paragraph after it.</summary>
+    Vegalite,
 }

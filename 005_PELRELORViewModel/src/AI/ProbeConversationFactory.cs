@@ -109,7 +109,7 @@ public sealed class ProbeConversationFactory : IProbeConversationFactory
 
     public async IAsyncEnumerable<ProbeStreamPart> StreamAsync(string input, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
       {
-      Message message = new(ActorRole.User, input);
+      Lantevel.AI.Models.Messages.Message message = new(ActorRole.User, input);
       await foreach (StreamingContent chunk in Service.StreamAsync(message, StreamOptions.WithFunctions, cancellationToken: cancellationToken).WithCancellation(cancellationToken).ConfigureAwait(false))
         {
         switch (chunk.Type)

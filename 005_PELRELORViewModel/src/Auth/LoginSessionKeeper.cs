@@ -1076,7 +1076,7 @@ public sealed partial class LoginSessionKeeper : IDisposable
                 return true;
             }
 
-            await WriteAsync(accessToken, refreshToken).ConfigureAwait(false);
+            await _tokens.SetAsync(accessToken, refreshToken).ConfigureAwait(false);
             if (!attached)
             {
                 Log(LogLevel.Information, PELRELOR.ViewModel.Properties.Resource.LoginLog_AutoLoginReplacedSaved);
@@ -1867,7 +1867,7 @@ public sealed partial class LoginSessionKeeper : IDisposable
                 return true;
             }
 
-            await WriteAsync(accessToken, refreshToken).ConfigureAwait(false);
+            await _tokens.SetAsync(accessToken, refreshToken).ConfigureAwait(false);
             return true;
         }
         catch (Exception write)

@@ -23,7 +23,7 @@ public sealed class CoTraceGuestSession : IAsyncDisposable
     private Action? _disconnectHandler;
     private Action<string>? _alarmHandler;
     private static readonly GroupType[] GuestGroups =
-        [GroupType.Group1, GroupType.Group2, GroupType.Host];
+        [GroupType.Data, GroupType.Chat, GroupType.Alarm];
     private Task? _disposeTask;
     /// <summary>
     /// Bumped by CancelPending on every leave, disconnect or dispose. Operations capture it first

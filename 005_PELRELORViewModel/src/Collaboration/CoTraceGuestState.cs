@@ -1,5 +1,6 @@
 using PELRELOR.Contracts.Services;
 using Lantevel.Client.PELRELOR.Dtos;
+using SessionSettlementDto = PELRELOR.Contracts.Services.SessionSettlementDto;
 
 namespace PELRELOR.ViewModel.Collaboration;
 

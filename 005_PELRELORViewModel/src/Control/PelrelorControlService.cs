@@ -77,7 +77,7 @@ public class PelrelorControlService : IPelrelorControlSurface, IAsyncDisposable
                     matchedPort,
                     DescribeCoTraceStartConfirmation(matchedPort, requested)));
             }, cancellationToken, "start");
-        return ReferenceEquals(resolved, confirmation) ? new CoTraceStartReview(resolved.PortName, null, resolved.Message, targetId) : new CoTraceStartReview(resolved.PortName, resolved);
+        return ReferenceEquals(resolved, confirmation) ? new CoTraceStartReview(resolved.PortName, null, resolved.Message, targetId) : new CoTraceStartReview(resolved.PortName, resolved, null);
     }
 
     public Task<CoTraceResult> StartReviewedCoTraceAsync(CoTraceStartReview review, CoTraceOptions? options = null, CancellationToken cancellationToken = default)

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using PELRELOR.Contracts;
 using PELRELOR.Shared.Services;
 using PELRELOR.Shared.Messages;
-using PELRELOR.Utilities;
 using PELRELOR.ViewModel.Message;
 using System.Drawing;
 

@@ -77,9 +77,9 @@ public partial class FileDiffSelectorVM : ObservableObject
                                         _appConfig.TempFilesDir,
                                         LeftFileFullPath,
                                         RightFileFullPath, dialogService);
-        // The new document is marked dirty when it is announced, and the dialog closes only after
+        // The new document is announced as opened, and the dialog closes only after
         // the comparison document has been sent.
-        WeakReferenceMessenger.Default.Send(new DocumentStateChangedMessage(hexaDiffVM, isDirty: true));        
+        WeakReferenceMessenger.Default.Send(new DocumentStateChangedMessage(hexaDiffVM, isOpen: true));        
         WeakReferenceMessenger.Default.Send(new CloseViewMessage(this));
     }
 }

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using PELRELOR.Contracts;
 using PELRELOR.Contracts.Logging;
-using PELRELOR.Shared.CommonQueue;
 using PELRELOR.Shared.Services;
 using PELRELOR.ViewModel.Messages;
 using PELRELOR.ViewModel.Properties;

@@ -6,11 +6,11 @@ using CommunityToolkit.Mvvm.Messaging;
 using PELRELOR.Contracts;
 using PELRELOR.Model;
 using PELRELOR.Model.Entities;
-using PELRELOR.Shared.Base;
 using PELRELOR.ViewModel.Message;
 using PELRELOR.ViewModel.Security;
 using PELRELOR.ViewModel.Properties;
 using LiteDB;
+using ConnectionType = PELRELOR.Model.ConnectionType;
 using Lantevel;
 using PELRELOR.Shared.Messages;
 
@@ -98,7 +98,7 @@ namespace PELRELOR.ViewModel.DialogViewModel
                 }
 
                 // Serial connections are never saved here and the dialog stays open.
-                if (ConnectionType is ConnectionType.Serial)
+                if (ConnectionType is ConnectionType.COM)
                 {
                     //SSH포트를 통해서만 접속할 수 있어야한다.
                     return;

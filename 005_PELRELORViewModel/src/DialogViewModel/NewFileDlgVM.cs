@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using PELRELOR.Shared.Base;
 using PELRELOR.Shared.Messages;
 using PELRELOR.ViewModel.DocumentViewModel;
 using PELRELOR.ViewModel.Message;

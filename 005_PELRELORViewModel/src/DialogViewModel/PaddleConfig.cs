@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using PELRELOR.Contracts.Enums;
 
 namespace PELRELOR.ViewModel.DialogViewModel
 {

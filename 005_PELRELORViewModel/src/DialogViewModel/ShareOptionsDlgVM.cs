@@ -1,4 +1,3 @@
-using PELRELOR.Shared.Enums;
 using PELRELOR.Shared.Messages;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using PELRELOR.Contracts;
-using PELRELOR.Contracts.Models;
 using PELRELOR.Contracts.Services;
 using PELRELOR.Shared.Services;
 using PELRELOR.ViewModel.Accounts;
@@ -229,7 +228,7 @@ public partial class StoreDlgVM : ObservableObject, IInitializable
         // only logged, and the user still sees success.
         try
         {
-            await commerce.CompleteAsync(result.Receipt, isCurrent: isCurrent);
+            await commerce.CompleteAsync(result.Receipt, isCurrentAccount: isCurrent);
         }
         catch (Exception ex)
         {

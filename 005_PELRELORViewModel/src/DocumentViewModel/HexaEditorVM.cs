@@ -6,6 +6,7 @@ using PELRELOR.Contracts.Logging;
 using PELRELOR.Shared.Messages;
 using PELRELOR.Shared.Services;
 using PELRELOR.ViewModel.Logging;
+using Microsoft.Extensions.Logging;
 using System.Globalization;
 
 namespace PELRELOR.ViewModel.DocumentViewModel;
@@ -27,10 +28,10 @@ public partial class HexaEditorVM : DocumentVM, ISaveAsable
     private readonly OwnedIntelHexFiles _temporaryFiles = new();
 
     [ObservableProperty]
-    private partial string? fileFullPath;
+    private string? fileFullPath;
 
     [ObservableProperty]
-    private partial bool isIntelHexMode;
+    private bool isIntelHexMode;
 
     /// <param name="fileFullPath">
     /// The file to open. An Intel HEX file is converted into a temporary file,
@@ -74,7 +75,7 @@ public partial class HexaEditorVM : DocumentVM, ISaveAsable
             }
 
 
-            FileDialogMessage message = new(FileDialogType.FileSave, Properties.Resource.App_SaveAsDialogTitle, "");
+            FileDialogMessage message = new(FileDialogType.Save, Properties.Resource.App_SaveAsDialogTitle, "");
 
             WeakReferenceMessenger.Default.Send(message);
 

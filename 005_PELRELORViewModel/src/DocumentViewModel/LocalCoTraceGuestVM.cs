@@ -150,7 +150,7 @@ public sealed partial class LocalCoTraceGuestVM : SerialDataDocumentVM, IConnect
             // The roles are swapped on purpose: the host's request traffic is shown as received,
             // and everything else as outgoing input, which is hidden unless DisplayInputData is
             // on. Only the received side counts toward the received byte total.
-            var dataProperty = data.Source == DataSource.Request
+            var dataProperty = data.Source == DataSource.User
                 ? DataProperty.Received
                 : DataProperty.ToSend;
             if (dataProperty == DataProperty.ToSend && !DisplayInputData) return;
@@ -159,7 +159,7 @@ public sealed partial class LocalCoTraceGuestVM : SerialDataDocumentVM, IConnect
                 IncrementTotalReceivedBytes(data.Data.Length);
             }
             var title = dataProperty == DataProperty.ToSend
-                ? ResolveParticipantDisplayName(Sid, data.Id, data.Role, countIfNew: true)
+                ? ResolveParticipantDisplayName(Sid, data.Id, data.Role, fallbackToId: true)
                 : string.Empty;
             await PassBytesToViewAsync(title, data.Data, dataProperty, data.Id, data.Role);
         }

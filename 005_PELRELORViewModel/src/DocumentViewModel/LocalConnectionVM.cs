@@ -12,7 +12,6 @@ using PELRELOR.Contracts.Control;
 using PELRELOR.Contracts.Logging;
 using PELRELOR.Contracts.Services;
 using PELRELOR.Contracts.UI;
-using PELRELOR.Model.Display;
 using PELRELOR.ViewModel.Collaboration;
 using PELRELOR.ViewModel.Control;
 using PELRELOR.ViewModel.DialogViewModel;
@@ -23,16 +22,6 @@ using DataSource = PELRELOR.Infrastructure.Services.DataSource;
 using Resource = PELRELOR.ViewModel.Properties.Resource;
 
 namespace PELRELOR.ViewModel.DocumentViewModel;
-
-/// <summary>Selects the physical stream owned by a local connection.</summary>
-public enum LocalConnectionKind
-{
-    /// <summary>A serial port connection that remains owned by its tool window.</summary>
-    Serial,
-
-    /// <summary>An outbound TCP connection owned by the local document.</summary>
-    Network
-}
 
 /// <summary>
 /// Owns one serial or outbound TCP connection independently from its tool-window
@@ -239,7 +228,7 @@ public sealed partial class LocalConnectionVM : SerialDataDocumentVM, IRecipient
         var session = _coTrace;
         if (IsDisposed || session is not { State.IsSharing: true } ||
             !ReferenceEquals(message.Messenger, this) || message.Data.Length == 0 ||
-            message.DataProp == DataProperty.Init)
+            message.DataProp == DataProperty.InitMessage)
         {
             return;
         }
@@ -247,8 +236,8 @@ public sealed partial class LocalConnectionVM : SerialDataDocumentVM, IRecipient
         {
             await session.PublishAsync(
                 message.DataProp is DataProperty.ToSend or DataProperty.Macro
-                    ? DataSource.Device
-                    : DataSource.External,
+                    ? DataSource.User
+                    : DataSource.COM,
                 message.Data, message.ParticipantRole, message.ParticipantId).ConfigureAwait(false);
         }
         catch (Exception) when (IsDisposed || !session.State.IsSharing)
@@ -356,6 +345,22 @@ public sealed partial class LocalConnectionVM : SerialDataDocumentVM, IRecipient
         : this(null, new LocalNetworkPortVM(host, port), config, loggerService, customizingVM, macroVM,
             dispatcher)
     {
+    }
+
+    /// <summary>
+    /// Shared setup of both kinds: exactly one of <paramref name="serialPort"/> and
+    /// <paramref name="networkPort"/> is given. Received data drives the macros.
+    /// </summary>
+    private LocalConnectionVM(COMPortVM serialPort, LocalNetworkPortVM networkPort, AppConfiguration config,
+        ILoggerService loggerService, CustomizingVM customizingVM, MacroDlgVM macroVM, IUiDispatcher dispatcher)
+        : base((PortVM)serialPort ?? networkPort, config, loggerService, customizingVM, macroVM)
+    {
+        _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
+        _serialPort = serialPort;
+        _networkPort = networkPort;
+        ConnectionKind = serialPort != null ? LocalConnectionKind.Serial : LocalConnectionKind.Tcp;
+        _readCompletion = Task.CompletedTask;
+        MacroEnabled = true;
     }
 
     /// <summary>

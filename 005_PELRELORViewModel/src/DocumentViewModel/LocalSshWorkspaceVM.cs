@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.Input;
-using PELRELOR.Common.Services;
 using PELRELOR.Contracts.Remote;
 using PELRELOR.Contracts.UI;
 
@@ -99,6 +98,18 @@ public sealed partial class LocalSshWorkspaceVM : DocumentVM, IAsyncDisposable
     public IAsyncRelayCommand OpenDirectoryCommand { get; }
     public IAsyncRelayCommand ParentDirectoryCommand { get; }
     public IAsyncRelayCommand CancelCommand { get; }
+
+    /// <summary>Raises the state of every command and of the Can* properties.</summary>
+    private void NotifyCommands()
+    {
+        OnPropertyChanged(nameof(CanOperate));
+        OnPropertyChanged(nameof(CanDownload));
+        ExecuteCommand.NotifyCanExecuteChanged();
+        RefreshCommand.NotifyCanExecuteChanged();
+        OpenDirectoryCommand.NotifyCanExecuteChanged();
+        ParentDirectoryCommand.NotifyCanExecuteChanged();
+        CancelCommand.NotifyCanExecuteChanged();
+    }
 
     public Task ExecuteCommandAsync(CancellationToken cancellationToken = default) =>
         BeginAsync(_ => RequireText(CommandText, MaximumCommandCharacters, PELRELOR.ViewModel.Properties.Resource.Conn_SshEnterCommand),

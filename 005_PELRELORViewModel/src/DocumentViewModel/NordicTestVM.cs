@@ -2,7 +2,6 @@ using PELRELOR.ViewModel.Message;
 using PELRELOR.ViewModel.Models;
 using PELRELOR.ViewModel.Properties;
 using PELRELOR.ViewModel.ToolWindowViewModel;
-using PELRELOR.Infrastructure.Messaging;
 using PELRELOR.Infrastructure.Services;
 using PELRELOR.Shared;
 using PELRELOR.Shared.Services;
@@ -25,7 +24,6 @@ using System.IO.Compression;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PELRELOR.ViewModel.DialogViewModel;
-using static PELRELOR.Common.CoreUtility;
 using PELRELOR.Common;
 using PELRELOR.Contracts.UI;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using PELRELOR.Model.BlockTypes;
 using PELRELOR.Script;
 using PELRELOR.Shared.Messages;
 using PELRELOR.ViewModel.Message;

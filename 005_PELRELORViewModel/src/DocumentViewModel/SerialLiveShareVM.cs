@@ -12,6 +12,7 @@ using PELRELOR.ViewModel.ToolWindowViewModel;
 using Microsoft.Extensions.DependencyInjection;
 using Lantevel.Client;
 using Lantevel.Client.PELRELOR.Dtos;
+using SessionSettlementDto = PELRELOR.Contracts.Services.SessionSettlementDto;
 namespace PELRELOR.ViewModel.DocumentViewModel;
 /// <summary>
 /// Read-only live-share viewer backed by a guest session.
@@ -234,9 +235,9 @@ public partial class SerialLiveShareVM : SerialDataDocumentVM, ICollaborativeGue
         {
             return;
         }
-        // Only SerialDTR traffic counts as received data. Every other source is treated as input,
+        // Only serial (COM) traffic counts as received data. Every other source is treated as input,
         // shown only when DisplayInputData is on, and never added to the received-byte total.
-        var property = data.Source == DataSource.SerialDTR ? DataProperty.Received : DataProperty.ToSend;
+        var property = data.Source == DataSource.COM ? DataProperty.Received : DataProperty.ToSend;
         if (property == DataProperty.ToSend && !DisplayInputData)
         {
             return;
@@ -246,7 +247,7 @@ public partial class SerialLiveShareVM : SerialDataDocumentVM, ICollaborativeGue
             IncrementTotalReceivedBytes(data.Data.Length);
         }
         var participantName = property == DataProperty.ToSend
-            ? ResolveParticipantDisplayName(Sid, data.Id, data.Role, isLocalClient: true)
+            ? ResolveParticipantDisplayName(Sid, data.Id, data.Role, fallbackToId: true)
             : string.Empty;
         SendBinaryMessage(data.Data.ToArray(), property, participantName, data.Id, data.Role);
     }

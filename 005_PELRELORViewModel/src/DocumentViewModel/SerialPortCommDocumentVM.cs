@@ -9,21 +9,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using PELRELOR.Common.FileInformation;
 using PELRELOR.Contracts;
 using PELRELOR.Contracts.Control;
 using PELRELOR.Contracts.Logging;
 using PELRELOR.Contracts.Services;
 using PELRELOR.Contracts.UI;
-using PELRELOR.Infrastructure.Data;
-using PELRELOR.Infrastructure.Color;
 using PELRELOR.Infrastructure.EventArgs;
 using PELRELOR.Infrastructure.Services;
-using PELRELOR.Infrastructure.Sound;
-using PELRELOR.Model.Option;
 using PELRELOR.Script;
 using PELRELOR.Script.Execution;
-using PELRELOR.Shared.Helpers;
 using PELRELOR.Shared.Services;
 using PELRELOR.Shared.Messages;
 using PELRELOR.ViewModel.DialogViewModel;
@@ -944,7 +938,7 @@ namespace PELRELOR.ViewModel.DocumentViewModel
         }
         private async Task SaveAsAsync_Source()
         {
-            FileDialogMessage fileDig = new(FileDialogType.FileSave, Properties.Resource.App_SaveAsDialogTitle, "");
+            FileDialogMessage fileDig = new(FileDialogType.Save, Properties.Resource.App_SaveAsDialogTitle, "");
             WeakReferenceMessenger.Default.Send(fileDig);
 
             DocumentMessage msg = new(this);
@@ -970,11 +964,11 @@ namespace PELRELOR.ViewModel.DocumentViewModel
             {
                 return;
             }
-            // User input and macros are published as Sent; everything else is published as
-            // Received.
+            // User input and macros are published as user data; everything else as serial (COM)
+            // data.
             var source = message.DataProp is DataProperty.ToSend or DataProperty.Macro
-                ? DataSource.Sent
-                : DataSource.Received;
+                ? DataSource.User
+                : DataSource.COM;
             try
             {
                 await _coTraceSession.PublishAsync(source, message.Data, message.ParticipantRole, message.ParticipantId);

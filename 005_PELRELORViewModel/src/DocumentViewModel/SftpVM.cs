@@ -8,8 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 
 using PELRELOR.Common.Collections;
 using PELRELOR.Model.Entities;
-using PELRELOR.Shared.CRMWorkspace;
-using PELRELOR.ViewModel.Schemes;
 
 using Renci.SshNet;
 using Renci.SshNet.Common;

@@ -39,7 +39,7 @@ public partial class TCPScriptEditorVM : ScriptEditorVM, IAsyncDisposable
     public partial string RunStatus { get; set; } = string.Empty;
 
     public TCPScriptEditorVM(string fullPath, CommTestConfigData configData) 
-        : base(fullPath, fileExists:false)
+        : base(fullPath, isFileCreate:false)
     {
         _configData = configData;
         _dispatcher = UiContextProvider.Current;
@@ -278,10 +278,10 @@ public class {ClassName}
             // posting and execution.
             if (Volatile.Read(ref _closed) != 0 || version != _runVersion || logVM is null)
                 return;
-            // TestStarted produces no line; unknown kinds show their raw message.
+            // Connecting produces no line; unknown kinds show their raw message.
             string? display = entry.Kind switch
             {
-                TcpTestLogKind.TestStarted => null,
+                TcpTestLogKind.Connecting => null,
                 TcpTestLogKind.Connected => string.Format(
                     Properties.Resource.ConnectedToServer, settings.Host, settings.Port),
                 TcpTestLogKind.Completed => Properties.Resource.ConnectionClosed,

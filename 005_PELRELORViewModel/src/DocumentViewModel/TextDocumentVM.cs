@@ -113,7 +113,7 @@ public abstract partial class TextDocumentVM : DocumentVM, ISaveAsable
     private async Task SaveAsAsync_Source()
     {
         var message = new FileDialogMessage(
-           FileDialogType.FileSave,
+           FileDialogType.Save,
            Resource.App_SaveAsDialogTitle,
            "");
 

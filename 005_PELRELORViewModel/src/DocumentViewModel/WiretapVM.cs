@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using PELRELOR.Common;
 using PELRELOR.Contracts;
 using PELRELOR.Contracts.Diagnostics;
-using PELRELOR.Model.ClassLibrary;
 using PELRELOR.ViewModel.Message;
 using PELRELOR.ViewModel.ToolWindowViewModel;
 using System.IO;
@@ -82,18 +81,18 @@ namespace PELRELOR.ViewModel.DocumentViewModel
                     this.DisplayConfiguration(configured.Configuration);
                     break;
                 // Reads are shown in full, whatever their length.
-                case WiretapDataTransferred { Kind: WiretapTransferKind.Read } transferred:
+                case WiretapDataTransferred { Kind: WiretapTransferKind.AfterRead } transferred:
                     this.Display($"read: {HexByteFormatter.Format(transferred.Data)}");
                     break;
                 // A completed write is shown only when bytes were moved, and only that many bytes
                 // are printed, capped at the buffer length. With 3 of 8 bytes written, just the
                 // first 3 are shown.
-                case WiretapDataTransferred { Kind: WiretapTransferKind.WriteCompleted, BytesTransferred: > 0 } transferred:
+                case WiretapDataTransferred { Kind: WiretapTransferKind.AfterWrite, BytesTransferred: > 0 } transferred:
                     this.Display($"write: {HexByteFormatter.Format(transferred.Data.AsMemory(0, (int)Math.Min(transferred.BytesTransferred, transferred.Data.Length)))}");
                     break;
                 // A write request only goes to the console, not to the document, so each write
                 // shows once, at completion.
-                case WiretapDataTransferred { Kind: WiretapTransferKind.WriteRequested }:
+                case WiretapDataTransferred { Kind: WiretapTransferKind.BeforeWrite }:
                     Console.WriteLine("WriteFile Post called");
                     break;
             }

@@ -4,7 +4,7 @@ using System.IO.Ports;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PELRELOR.ViewModel.Properties;
 
-namespace PELRELOR.ViewModel.Message;
+namespace PELRELOR.ViewModel.ToolWindowViewModel;
 
 public partial class COMPortProperty : ObservableObject
 {

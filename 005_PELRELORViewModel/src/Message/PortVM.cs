@@ -2,11 +2,10 @@ using System.Diagnostics;
 using System.IO.Ports;
 using PELRELOR.Contracts;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PELRELOR.Model.SerialDevices;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
-namespace PELRELOR.ViewModel.Message;
+namespace PELRELOR.ViewModel.ToolWindowViewModel;
 
 public abstract class PortVM : ObservableObject
 {

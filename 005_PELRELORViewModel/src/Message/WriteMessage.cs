@@ -39,9 +39,10 @@ public class WriteMessage
     }
     
     /// <summary>
-    /// Target keeps a public setter, so it can be reassigned after construction.
+    /// Target keeps a public setter, so it can be reassigned after construction. Raw bytes given
+    /// without a format are binary, so they count as hex.
     /// </summary>
-    public WriteMessage(PortVM? target, byte[] message, bool isHexFormat) : this(message, isHexFormat)
+    public WriteMessage(PortVM? target, byte[] message, bool isHexFormat = true) : this(message, isHexFormat)
     {
         Target = target;
     }

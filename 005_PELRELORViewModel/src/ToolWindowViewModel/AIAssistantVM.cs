@@ -915,7 +915,7 @@ public partial class AIAssistantVM : ToolWindowVM, IAsyncDisposable
             response = await apiService.ConsumeAiAsync(new AIRequest
             {
                 Model = operation.Model,
-                State = StreamState.Success,
+                State = StreamState.Complete,
                 Messages = messages
             }, timeout.Token).ConfigureAwait(false);
             if (!response.Success)

@@ -218,7 +218,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
                 ConnectedPortList,
                 SelectedPort,
                 titleMatchedPort,
-                preserveCurrentSelection: true);
+                followActive: true);
 
             // The reserved name is cleared only after a match, so a title that names a port not
             // yet open is applied when that port appears later.
@@ -264,7 +264,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
             ScriptList.Clear();
             foreach (var filePath in AppConfiguration.SendDataToSerialScriptDir.GetAllFiles())
             {
-                ScriptList.Add(new ScriptItem(Path.GetFileName(filePath)));
+                ScriptList.Add(new ScriptItem(Path.GetFileName(filePath), BuildState.Unknown));
             }
         }
 
@@ -348,7 +348,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
                 {
                     LoadAllScript();
                 }
-                else if (m.State == ScriptState.Create)
+                else if (m.State == ScriptState.Update)
                 {
                     await BuildAndSelect();
                 }
@@ -427,7 +427,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
             // Frame the data with the selected terminators.
             return SenderPacketPipeline.Frame(dataSpan, null, false,
                 includeTerminators && SendWithCR, includeTerminators && SendWithLF,
-                includeInPacket: true);
+                allowEmpty: true);
         }
 
         /// <summary>
@@ -560,7 +560,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
             var savedName = SelectedScript.Name;
 
             // Clear the build mark of the item, then re-select the saved script.
-            SelectedScript.BuildState = BuildState.None;
+            SelectedScript.BuildState = BuildState.Unknown;
             SelectedScript = ScriptList.FirstOrDefault(s => s.Name == savedName);
 
             if (SelectedScript == null)
@@ -639,7 +639,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
                     IsBuildScript = true;
                 }
 
-                selected.BuildState = buildResult.IsSuccess ? BuildState.Successed : BuildState.Failed;
+                selected.BuildState = buildResult.IsSuccess ? BuildState.Success : BuildState.Failed;
             }
             catch
             {

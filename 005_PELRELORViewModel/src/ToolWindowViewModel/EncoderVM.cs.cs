@@ -22,7 +22,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
         {
             SerializationId = "EncoderVM";
             Title = Resource.Encoder;
-            DefaultDockSide = ToolWindowStatus.ToolItemDockSide.RIGHT_TOP;
+            DefaultDockSide = Model.ToolWindowStatus.ToolItemDockSide.RightTop;
         }
 
         public bool IsStringMode

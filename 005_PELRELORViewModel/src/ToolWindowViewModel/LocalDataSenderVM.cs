@@ -118,7 +118,7 @@ public sealed partial class LocalDataSenderVM : ObservableObject, IAsyncDisposab
         }
         // Only connected sessions count as targets. Duplicates are dropped by reference, so one
         // session listed twice becomes one port entry.
-        var connected = connections.Where(connection => connection.Connected).Distinct(ReferenceEqualityComparer.Instance).ToArray();
+        var connected = connections.Where(connection => connection.Connected).Distinct<IConnectedSerialDocument>(ReferenceEqualityComparer.Instance).ToArray();
         // With followActive and preservePendingFocus both set, the active session is remembered as
         // the pending focus target. It stays selectable until the user picks another port or the
         // focus is fulfilled.
@@ -207,7 +207,7 @@ public sealed partial class LocalDataSenderVM : ObservableObject, IAsyncDisposab
                     // choice is kept if it is still present, and the active session is not forced.
                     if (_targetSelectionRevision != update.Value.Revision)
                     {
-                        candidate = SenderTargetSelection.Select(retained, SelectedConnection, preferred: null, fallbackToFirst: false);
+                        candidate = SenderTargetSelection.Select(retained, SelectedConnection, active: null, followActive: false);
                     }
                     // These flags let CommonChanged tell this programmatic write apart from a user
                     // selection, so it does not bump the selection revision.
@@ -366,7 +366,7 @@ public sealed partial class LocalDataSenderVM : ObservableObject, IAsyncDisposab
         {
             throw new ArgumentException(Resource.Tool_SenderPayloadTooLarge);
         }
-        byte[] data = Common.CreatePayload(text, withFormat: false);
+        byte[] data = Common.CreatePayload(text, includeTerminators: false);
         if (data.Length > MaximumPayloadBytes)
         {
             throw new ArgumentException(Resource.Tool_SenderPayloadTooLarge);
@@ -383,7 +383,7 @@ public sealed partial class LocalDataSenderVM : ObservableObject, IAsyncDisposab
             Common.SendWithCR,
             Common.SendWithLF,
             int.MaxValue,
-            requireContent: true);
+            allowEmpty: false);
         // An empty packet means neither data nor a CR/LF suffix was produced.
         if (packet.Length == 0)
         {
@@ -881,7 +881,7 @@ public sealed partial class LocalDataSenderVM : ObservableObject, IAsyncDisposab
             // InvalidateChangedScript triggered by that change sees a match and keeps the stage.
             _appliedScriptSource = source;
             _appliedScriptName = name;
-            Common.SelectedScript = new ScriptItem(name, BuildState.File);
+            Common.SelectedScript = new ScriptItem(name, BuildState.Success);
             if (!IsCurrent())
             {
                 _scriptStage = null;

@@ -40,6 +40,17 @@ public sealed partial class LocalMcpManagerVM : ObservableObject, IAsyncDisposab
     public IAsyncRelayCommand RegisterCommand { get; }
     public IAsyncRelayCommand UnregisterCommand { get; }
 
+    /// <summary>Raises the state of every command and of the properties they depend on.</summary>
+    private void NotifyCommands() {
+        OnPropertyChanged(nameof(CanOperate));
+        OnPropertyChanged(nameof(StatusText));
+        StartCommand.NotifyCanExecuteChanged();
+        StopCommand.NotifyCanExecuteChanged();
+        RefreshCommand.NotifyCanExecuteChanged();
+        RegisterCommand.NotifyCanExecuteChanged();
+        UnregisterCommand.NotifyCanExecuteChanged();
+    }
+
     public LocalMcpManagerVM(
         IMcpServerControl server,
         IMcpClientRegistry clients,
@@ -309,8 +320,8 @@ public sealed partial class LocalMcpManagerVM : ObservableObject, IAsyncDisposab
     private static string Describe(McpClientLinkState state) {
         return state switch {
             McpClientLinkState.NotInstalled => Resource.Mgr_McpClientNotInstalled,
-            McpClientLinkState.NotRegistered => Resource.Mgr_McpClientNotRegistered,
-            McpClientLinkState.Registered => Resource.Mgr_McpClientRegistered,
+            McpClientLinkState.NotConnected => Resource.Mgr_McpClientNotRegistered,
+            McpClientLinkState.Connected => Resource.Mgr_McpClientRegistered,
             _ => Resource.Mgr_McpClientFailed
         };
     }

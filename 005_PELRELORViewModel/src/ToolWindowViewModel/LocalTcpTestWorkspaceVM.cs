@@ -81,6 +81,22 @@ public sealed partial class LocalTcpTestWorkspaceVM :
     /// <summary>유효한 저장본을 불러오거나 삭제할 수 있는지 나타냅니다.</summary>
     public Boolean CanLoad => CanStart && !String.IsNullOrWhiteSpace(SelectedSavedName);
 
+    /// <summary>Raises the state of every command and of the properties they depend on.</summary>
+    private void NotifyCommands()
+    {
+        OnPropertyChanged(nameof(IsBusy));
+        OnPropertyChanged(nameof(CanStart));
+        OnPropertyChanged(nameof(CanStop));
+        OnPropertyChanged(nameof(CanLoad));
+        BuildCommand.NotifyCanExecuteChanged();
+        RunCommand.NotifyCanExecuteChanged();
+        StopCommand.NotifyCanExecuteChanged();
+        SaveCommand.NotifyCanExecuteChanged();
+        LoadCommand.NotifyCanExecuteChanged();
+        DeleteCommand.NotifyCanExecuteChanged();
+        NewCommand.NotifyCanExecuteChanged();
+    }
+
     /// <summary>
     /// 로컬 저장소를 준비하는 실제 workspace를 만듭니다.
     /// dispatcher와 configuration은 충돌하는 경로로 대체할 수 없는 필수 자원이고,

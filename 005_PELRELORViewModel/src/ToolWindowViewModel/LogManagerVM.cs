@@ -30,7 +30,7 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
         {
             _config = config ?? throw new ArgumentNullException(nameof(config));
             Title = Resource.Vm_LogManagerTitle;
-            Root = new LogManagerRootNodeModel(autoCreateCategory: true);
+            Root = new LogManagerRootNodeModel(addDefaultCategories: true);
         }
 
         /// <summary>

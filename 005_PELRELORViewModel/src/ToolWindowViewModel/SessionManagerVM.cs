@@ -11,6 +11,7 @@ using PELRELOR.ViewModel.DialogViewModel;
 using PELRELOR.ViewModel.DocumentViewModel;
 using PELRELOR.ViewModel.Message;
 using LiteDB;
+using Microsoft.Extensions.Logging;
 using System.Globalization;
 
 namespace PELRELOR.ViewModel.ToolWindowViewModel ;

@@ -436,4 +436,57 @@ public partial class ToolKitPowerShell
 
     private static string? _lastUsedTerminal = null;
     private static readonly Dictionary<string, DateTime> _terminalLastUsed = new();
+
+    /// <summary>What one command or script run in a terminal gave back, and in which terminal.</summary>
+    private sealed record TerminalRunResult(bool Success, string? Output, string? ErrorMessage, string TerminalTitle);
+
+    /// <summary>
+    /// Runs one command in the terminal. Each command may take SingleCommandTimeoutMs; the
+    /// request waits RequestMarginMs longer, so the terminal's own timeout answers first.
+    /// </summary>
+    private async Task<TerminalRunResult> SendToTerminalVM(string command, string terminal)
+    {
+        UpdateTerminalUsage(terminal);
+        var request = new ExecutePowerShellCommandRequest(terminal, command, SingleCommandTimeoutMs);
+        var result = await RequestAsync<ExecutePowerShellCommandRequest, PowerShellCommandResult>(
+            request, SingleCommandTimeoutMs + RequestMarginMs, _activeCommandCts!.Token);
+        return new(result.Success, result.Output, result.ErrorMessage, terminal);
+    }
+
+    /// <summary>
+    /// Runs a multi-line script in the terminal; the outputs of its commands are joined line by line.
+    /// </summary>
+    private async Task<TerminalRunResult> SendScriptToTerminalVM(string script, string terminal)
+    {
+        UpdateTerminalUsage(terminal);
+        var cancellation = _activeScriptCts!.Token;
+        var request = new ExecutePowerShellScriptRequest
+        {
+            TerminalTitle = terminal,
+            Script = script,
+            TimeoutPerCommand = SingleCommandTimeoutMs,
+            CancellationToken = cancellation
+        };
+        var result = await RequestAsync<ExecutePowerShellScriptRequest, PowerShellScriptResult>(
+            request, ScriptRequestTimeoutMs(script), cancellation);
+        return new(result.Success, string.Join("\n", result.Results.Select(r => r.Output)), result.ErrorMessage, terminal);
+    }
+
+    /// <summary>
+    /// A user cancel ends the wait as OperationCanceledException; a request left unanswered
+    /// until its time runs out ends as TimeoutException, so the two are told apart.
+    /// </summary>
+    private static async Task<TResponse> RequestAsync<TRequest, TResponse>(TRequest request, int timeoutMs, CancellationToken cancellation)
+        where TRequest : class, IAsyncRequest<TResponse>
+        where TResponse : class, new()
+    {
+        try
+        {
+            return await WeakReferenceMessenger.Default.SendAsync<TRequest, TResponse>(request, timeoutMs).WaitAsync(cancellation);
+        }
+        catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
+        {
+            throw new TimeoutException();
+        }
+    }
 }

@@ -7,7 +7,14 @@ namespace PELRELOR.Model.ToolWindowStatus
     {
         Docked,
         Document,
-        AutoHide
+        AutoHide,
+
+        /// <summary>
+        /// Names the view models use for a tool window shown docked and for one collapsed to the
+        /// side (auto-hidden); they keep the values above.
+        /// </summary>
+        Idle = Docked,
+        Hidden = AutoHide
     }
 
     public enum ToolItemDockSide
@@ -15,6 +22,12 @@ namespace PELRELOR.Model.ToolWindowStatus
         Left,
         Top,
         Right,
-        Bottom
+        Bottom,
+
+        /// <summary>
+        /// Upper part of a side, as the view models name their default places; same side as above.
+        /// </summary>
+        LeftTop = Left,
+        RightTop = Right
     }
 }
