@@ -704,6 +704,9 @@ public sealed partial class LocalConnectionVM : SerialDataDocumentVM, IRecipient
         }
         finally
         {
+            // A read that ended (peer hang-up, device error) ends its session, so a later
+            // ConnectAsync opens a new one instead of finding this one still open.
+            session.Close();
             await UpdateUiAsync(() =>
             {
                 var owned = ReferenceEquals(Volatile.Read(ref _session), session);
