@@ -246,7 +246,7 @@ public partial class MainWindow : Window, ITerminableWorkspace
         return false;
     }
 
-    private Task<bool> BeginShutdownAttempt() => _shutdownAttempt = ShutdownAsync();
+    private Task<bool> BeginShutdownAttempt() => _shutdownAttempt = TryShutdownAsync();
 
     private async Task CloseAfterShutdownAsync(Task<bool> attempt)
     {

@@ -6,8 +6,6 @@ using PELRELOR.Avalonia.Services;
 using PELRELOR.Avalonia.ViewModels;
 using PELRELOR.Avalonia.Views;
 using PELRELOR.Infrastructure.Services;
-using PELRELOR.Shared.Collections;
-using PELRELOR.ViewModel.Commands;
 using PELRELOR.ViewModel.ToolWindowViewModel;
 using SkiaSharp;
 using System;
@@ -25,6 +23,6 @@ namespace PELRELOR.Avalonia
         /// twice. A cancelled TCP open is dropped silently only when shutdown or _fileCancellation
         /// caused it; any other cancellation shows an error.
         /// </summary>
-        public DockSite DockSite { get; } private async Task CreateSenderWindowAsync(bool hex) { if (_shuttingDown) return; try { await _shell.EnsureSendersLoadedAsync(); if (!_shuttingDown) _shell.CreateSender(hex); } catch (System.Exception ex) { if (!_shuttingDown) await _dialogs.ErrorAsync(Strings.Main_SenderErrorTitle, DiagnosticMessage(ex)); } } private void RebuildSavedSenderMenu() { if (this.FindControl<MenuItem>("SavedSendersMenu") is not { } menu) return; menu.Items.Clear(); foreach (var sender in _shell.Senders) { var item = new MenuItem { Header = sender.Common.Title }; item.Click += (_, _) => { if (!_shuttingDown) _shell.OpenSender(sender); }; menu.Items.Add(item); } } private async void OpenTcpTestClick(object? sender, RoutedEventArgs args) { if (_shuttingDown) return; try { await _tcpTestDocuments.OpenAsync(_fileCancellation.Token); } catch (OperationCanceledException) when (_shuttingDown || _fileCancellation.IsCancellationRequested) { } catch (System.Exception exception) { if (!_shuttingDown) await _dialogs.ErrorAsync(Strings.Main_TcpTest, DiagnosticMessage(exception)); } } 
+        private async Task CreateSenderWindowAsync(bool hex) { if (_shuttingDown) return; try { await _shell.EnsureSendersLoadedAsync(); if (!_shuttingDown) _shell.CreateSender(hex); } catch (System.Exception ex) { if (!_shuttingDown) await _dialogs.ErrorAsync(Strings.Main_SenderErrorTitle, DiagnosticMessage(ex)); } } private void RebuildSavedSenderMenu() { if (this.FindControl<MenuItem>("SavedSendersMenu") is not { } menu) return; menu.Items.Clear(); foreach (var sender in _shell.Senders) { var item = new MenuItem { Header = sender.Common.Title }; item.Click += (_, _) => { if (!_shuttingDown) _shell.OpenSender(sender); }; menu.Items.Add(item); } } private async void OpenTcpTestClick(object? sender, RoutedEventArgs args) { if (_shuttingDown) return; try { await _tcpTestDocuments.OpenAsync(_fileCancellation.Token); } catch (OperationCanceledException) when (_shuttingDown || _fileCancellation.IsCancellationRequested) { } catch (System.Exception exception) { if (!_shuttingDown) await _dialogs.ErrorAsync(Strings.Main_TcpTest, DiagnosticMessage(exception)); } } 
     }
 }

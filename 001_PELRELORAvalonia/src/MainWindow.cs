@@ -20,12 +20,9 @@ using ActiproSoftware.UI.Avalonia.Controls.Docking;
 using PELRELOR.Avalonia.Services;
 using PELRELOR.Avalonia.ViewModels;
 using PELRELOR.Avalonia.Views;
-using PELRELOR.Contracts.Settings;
 using PELRELOR.ViewModel;
 using PELRELOR.ViewModel.ToolWindowViewModel;
-using PELRELOR.Infrastructure.Mcp;
 using PELRELOR.ViewModel.Message;
-using PELRELOR.ViewModel.Player;
 namespace PELRELOR.Avalonia;
 
 /// <summary>
@@ -356,7 +353,7 @@ public partial class MainWindow : Window, ITerminableWorkspace
     {
         if (_shuttingDown) return;
         ShowToolWindow("log-files");
-        _shell.Logs.SelectedCategory = LocalLogCategory.AIChat;
+        _shell.Logs.SelectedCategory = LocalLogCategory.AI;
         await _shell.Logs.RefreshCommand.ExecuteAsync(null);
     }
 

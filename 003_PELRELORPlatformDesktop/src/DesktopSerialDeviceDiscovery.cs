@@ -16,6 +16,17 @@ public sealed class DesktopSerialDeviceDiscovery : ISerialDeviceDiscovery
     private readonly bool _preferMacCallOutDevices;
     private readonly Func<IReadOnlyDictionary<string, SerialDeviceInfo>>? _readUsbDevices;
 
+    /// <summary>
+    /// The system's serial ports, compared as the platform names them; on macOS the call-out
+    /// devices are preferred and USB details are read from the I/O Registry.
+    /// </summary>
+    public DesktopSerialDeviceDiscovery()
+        : this(System.IO.Ports.SerialPort.GetPortNames,
+            OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal,
+            OperatingSystem.IsMacOS(), OperatingSystem.IsMacOS() ? MacUsbSerialDevices.Read : null)
+    {
+    }
+
     internal DesktopSerialDeviceDiscovery(Func<string[]> getPortNames, StringComparer portNameComparer,
         bool preferMacCallOutDevices = false, Func<IReadOnlyDictionary<string, SerialDeviceInfo>>? readUsbDevices = null)
     {

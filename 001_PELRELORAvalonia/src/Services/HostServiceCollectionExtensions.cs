@@ -7,7 +7,6 @@ using PELRELOR.Contracts.Logging;
 using PELRELOR.Contracts.Services;
 using PELRELOR.Contracts.Terminal;
 using PELRELOR.Contracts.UI;
-using PELRELOR.Contracts.Updates;
 using PELRELOR.Mcp;
 using PELRELOR.Mcp.Clients;
 using PELRELOR.Platform.Desktop;
@@ -50,11 +49,12 @@ public static class HostServiceCollectionExtensions
         services.AddLantevelClient("PELRELOR", "pelrelor", options =>
         {
             options.Platform = OperatingSystem.IsWindows() ? PlatformCode.Windows
-                : OperatingSystem.IsMacOS() ? PlatformCode.Mac
+                : OperatingSystem.IsMacOS() ? PlatformCode.MacCatalyst
                 : PlatformCode.Linux;
             // Assembly version can be null, so the reported version then falls back to 1.0.
             options.AppVersion = typeof(HostServiceCollectionExtensions).Assembly.GetName().Version
                 ?? new Version(1, 0);
+            options.BaseUrl = AppConstConfig.BaseUrl;
         }).AddRefitService<IApiService>(relativeUrl: "PELRELOR/");
 
         // Concrete types that are also exposed through an interface are registered once and then

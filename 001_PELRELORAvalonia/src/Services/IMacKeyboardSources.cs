@@ -2,7 +2,7 @@ namespace PELRELOR.Avalonia.Services;
 
 internal interface IMacKeyboardSources
 {
-    (string Identifier, bool RightToLeft) Current { get; }
+    (string? Id, bool HasLayout) Current { get; }
     /// <summary>
     /// Returns null when the key produces no characters in the current layout.
     /// </summary>

@@ -231,6 +231,99 @@ internal static class MacCarbonKeyboard
         }
     }
 
+    /// <summary>
+    /// What a key types under the current input source; null off macOS or when the source has no
+    /// key layout data.
+    /// </summary>
+    internal static string? Characters(ushort keyCode, bool shift)
+    {
+        if (!OperatingSystem.IsMacOS())
+        {
+            return null;
+        }
+        try
+        {
+            if (Functions is not { } carbon)
+            {
+                return null;
+            }
+            var source = carbon.Copy();
+            if (source == 0)
+            {
+                return null;
+            }
+            try
+            {
+                // The layout data belongs to the source, which is released only after translating.
+                var data = carbon.Property(source, carbon.LayoutDataKey);
+                return data == 0 ? null : Translate(carbon, DataBytes(data), keyCode, shift);
+            }
+            finally
+            {
+                Release(source);
+            }
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Whether an input source with this ID is installed, and a copy of its key layout data when it
+    /// has any.
+    /// </summary>
+    internal static (bool Found, byte[]? Layout) InstalledLayout(string id)
+    {
+        if (!OperatingSystem.IsMacOS())
+        {
+            return (false, null);
+        }
+        try
+        {
+            // Listing and identifying sources needs the optional list export and source ID key.
+            if (Functions is not { List: { } list } carbon || carbon.SourceIdKey == 0)
+            {
+                return (false, null);
+            }
+            // No filter properties: every installed source is listed.
+            var sources = list(0, 1);
+            if (sources == 0)
+            {
+                return (false, null);
+            }
+            try
+            {
+                for (nint index = 0, count = ArrayCount(sources); index < count; index++)
+                {
+                    var source = ArrayItem(sources, index);
+                    if (Text(carbon.Property(source, carbon.SourceIdKey)) != id)
+                    {
+                        continue;
+                    }
+                    var data = carbon.Property(source, carbon.LayoutDataKey);
+                    if (data == 0)
+                    {
+                        return (true, null);
+                    }
+                    // Copied out, because the data is owned by the list released below.
+                    var layout = new byte[DataLength(data)];
+                    Marshal.Copy(DataBytes(data), layout, 0, layout.Length);
+                    return (true, layout);
+                }
+                return (false, null);
+            }
+            finally
+            {
+                Release(sources);
+            }
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            return (false, null);
+        }
+    }
+
     private static string? Text(nint text)
     {
         if (text == 0)

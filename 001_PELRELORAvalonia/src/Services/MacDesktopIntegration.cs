@@ -182,9 +182,9 @@ internal static partial class MacDesktopIntegration
 
 		var floating = new MacFloatingWindows(
 			window,
-			kinds: candidate => FloatingWindowKindOf(dockSite, candidate),
-			windowServer: windowServer ?? MacWindowServer.Instance,
-			attach: floatingWindow => GiveWindowMenus(floatingWindow, window, titleBar, toolWindows, dockSite, keys),
+			kindOf: candidate => FloatingWindowKindOf(dockSite, candidate),
+			server: windowServer ?? MacWindowServer.Instance,
+			menuFor: floatingWindow => GiveWindowMenus(floatingWindow, window, titleBar, toolWindows, dockSite, keys),
 			screensOf: screensOf);
 
 		// Drag start and end are reported for every floating window hosting a dragged docking
@@ -220,7 +220,7 @@ internal static partial class MacDesktopIntegration
 		}
 
 		// The minimum is applied only on macOS; other platforms keep their own limits.
-		var minimum = MainWindowMinimum;
+		var minimum = WindowsMinimumTrackSize;
 		window.MinWidth = minimum.Width;
 		window.MinHeight = minimum.Height;
 	}

@@ -94,7 +94,7 @@ internal sealed class MacFloatingWindows : IDisposable
             var kind = _kindOf(window);
             // Untracked windows get no entry, so they are asked about again each time they are
             // shown.
-            if (kind == FloatingWindowKind.Untracked) return;
+            if (kind == FloatingWindowKind.None) return;
 
             shown = new Shown();
             _shown.Add(window, shown);

@@ -203,7 +203,7 @@ internal static class MacKeyboardSelfTest
             // An installed layout that reached this point has data, so its characters are always
             // read and checked.
             Describe(text, characters, hasLayout: true);
-            passed &= Check(text, layout, characters, hasLayout: true);
+            passed &= Check(text, layout, characters, read: true);
         }
 
         text.Append(passed ? "result OK\n" : "result FAIL\n");

@@ -152,7 +152,7 @@ public sealed class NativeCoTraceSessionFactory : IDisposable, IAsyncDisposable
             return _sessions.Select(o => o.Session.TryGetTarget(out var s) ? s : null)
                 .OfType<CoTraceHostSession>()
                 .Concat(_retained)
-                .Distinct(ReferenceEqualityComparer.Instance)
+                .Distinct<CoTraceHostSession>(ReferenceEqualityComparer.Instance)
                 .ToArray();
     }
 
@@ -198,7 +198,7 @@ public sealed class NativeCoTraceSessionFactory : IDisposable, IAsyncDisposable
     {
         lock (_gate)
             return _sessions.Select(o => o.Connection.TryGetTarget(out var c) ? c : null)
-                .OfType<LocalConnectionVM>().Distinct(ReferenceEqualityComparer.Instance)
+                .OfType<LocalConnectionVM>().Distinct<LocalConnectionVM>(ReferenceEqualityComparer.Instance)
                 .ToArray();
     }
 

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using PELRELOR.ViewModel.Dialog;
 
 namespace PELRELOR.Avalonia.Services;
 

@@ -2000,7 +2000,7 @@ namespace PELRELOR.Avalonia.ViewModels
                 nameof(DataSenderVM.SendWithCR) or
                 nameof(DataSenderVM.SendWithLF) or
                 nameof(LocalDataSenderVM.ScriptName) or
-                nameof(LocalDataSenderVM.IntegrityOption) or
+                nameof(DataSenderVM.IntegrityOption) or
                 nameof(LocalDataSenderVM.AppendIntegrity) or
                 nameof(DataSenderVM.IsUppercase) or
                 nameof(DataSenderVM.SmokeEffect) or

@@ -24,10 +24,10 @@ public sealed record CreditHistoryRow(
         var local = DateTime.SpecifyKind(item.CreatedAt, DateTimeKind.Utc).ToLocalTime();
         var type = item.TransactionType switch
         {
-            CreditTransactionType.CoTraceUsage => Strings.Desk_CreditTypeCoTraceUsage,
+            CreditTransactionType.CollaborationUsage => Strings.Desk_CreditTypeCoTraceUsage,
             CreditTransactionType.AIUsage => Strings.Desk_CreditTypeAIUsage,
-            CreditTransactionType.Purchase => Strings.Desk_CreditTypePurchase,
-            CreditTransactionType.LoginBonus => Strings.Desk_CreditTypeLoginBonus,
+            CreditTransactionType.PurchaseCredits => Strings.Desk_CreditTypePurchase,
+            CreditTransactionType.DailyLoginBonus => Strings.Desk_CreditTypeLoginBonus,
             _ => Strings.Desk_CreditTypeOther,
         };
         return new(

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using PELRELOR.Avalonia.Properties;
 using PELRELOR.Avalonia.Services;
-using PELRELOR.Avalonia.ViewModels.Shell;
 using PELRELOR.Contracts;
 using PELRELOR.Contracts.UI;
 using PELRELOR.Platform.Desktop.Keychain;
@@ -372,16 +371,16 @@ public sealed partial class OnlineAccountVM : ObservableObject, IAsyncDisposable
             if (login.Outcome == InteractiveLoginOutcome.Superseded)
                 return;
             // ErrorMessage supplies the status text in this case.
-            if (login.Outcome == InteractiveLoginOutcome.InProgress)
+            if (login.Outcome == InteractiveLoginOutcome.RetryRequired)
             {
                 await SetUiAsync(() => Status = login.ErrorMessage);
                 return;
             }
 
-            // TimedOut still publishes when a user did get authenticated: the session may finish
-            // just as the wait times out.
-            if (login.Outcome is InteractiveLoginOutcome.Completed or
-                    InteractiveLoginOutcome.TimedOut &&
+            // AlreadySignedIn still publishes when a user did get authenticated: the session may
+            // finish just as the browser login fails.
+            if (login.Outcome is InteractiveLoginOutcome.SignedIn or
+                    InteractiveLoginOutcome.AlreadySignedIn &&
                 _authentication.IsAuthenticated &&
                 _appData.LoginUser is not null)
             {
@@ -731,7 +730,7 @@ public sealed partial class OnlineAccountVM : ObservableObject, IAsyncDisposable
                     // its result.
                     if (cancellationEpoch != _accountCancellationEpoch)
                     {
-                        outcome = AutoLoginOutcome.InProgress;
+                        outcome = AutoLoginOutcome.Superseded;
                         // The restore signed in after a Cancel or logout, so that session is
                         // signed out again. This only happens while the UI is still logged out and
                         // no other user has replaced it.
@@ -764,7 +763,7 @@ public sealed partial class OnlineAccountVM : ObservableObject, IAsyncDisposable
             }
             catch (Exception)
             {
-                outcome = AutoLoginOutcome.Failed;
+                outcome = AutoLoginOutcome.Unavailable;
                 if (ownsUi && uiEpoch == _accountUiEpoch)
                 {
                     await SetUiAsync(() =>
@@ -798,10 +797,10 @@ public sealed partial class OnlineAccountVM : ObservableObject, IAsyncDisposable
     {
         AutoLoginOutcome.NoSavedLogin => Strings.Shell_AccountSignInPrompt,
 
-        AutoLoginOutcome.Corrupt or AutoLoginOutcome.Unusable =>
+        AutoLoginOutcome.SavedLoginRejected or AutoLoginOutcome.SavedLoginUnusable =>
             Strings.Shell_AccountSavedSignInUnusable,
 
-        AutoLoginOutcome.InProgress =>
+        AutoLoginOutcome.Superseded =>
             Strings.Shell_AccountSignInContinuing,
 
         _ => Strings.Shell_AccountSavedSignInRestoreFailed

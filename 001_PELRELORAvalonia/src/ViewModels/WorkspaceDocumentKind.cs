@@ -1,11 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PELRELOR.Avalonia.Media;
 using PELRELOR.Avalonia.Services;
-using PELRELOR.Infrastructure.Execution;
 using PELRELOR.Script;
-using PELRELOR.ViewModel.Navigation;
-using PELRELOR.ViewModel.Sessions;
 using Lantevel;
 
 namespace PELRELOR.Avalonia.ViewModels;

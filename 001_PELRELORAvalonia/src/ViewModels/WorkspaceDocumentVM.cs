@@ -645,19 +645,19 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
                     }
                     // With echo off, sent data and send results are dropped before decoding, so
                     // they never take queue space.
-                    if ((m.DataProp is DataProperty.SENT_DATA or DataProperty.SEND_RESULT) && !EchoSentData)
+                    if ((m.DataProp is DataProperty.ToSend or DataProperty.Macro) && !EchoSentData)
                     {
                         return;
                     }
                     var direction = m.DataProp switch
                     {
-                        DataProperty.RECEIVED_DATA => SerialMonitorDataSource.Received,
-                        DataProperty.SENT_DATA => SerialMonitorDataSource.Sent,
-                        DataProperty.SEND_RESULT => SerialMonitorDataSource.SendResult,
-                        _ => SerialMonitorDataSource.SerialLifecycle
+                        DataProperty.Received => SerialMonitorDataSource.Received,
+                        DataProperty.ToSend => SerialMonitorDataSource.Sent,
+                        DataProperty.Macro => SerialMonitorDataSource.Macro,
+                        _ => SerialMonitorDataSource.Other
                     };
                     var packet = _monitorDecoder.Prepare(m.Data.AsSpan(), direction, DateTimeOffset.UtcNow, MaximumCharacters, CaptureMonitorSender(m));
-                    var inputMarker = IsConnection && m.DataProp == DataProperty.SENT_DATA && Source is SerialDataDocumentVM { CreateInputMarker: true };
+                    var inputMarker = IsConnection && m.DataProp == DataProperty.ToSend && Source is SerialDataDocumentVM { CreateInputMarker: true };
                     Enqueue(packet, inputMarker);
                 }
             });
@@ -669,18 +669,18 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
                 }
                 // A transcript request is answered synchronously with the current text buffer, not
                 // including still-queued chunks.
-                if (m.MessageType == DocumentMessageType.TRANSCRIPT_REQUESTED)
+                if (m.MessageType == DocumentMessageType.GetText)
                 {
                     m.Data = Transcript;
                 }
                 else
                 {
-                    if (EchoSentData || (m.DataProp != DataProperty.SENT_DATA && m.DataProp != DataProperty.SEND_RESULT))
+                    if (EchoSentData || (m.DataProp != DataProperty.ToSend && m.DataProp != DataProperty.Macro))
                     {
-                        var inputMarker = IsConnection && m.DataProp == DataProperty.SENT_DATA && Source is SerialDataDocumentVM { CreateInputMarker: true };
+                        var inputMarker = IsConnection && m.DataProp == DataProperty.ToSend && Source is SerialDataDocumentVM { CreateInputMarker: true };
                         // The text is mirrored into the hex column only for received data. Other
                         // kinds add nothing on the hex side.
-                        Enqueue(m.Data, m.DataProp == DataProperty.RECEIVED_DATA ? m.Data : string.Empty, inputMarker);
+                        Enqueue(m.Data, m.DataProp == DataProperty.Received ? m.Data : string.Empty, inputMarker);
                     }
                 }
             });
@@ -712,7 +712,7 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
     /// </summary>
     private SerialMonitorSender? CaptureMonitorSender(DocumentBinaryMessage message)
     {
-        if (message.DataProp is not (DataProperty.SENT_DATA or DataProperty.SEND_RESULT)
+        if (message.DataProp is not (DataProperty.ToSend or DataProperty.Macro)
             || (string.IsNullOrWhiteSpace(message.ParticipantId)
                 && string.IsNullOrWhiteSpace(message.ParticipantRole)
                 && string.IsNullOrWhiteSpace(message.Prefix)))
@@ -839,7 +839,7 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
                 }
             });
         }
-        else if (args.PropertyName == nameof(SerialDataDocumentVM.ConnectionGeneration) && Source is LocalCoTraceGuestVM)
+        else if (args.PropertyName == nameof(LocalCoTraceGuestVM.ConnectionGeneration) && Source is LocalCoTraceGuestVM)
         {
             lock (_outputGate)
             {
@@ -881,7 +881,7 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
                 if (args.PropertyName == nameof(IConnectedSerialDocument.Connected)
                     && Source is LocalConnectionVM { Connected: true })
                 {
-                    _monitorDecoder.ResetReceive(reconnected: true);
+                    _monitorDecoder.ResetReceive(discontinuity: true);
                 }
                 if (args.PropertyName == nameof(PowerShellTerminalVM.IsInitialized)
                     && Source is PowerShellTerminalVM { IsInitialized: false })
@@ -1312,12 +1312,12 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
         var presentationAvailable = MonitorPresentation is not null;
         return new SerialMonitorState(
             new SerialMonitorCapabilities(
-                Display: true,
-                Scroll: true,
-                ClearVisual: true,
-                Select: presentationAvailable,
-                Annotate: presentationAvailable,
-                WindowCapture: presentationAvailable),
+                Clear: true,
+                AutoScroll: true,
+                ShowSentData: true,
+                RangeSelection: presentationAvailable,
+                Bookmarks: presentationAvailable,
+                InputMarkers: presentationAvailable),
             FollowOutput, EchoSentData, ShowHex);
     }
 
@@ -1355,7 +1355,7 @@ public sealed partial class WorkspaceDocumentVM : DocumentVM, IAsyncDisposable, 
             return null;
         }
         var coordinates = PelrelorMonitorCoordinates.GetPosition(expectedSnapshot, offset);
-        return new SerialMonitorSelection(hex, offset, length, coordinates.Line, coordinates.Column);
+        return new SerialMonitorSelection(hex, offset, length, coordinates.line, coordinates.column);
     }
 
     SerialMonitorSelection? IPelrelorMonitorSession.Annotate(string kind, string action, bool hex, int? offset, int? length)

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
-using PELRELOR.ViewModel.Document.Inspector;
 
 namespace PELRELOR.Avalonia.Views;
 

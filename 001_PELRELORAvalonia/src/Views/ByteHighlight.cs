@@ -166,9 +166,9 @@ internal sealed class InspectorByteHighlights : IBackgroundRenderer, IDisposable
 
             // Each byte is marked in both columns whichever column the selection came from.
             markers.Add(new InspectorHighlightSpan(lineOffset + CellColumn(row, i, InspectorByteColumn.Hex), 2,
-                inSelection ? InspectorHighlightKind.Selection : InspectorHighlightKind.Candidate));
+                inSelection ? InspectorHighlightKind.SelectedHex : InspectorHighlightKind.MatchingHex));
             markers.Add(new InspectorHighlightSpan(lineOffset + row.AsciiStart + i, 1,
-                inSelection ? InspectorHighlightKind.AsciiSelection : InspectorHighlightKind.AsciiCandidate));
+                inSelection ? InspectorHighlightKind.SelectedAscii : InspectorHighlightKind.MatchingAscii));
         }
         return markers;
     }
@@ -183,7 +183,7 @@ internal sealed class InspectorByteHighlights : IBackgroundRenderer, IDisposable
             var lineNumber = line.FirstDocumentLine.LineNumber;
             foreach (var span in GetSpans(lineNumber))
             {
-                var selected = span.Kind is InspectorHighlightKind.Selection or InspectorHighlightKind.AsciiSelection;
+                var selected = span.Kind is InspectorHighlightKind.SelectedHex or InspectorHighlightKind.SelectedAscii;
                 foreach (var rect in BackgroundGeometryBuilder.GetRectsForSegment(textView, span))
                     drawingContext.DrawRectangle(selected ? SelectedFill : MatchFill,
                         selected ? SelectedBorder : MatchBorder, rect, 2, 2);

@@ -129,7 +129,7 @@ public sealed class ConnectionsView : UserControl
         Grid root = new() { Name = "ConnectionsRoot" };
         ListBox list = new() { Name = "SerialPorts" };
         WorkspaceDesign.UseResource(list, BackgroundProperty, "PelrelorCanvasBrush");
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(AvaloniaShellVM.PortExplorer) + "." + nameof(PortExplorerVM.AllPorts)));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(AvaloniaShellVM.PortExplorer) + "." + nameof(COMPortExplorerVM.AllPorts)));
         list.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(AvaloniaShellVM.SelectedPort)) { Mode = BindingMode.TwoWay });
         // Rows capture the shell and the port directly, so recycling is turned off and each item
         // gets its own row.
@@ -139,7 +139,7 @@ public sealed class ConnectionsView : UserControl
 
         StackPanel manual = new() { Name = "ManualSerialSettings", Margin = new Thickness(5), Spacing = 4, DataContext = shell };
         ComboBox ports = new() { HorizontalAlignment = HorizontalAlignment.Stretch, PlaceholderText = Strings.Work_DetectedPorts };
-        ports.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(AvaloniaShellVM.PortExplorer) + "." + nameof(PortExplorerVM.AllPorts)));
+        ports.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(AvaloniaShellVM.PortExplorer) + "." + nameof(COMPortExplorerVM.AllPorts)));
         ports.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(AvaloniaShellVM.SelectedPort)) { Mode = BindingMode.TwoWay });
         ports.ItemTemplate = new FuncDataTemplate<COMPortVM>((port, _) =>
         {

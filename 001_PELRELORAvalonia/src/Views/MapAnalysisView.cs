@@ -42,8 +42,8 @@ public sealed class MapAnalysisView : UserControl
         // The file name column starts out pinned. The header's pin button toggles this between 0
         // and 1.
         objects.FrozenColumnCount = 1;
-        objects.Bind(DataGrid.ItemsSourceProperty, new Binding(nameof(MapAnalysisViewModel.FilteredObjects)));
-        objects.Bind(DataGrid.SelectedItemProperty, new Binding(nameof(MapAnalysisViewModel.SelectedObject))
+        objects.Bind(DataGrid.ItemsSourceProperty, new Binding(nameof(MapAnalysisVM.FilteredObjects)));
+        objects.Bind(DataGrid.SelectedItemProperty, new Binding(nameof(MapAnalysisVM.SelectedObject))
         {
             Mode = BindingMode.TwoWay
         });
@@ -77,7 +77,7 @@ public sealed class MapAnalysisView : UserControl
             System.Globalization.CultureInfo.CurrentCulture,
             Strings.Map_ColumnStartAddressOf,
             "ro code"),
-            MemorySectionCategory.Code));
+            MemorySectionCategory.RoCode));
         objects.Columns.Add(SizeColumn(string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
             Strings.Map_ColumnSizeOf,
@@ -87,7 +87,7 @@ public sealed class MapAnalysisView : UserControl
             System.Globalization.CultureInfo.CurrentCulture,
             Strings.Map_ColumnStartAddressOf,
             "ro data"),
-            MemorySectionCategory.ReadOnly));
+            MemorySectionCategory.RoData));
         objects.Columns.Add(SizeColumn(string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
             Strings.Map_ColumnSizeOf,
@@ -97,7 +97,7 @@ public sealed class MapAnalysisView : UserControl
             System.Globalization.CultureInfo.CurrentCulture,
             Strings.Map_ColumnStartAddressOf,
             "rw data"),
-            MemorySectionCategory.ReadWrite));
+            MemorySectionCategory.RwData));
         objects.Columns.Add(SizeColumn(string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
             Strings.Map_ColumnSizeOf,
@@ -117,7 +117,7 @@ public sealed class MapAnalysisView : UserControl
         title.Margin = new Thickness(4, 1);
         sectionPane.Children.Add(title);
         var sections = Table("MapSections");
-        sections.Bind(DataGrid.ItemsSourceProperty, new Binding(nameof(MapAnalysisViewModel.Sections)));
+        sections.Bind(DataGrid.ItemsSourceProperty, new Binding(nameof(MapAnalysisVM.Sections)));
         sections.Columns.Add(new DataGridTextColumn
         {
             Header = Strings.Map_ColumnSection,
@@ -169,7 +169,7 @@ public sealed class MapAnalysisView : UserControl
         var searchLabel = WorkspaceDesign.Text(Strings.Macro_MapSearchLabel, "body");
         searchLabel.FontSize = 12;
         options.Children.Add(searchLabel);
-        var filter = ViewFactory.Input(nameof(MapAnalysisViewModel.FilterText), Strings.Macro_MapFilterPlaceholder);
+        var filter = ViewFactory.Input(nameof(MapAnalysisVM.FilterText), Strings.Macro_MapFilterPlaceholder);
         filter.Name = "MapFilter";
         filter.Height = 26;
         filter.MinHeight = 26;
@@ -197,8 +197,8 @@ public sealed class MapAnalysisView : UserControl
             FontSize = 11,
             TextWrapping = TextWrapping.Wrap
         };
-        summary.Bind(TextBlock.TextProperty, new Binding(nameof(MapAnalysisViewModel.Summary)));
-        summary.Bind(ToolTip.TipProperty, new Binding(nameof(MapAnalysisViewModel.Summary)));
+        summary.Bind(TextBlock.TextProperty, new Binding(nameof(MapAnalysisVM.Summary)));
+        summary.Bind(ToolTip.TipProperty, new Binding(nameof(MapAnalysisVM.Summary)));
         options.Children.Add(summary);
         _optionsViewport = new ScrollViewer
         {

@@ -178,7 +178,7 @@ public sealed class NativeAccountView : UserControl, IWorkspaceDialog, IAsyncDis
         var panel = new StackPanel { Name = "CommerceLoginPanel", Spacing = 8 };
         // The sign-in panel is shown only while the account is not authenticated.
         panel[!IsVisibleProperty] = new Binding(
-            $"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.IsAuthenticated)}")
+            $"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.IsAuthenticated)}")
         {
             Converter = BoolConverters.Not
         };
@@ -191,12 +191,12 @@ public sealed class NativeAccountView : UserControl, IWorkspaceDialog, IAsyncDis
         });
         var providers = new WrapPanel { Orientation = Orientation.Horizontal };
         var google = NativeLoginView.ProviderButton("Google",
-            $"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.GoogleLoginCommand)}",
+            $"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.GoogleLoginCommand)}",
             "CommerceLoginGoogle");
         google.Width = 230;
         google.Margin = new global::Avalonia.Thickness(0, 0, 8, 0);
         var facebook = NativeLoginView.ProviderButton("Facebook",
-            $"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.FacebookLoginCommand)}",
+            $"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.FacebookLoginCommand)}",
             "CommerceLoginFacebook");
         facebook.Width = 230;
         facebook.Margin = default;
@@ -211,7 +211,7 @@ public sealed class NativeAccountView : UserControl, IWorkspaceDialog, IAsyncDis
             FontSize = 12
         };
         status[!TextBlock.TextProperty] = new Binding(
-            $"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.Status)}");
+            $"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.Status)}");
         panel.Children.Add(status);
         var progress = new ProgressBar
         {
@@ -219,13 +219,13 @@ public sealed class NativeAccountView : UserControl, IWorkspaceDialog, IAsyncDis
             Height = 3,
             IsIndeterminate = true
         };
-        progress[!IsVisibleProperty] = new Binding($"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.IsBusy)}");
+        progress[!IsVisibleProperty] = new Binding($"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.IsBusy)}");
         panel.Children.Add(progress);
         var cancel = Button(Properties.Strings.Macro_CancelSignIn,
-            $"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.CancelLoginCommand)}",
+            $"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.CancelLoginCommand)}",
             "CommerceLoginCancel");
         cancel[!IsVisibleProperty] = new Binding(
-            $"{nameof(AccountCommerceVM.Account)}.{nameof(AccountLoginViewModel.CanCancelLogin)}");
+            $"{nameof(AccountCommerceVM.Account)}.{nameof(OnlineAccountVM.CanCancelLogin)}");
         panel.Children.Add(cancel);
         panel.Children.Add(NativeLoginView.PersistenceHint("CommerceLoginPersistenceHint", workspace.Account));
         return panel;
@@ -498,15 +498,15 @@ public sealed class NativeAccountView : UserControl, IWorkspaceDialog, IAsyncDis
             RowSpacing = 8
         };
         var history = Table("CommerceHistory", nameof(AccountCommerceVM.History));
-        history.Columns.Add(Column(Properties.Strings.Macro_HistoryDateLocal, nameof(UsageRecord.Date), 160));
-        history.Columns.Add(Column(Properties.Strings.Macro_HistoryType, nameof(UsageRecord.Type), 110));
-        history.Columns.Add(Column(Properties.Strings.Macro_HistoryAmount, nameof(UsageRecord.Amount), 100));
-        history.Columns.Add(Column(Properties.Strings.Macro_HistoryBalanceBefore, nameof(UsageRecord.Before), 100));
-        history.Columns.Add(Column(Properties.Strings.Macro_HistoryBalanceAfter, nameof(UsageRecord.After), 100));
+        history.Columns.Add(Column(Properties.Strings.Macro_HistoryDateLocal, nameof(CreditHistoryRow.Date), 160));
+        history.Columns.Add(Column(Properties.Strings.Macro_HistoryType, nameof(CreditHistoryRow.Type), 110));
+        history.Columns.Add(Column(Properties.Strings.Macro_HistoryAmount, nameof(CreditHistoryRow.Amount), 100));
+        history.Columns.Add(Column(Properties.Strings.Macro_HistoryBalanceBefore, nameof(CreditHistoryRow.Before), 100));
+        history.Columns.Add(Column(Properties.Strings.Macro_HistoryBalanceAfter, nameof(CreditHistoryRow.After), 100));
         history.Columns.Add(new DataGridTextColumn
         {
             Header = Properties.Strings.Macro_HistoryDescription,
-            Binding = new Binding(nameof(UsageRecord.Description)),
+            Binding = new Binding(nameof(CreditHistoryRow.Description)),
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             MinWidth = 200
         });
@@ -570,16 +570,16 @@ public sealed class NativeAccountView : UserControl, IWorkspaceDialog, IAsyncDis
         {
             Mode = BindingMode.TwoWay
         };
-        receipts.Columns.Add(Column(Properties.Strings.Macro_ReceiptTransactionId, nameof(PendingPaymentReceipt.TransactionId), 260));
+        receipts.Columns.Add(Column(Properties.Strings.Macro_ReceiptTransactionId, nameof(PendingCreditReceipt.TransactionId), 260));
         receipts.Columns.Add(new DataGridTextColumn
         {
             Header = Properties.Strings.Macro_ReceiptAccountId,
-            Binding = new Binding(nameof(PendingPaymentReceipt.AccountId)),
+            Binding = new Binding(nameof(PendingCreditReceipt.AccountId)),
             Width = DataGridLength.SizeToHeader,
             MinWidth = 110
         });
-        receipts.Columns.Add(Column(Properties.Strings.Macro_ReceiptRecordedAt, nameof(PendingPaymentReceipt.CreatedAt), 190));
-        receipts.Columns.Add(Column(Properties.Strings.Macro_ReceiptStatus, nameof(PendingPaymentReceipt.ReadError), 220));
+        receipts.Columns.Add(Column(Properties.Strings.Macro_ReceiptRecordedAt, nameof(PendingCreditReceipt.CreatedAt), 190));
+        receipts.Columns.Add(Column(Properties.Strings.Macro_ReceiptStatus, nameof(PendingCreditReceipt.ReadError), 220));
         Grid.SetRow(receipts, 1);
         panel.Children.Add(receipts);
         var empty = new TextBlock

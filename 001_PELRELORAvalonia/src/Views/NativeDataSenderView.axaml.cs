@@ -7,6 +7,12 @@ namespace PELRELOR.Avalonia.Views;
 public sealed partial class NativeDataSenderView : UserControl
 {
     /// <summary>
+    /// Named in the XAML root; binding is idempotent, so it may run alongside the handler the
+    /// constructor adds.
+    /// </summary>
+    private void OnDataSenderDataContextChanged(object? sender, EventArgs args) => BindSender();
+
+    /// <summary>
     /// Wraps one child and rounds its measured size up to whole pixels.
     /// </summary>
     private sealed class SenderHelpPixelSnapper : Decorator

@@ -14,7 +14,7 @@ namespace PELRELOR.Avalonia.Views;
 internal sealed class NativeProbeWebTranscriptBrowser : IProbeWebTranscriptBrowser
 {
     /// <summary>Only the WebView2 and WKWebView adapters are treated as cancelling a navigation reliably.</summary>
-    internal static bool CancelsReliably(WebViewAdapterType? type) => type is WebViewAdapterType.WebView2 or WebViewAdapterType.AppleWebKit;
+    internal static bool CancelsReliably(WebViewAdapterType? type) => type is WebViewAdapterType.WebView2 or WebViewAdapterType.WkWebView;
     /// <summary>
     /// Reads the adapter type at call time; before the adapter exists the type is null and this
     /// reports false.

@@ -15,6 +15,7 @@ using PELRELOR.ViewModel;
 using PELRELOR.ViewModel.Properties;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using ActiproSoftware.UI.Avalonia.Themes;
+using ToolWindowViewModel = PELRELOR.ViewModel.ToolWindowViewModel;
 
 namespace PELRELOR.Avalonia.Views;
 
@@ -77,7 +78,7 @@ public sealed class SessionManagerView : UserControl
                 }
             }
         };
-        var connect = ViewFactory.ToolbarButton(Resource.Connect, "Plug", nameof(ToolWindowViewModel.ConnectProfileCommand));
+        var connect = ViewFactory.ToolbarButton(Resource.Connect, "Plug", nameof(AvaloniaShellVM.ConnectProfileCommand));
         connect.Name = "ConnectConnectionProfile";
         connect.Margin = new Thickness(2, 0);
         Grid.SetColumn(connect, 1);
@@ -86,11 +87,11 @@ public sealed class SessionManagerView : UserControl
         edit.Name = "EditConnectionProfile";
         edit.Margin = new Thickness(2, 0);
         // Edit has no command, so its enabled state follows whether a profile is selected.
-        edit.Bind(Button.IsEnabledProperty, new Binding(nameof(ToolWindowViewModel.SelectedProfile)) { Converter = new FuncValueConverter<ToolWindowViewModel.LocalConnectionProfile?, bool>(profile => profile is not null) });
+        edit.Bind(Button.IsEnabledProperty, new Binding(nameof(AvaloniaShellVM.SelectedProfile)) { Converter = new FuncValueConverter<ToolWindowViewModel.LocalConnectionProfile?, bool>(profile => profile is not null) });
         edit.Click += (_, _) => ShowEditor(edit);
         Grid.SetColumn(edit, 2);
         actions.Children.Add(edit);
-        var delete = ViewFactory.ToolbarButton(Resource.Delete, "Waste", nameof(ToolWindowViewModel.DeleteProfileCommand));
+        var delete = ViewFactory.ToolbarButton(Resource.Delete, "Waste", nameof(AvaloniaShellVM.DeleteProfileCommand));
         delete.Name = "DeleteConnectionProfile";
         delete.Margin = new Thickness(2, 0);
         Grid.SetColumn(delete, 3);
@@ -124,7 +125,7 @@ public sealed class SessionManagerView : UserControl
             }
         };
         saved.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sessions.Profiles"));
-        saved.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(ToolWindowViewModel.SelectedProfile)) { Mode = BindingMode.TwoWay });
+        saved.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(AvaloniaShellVM.SelectedProfile)) { Mode = BindingMode.TwoWay });
         saved.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<ToolWindowViewModel.LocalConnectionProfile>((_, _) =>
         {
             var label = new TextBlock { TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
@@ -204,7 +205,7 @@ public sealed class SessionManagerView : UserControl
             PlaceholderText = PELRELOR.Avalonia.Properties.Strings.Work_ConnectionProfiles
         };
         profileSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sessions.Profiles"));
-        profileSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(ToolWindowViewModel.SelectedProfile)) { Mode = BindingMode.TwoWay });
+        profileSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(AvaloniaShellVM.SelectedProfile)) { Mode = BindingMode.TwoWay });
         var profileName = ViewFactory.Input("ProfileName", PELRELOR.Avalonia.Properties.Strings.Work_ProfileNameWatermark);
         profileName.Name = "ProfileNameInput";
         var profileSettings = new Expander
@@ -220,13 +221,13 @@ public sealed class SessionManagerView : UserControl
                 {
                     profileSelector,
                     profileName,
-                    ViewFactory.Button(PELRELOR.Avalonia.Properties.Strings.Work_SaveSerialSettings, nameof(ToolWindowViewModel.SaveSerialProfileCommand), "secondary"),
-                    ViewFactory.Button(PELRELOR.Avalonia.Properties.Strings.Work_SaveTcpSettings, nameof(ToolWindowViewModel.SaveTcpProfileCommand), "secondary")
+                    ViewFactory.Button(PELRELOR.Avalonia.Properties.Strings.Work_SaveSerialSettings, nameof(AvaloniaShellVM.SaveSerialProfileCommand), "secondary"),
+                    ViewFactory.Button(PELRELOR.Avalonia.Properties.Strings.Work_SaveTcpSettings, nameof(AvaloniaShellVM.SaveTcpProfileCommand), "secondary")
                 }
             }
         };
         // The address shown is placeholder text only.
-        var tcpHost = ViewFactory.Input(nameof(ToolWindowViewModel.TcpHost), "127.0.0.1");
+        var tcpHost = ViewFactory.Input(nameof(AvaloniaShellVM.TcpHost), "127.0.0.1");
         tcpHost.Name = "TcpProfileHost";
         var tcpPort = new NumericUpDown
         {
@@ -238,7 +239,7 @@ public sealed class SessionManagerView : UserControl
         };
         // The port box is limited to 1 through 65535; the converter maps between the control's
         // value and TcpPort.
-        tcpPort.Bind(NumericUpDown.ValueProperty, new Binding(nameof(ToolWindowViewModel.TcpPort)) { Mode = BindingMode.TwoWay, Converter = NumberInputConverter.Instance });
+        tcpPort.Bind(NumericUpDown.ValueProperty, new Binding(nameof(AvaloniaShellVM.TcpPort)) { Mode = BindingMode.TwoWay, Converter = NumberInputConverter.Instance });
         Grid.SetColumn(tcpPort, 1);
         var tcp = new Expander
         {
@@ -261,7 +262,7 @@ public sealed class SessionManagerView : UserControl
                             tcpPort
                         }
                     },
-                    ViewFactory.Button(PELRELOR.Avalonia.Properties.Strings.Work_ConnectTcp, nameof(ToolWindowViewModel.ConnectTcpCommand), "secondary")
+                    ViewFactory.Button(PELRELOR.Avalonia.Properties.Strings.Work_ConnectTcp, nameof(AvaloniaShellVM.ConnectTcpCommand), "secondary")
                 }
             }
         };

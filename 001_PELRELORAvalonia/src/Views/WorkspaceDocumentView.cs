@@ -23,12 +23,10 @@ using PELRELOR.Avalonia.ViewModels;
 using PELRELOR.ViewModel.Control;
 using PELRELOR.Contracts.Control;
 using PELRELOR.Common.Text;
-using PELRELOR.Common.ViewModel.Bases;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using PELRELOR.ViewModel.DocumentViewModel;
-using PELRELOR.Avalonia.Services.CoTrace;
 
 namespace PELRELOR.Avalonia.Views;
 

@@ -224,7 +224,7 @@ internal sealed class WorkspaceTitleBar : ActiproControls.WindowTitleBar
             leftWidth,
             titleWidth,
             rightWidth,
-            HasIcon: iconWidth > 0);
+            IconShown: iconWidth > 0);
     }
 
     // Caps the left slot at the layout's width when the parts overflow,

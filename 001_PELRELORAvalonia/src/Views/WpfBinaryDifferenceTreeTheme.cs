@@ -152,7 +152,7 @@ internal static class WpfBinaryDifferenceTreeTheme
         // Bound to the owner's Foreground so the inactive and disabled style setters reach the
         // header content.
         header.Bind(ContentPresenter.ForegroundProperty,
-            new Binding(nameof(Control.Foreground)) { Source = owner });
+            new Binding(nameof(TemplatedControl.Foreground)) { Source = owner });
         scope.Register(header.Name, header);
 
         var headerHost = new Grid

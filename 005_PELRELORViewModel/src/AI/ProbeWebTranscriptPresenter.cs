@@ -34,6 +34,10 @@ public sealed class ProbeWebTranscriptPresenter : IDisposable {
     private string? _localization;
     private TaskCompletionSource? _drain;
 
+    /// <summary>Follows the assistant's messages, tool calls, login and streaming state.</summary>
+    public ProbeWebTranscriptPresenter(ToolWindowViewModel.AIAssistantVM assistant, Func<string, Task> executeScript)
+        : this(assistant.Messages, assistant.ToolCalls, assistant, () => assistant.IsLogin, () => assistant.IsStreaming, executeScript) { }
+
     internal ProbeWebTranscriptPresenter(
         ObservableCollection<ChatMessageItem> messages,
         ObservableCollection<ProbeToolCallItem> tools,
