@@ -40,7 +40,7 @@ public sealed class NativeScriptCompilationView : UserControl, IAsyncDisposable
         _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
         DataContext = workspace;
         _editor = new CSharpScriptEditor(
-            null,
+            new RoslynScriptCompletionService(),
             new RoslynScriptDiagnosticsService(uiCultureMessages: true),
             new RoslynScriptQuickInfoService(),
             new RoslynScriptSignatureHelpService(),

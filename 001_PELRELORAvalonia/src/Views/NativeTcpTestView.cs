@@ -38,7 +38,7 @@ public sealed class NativeTcpTestView : UserControl, IAsyncDisposable
         _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
         DataContext = workspace;
         _editor = new CSharpScriptEditor(
-            null,
+            new RoslynScriptCompletionService(),
             new RoslynScriptDiagnosticsService(uiCultureMessages: true),
             new RoslynScriptQuickInfoService(),
             new RoslynScriptSignatureHelpService(),
