@@ -1,0 +1,58 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using PELRELOR.Avalonia;
+using PELRELOR.Avalonia.ViewModels;
+using AvaloniaApp = PELRELOR.Avalonia.App;
+
+namespace PELRELOR.Tests.App;
+
+/// <summary>
+/// The program starts (issue 8, J34): App builds the real service graph (ValidateOnBuild) and
+/// opens the main window with its default tools and the start page, and closing the window runs
+/// the whole shutdown. Runs alone: App sets process-wide state (Ioc.Default, the UI dispatcher,
+/// a SIGTERM handler), and Ioc.Default takes one container per process.
+/// </summary>
+[CollectionDefinition(nameof(AppStartTests), DisableParallelization = true)]
+[Collection(nameof(AppStartTests))]
+public sealed class AppStartTests
+{
+    [AvaloniaFact]
+    public async Task AppOpensTheMainWindowAndClosingItShutsDown()
+    {
+        var root = Directory.CreateTempSubdirectory("pelrelor-app-").FullName;
+        Environment.SetEnvironmentVariable("PELRELOR_AVALONIA_DATA_ROOT", root);
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        try
+        {
+            // The headless session's App is already set up, so a second App is given the desktop
+            // lifetime that Program's StartWithClassicDesktopLifetime would give it; the test shows
+            // its main window in place of the lifetime's main loop.
+            new AvaloniaApp { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+            // A registration fault puts StartupFailureWindow there instead, showing its message.
+            var window = lifetime.MainWindow as MainWindow;
+            Assert.True(window is not null, (lifetime.MainWindow?.Content as TextBlock)?.Text);
+
+            window.Show();
+            await window.WorkspaceReady.WaitAsync(TimeSpan.FromSeconds(30));
+            foreach (var id in new[] { "connections", "sessions", "data-sender", "hex-data-sender" })
+                Assert.True(window.DockSite.ToolWindows.Single(tool => tool.SerializationId == id).IsOpen, id);
+            Assert.Contains(window.DockSite.DocumentWindows,
+                document => document.Content is WorkspaceDocumentVM { Kind: WorkspaceDocumentKind.Welcome });
+
+            var closed = new TaskCompletionSource();
+            window.Closed += (_, _) => closed.TrySetResult();
+            window.Close();
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.True(window.IsShutdownCompleted);
+            Assert.True(File.Exists(Path.Combine(root, "layout.xml")));
+        }
+        finally
+        {
+            // Exit releases App's SIGTERM handler, which would otherwise outlive the test.
+            lifetime.Shutdown();
+            Environment.SetEnvironmentVariable("PELRELOR_AVALONIA_DATA_ROOT", null);
+            Directory.Delete(root, true);
+        }
+    }
+}
