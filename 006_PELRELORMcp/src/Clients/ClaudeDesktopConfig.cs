@@ -20,7 +20,7 @@ internal sealed class ClaudeDesktopConfig : IMcpClientConfig
     public ClaudeDesktopConfig()
         : this(OperatingSystem.IsMacOS()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "Claude")
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claude"))
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Claude"))
     {
     }
 
