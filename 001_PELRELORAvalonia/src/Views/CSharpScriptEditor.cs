@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using AvaloniaEdit;
@@ -15,45 +17,33 @@ using PELRELOR.Script;
 namespace PELRELOR.Avalonia.Views;
 
 /// <summary>
-/// The C# script editor. It hosts <see cref="CSharpScriptSearchPanel"/> and, for each script
-/// service it is given, the matching controller: completion, diagnostics, quick info, signature
-/// help and folding. Source edits made through it are one undo step each and refuse a stale
-/// version, read-only text and ranges that split a surrogate pair.
+/// The C# script editor. It hosts <see cref="CSharpScriptSearchPanel"/> and the Roslyn script
+/// services through their controllers: completion, diagnostics, quick info, signature help and
+/// folding. Source edits made through it are one undo step each and refuse a stale version,
+/// read-only text and ranges that split a surrogate pair.
 /// </summary>
 public sealed partial class CSharpScriptEditor : TextEditor, IAsyncDisposable
 {
     private readonly IDisposable? _trace;
+    private Action? _unlinkSource;
     private Task? _disposeTask;
 
-    public CSharpScriptEditor() : this(null, null, null, null, null)
-    {
-    }
-
-    /// <summary>
-    /// A service left null leaves its feature off.
-    /// </summary>
-    public CSharpScriptEditor(
-        IScriptCompletionService? completion,
-        IScriptDiagnosticsService? diagnostics,
-        IScriptQuickInfoService? quickInfo,
-        IScriptSignatureHelpService? signatureHelp,
-        IScriptFoldingService? folding)
+    /// <summary>An editor in the code face with every script service on.</summary>
+    public CSharpScriptEditor()
     {
         SyntaxHighlighting = HighlightingManager.Instance.GetDefinition("C#");
         ShowLineNumbers = true;
+        FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace");
+        FontSize = 13;
         ScriptSearch = new CSharpScriptSearchPanel(this);
-        if (completion is not null) Completion = new ScriptCompletionController(this, completion);
-        if (diagnostics is not null) Diagnostics = new ScriptDiagnosticsController(this, diagnostics);
-        if (quickInfo is not null) QuickInfo = new ScriptQuickInfoController(this, quickInfo);
-        if (signatureHelp is not null)
-        {
-            SignatureHelp = new ScriptSignatureHelpController(this, signatureHelp);
-            // As a logical child the popup takes the editor's theme and resources.
-            LogicalChildren.Add(SignatureHelp.Popup);
-        }
-        if (folding is not null) Folding = new ScriptFoldingController(this, folding);
-        // The trace follows both tooltips, so it needs both controllers.
-        if (Diagnostics is not null && QuickInfo is not null) _trace = ScriptTooltipTrace.Attach(this);
+        Completion = new ScriptCompletionController(this, new RoslynScriptCompletionService());
+        Diagnostics = new ScriptDiagnosticsController(this, new RoslynScriptDiagnosticsService(uiCultureMessages: true));
+        QuickInfo = new ScriptQuickInfoController(this, new RoslynScriptQuickInfoService());
+        SignatureHelp = new ScriptSignatureHelpController(this, new RoslynScriptSignatureHelpService());
+        // As a logical child the popup takes the editor's theme and resources.
+        LogicalChildren.Add(SignatureHelp.Popup);
+        Folding = new ScriptFoldingController(this, new RoslynScriptFoldingService());
+        _trace = ScriptTooltipTrace.Attach(this);
         TextArea.AddHandler(KeyDownEvent, SearchKeyDown, RoutingStrategies.Tunnel);
     }
 
@@ -64,11 +54,11 @@ public sealed partial class CSharpScriptEditor : TextEditor, IAsyncDisposable
 
     public CSharpScriptSearchPanel ScriptSearch { get; }
 
-    internal ScriptCompletionController? Completion { get; }
-    internal ScriptDiagnosticsController? Diagnostics { get; }
-    internal ScriptQuickInfoController? QuickInfo { get; }
-    internal ScriptSignatureHelpController? SignatureHelp { get; }
-    internal ScriptFoldingController? Folding { get; }
+    internal ScriptCompletionController Completion { get; }
+    internal ScriptDiagnosticsController Diagnostics { get; }
+    internal ScriptQuickInfoController QuickInfo { get; }
+    internal ScriptSignatureHelpController SignatureHelp { get; }
+    internal ScriptFoldingController Folding { get; }
 
     /// <summary>
     /// Set by the completion controller while its popup is shown; the tooltips stay closed then.
@@ -157,17 +147,52 @@ public sealed partial class CSharpScriptEditor : TextEditor, IAsyncDisposable
         return true;
     }
 
+    /// <summary>
+    /// Keeps the text and a workspace's Source in step both ways, starting from the workspace's
+    /// (New and Load replace it there). A text the workspace refuses with an ArgumentException is
+    /// reported through <paramref name="refused"/>. Disposal unhooks both sides.
+    /// </summary>
+    internal void FollowSource(INotifyPropertyChanged workspace, Func<string> read, Action<string> write, Action<string> refused)
+    {
+        Document.Text = read();
+        // Set while one side writes the other, so the change does not echo back.
+        var synchronizing = false;
+        EventHandler edited = (_, _) =>
+        {
+            if (synchronizing) return;
+            synchronizing = true;
+            try { write(Text); }
+            catch (ArgumentException error) { refused(error.Message); }
+            finally { synchronizing = false; }
+        };
+        PropertyChangedEventHandler replaced = (_, args) =>
+        {
+            if (synchronizing || args.PropertyName != "Source" || string.Equals(Text, read(), StringComparison.Ordinal)) return;
+            synchronizing = true;
+            try { Document.Text = read(); }
+            finally { synchronizing = false; }
+        };
+        TextChanged += edited;
+        workspace.PropertyChanged += replaced;
+        _unlinkSource = () =>
+        {
+            TextChanged -= edited;
+            workspace.PropertyChanged -= replaced;
+        };
+    }
+
     public ValueTask DisposeAsync()
     {
         Dispatcher.UIThread.VerifyAccess();
         if (_disposeTask is not null) return new ValueTask(_disposeTask);
+        _unlinkSource?.Invoke();
         TextArea.RemoveHandler(KeyDownEvent, SearchKeyDown);
         _trace?.Dispose();
         ScriptSearch.Dispose();
         // Every controller unhooks at once; the task ends when their running requests have.
-        var controllers = new IAsyncDisposable?[] { Completion, SignatureHelp, QuickInfo, Diagnostics, Folding };
-        _disposeTask = Task.WhenAll(controllers.OfType<IAsyncDisposable>().Select(controller => controller.DisposeAsync().AsTask()));
-        if (SignatureHelp is not null) LogicalChildren.Remove(SignatureHelp.Popup);
+        var controllers = new IAsyncDisposable[] { Completion, SignatureHelp, QuickInfo, Diagnostics, Folding };
+        _disposeTask = Task.WhenAll(controllers.Select(controller => controller.DisposeAsync().AsTask()));
+        LogicalChildren.Remove(SignatureHelp.Popup);
         return new ValueTask(_disposeTask);
     }
 

@@ -184,7 +184,7 @@ public sealed class CSharpScriptSearchPanel : UserControl, IDisposable
         if (!_editor.IsAttachedToVisualTree())
             return;
 
-        _editor.QuickInfo?.Invalidate("search opened");
+        _editor.QuickInfo.Invalidate("search opened");
         _flyout.ShowAt(_editor);
         // Focus is posted at Loaded priority so it runs after the flyout content exists. It is
         // skipped if the flyout closed in between.

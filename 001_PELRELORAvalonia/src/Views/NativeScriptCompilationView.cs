@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
@@ -9,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using PELRELOR.Avalonia.Properties;
-using PELRELOR.Script;
 using PELRELOR.ViewModel.ToolWindowViewModel;
 using Resource = PELRELOR.ViewModel.Properties.Resource;
 
@@ -29,7 +27,6 @@ public sealed class NativeScriptCompilationView : UserControl, IAsyncDisposable
     private readonly Button _apply;
     private readonly TextBlock _senderStatus;
     private LocalDataSenderVM? _sender;
-    private bool _synchronizing;
     private Task? _disposeTask;
 
     /// <summary>Raised when the view asks its document to close.</summary>
@@ -39,20 +36,8 @@ public sealed class NativeScriptCompilationView : UserControl, IAsyncDisposable
     {
         _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
         DataContext = workspace;
-        _editor = new CSharpScriptEditor(
-            new RoslynScriptCompletionService(),
-            new RoslynScriptDiagnosticsService(uiCultureMessages: true),
-            new RoslynScriptQuickInfoService(),
-            new RoslynScriptSignatureHelpService(),
-            new RoslynScriptFoldingService())
-        {
-            Name = "ScriptEditor",
-            FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"),
-            FontSize = 13
-        };
-        _editor.Document.Text = workspace.Source;
-        _editor.TextChanged += EditorTextChanged;
-        workspace.PropertyChanged += WorkspaceChanged;
+        _editor = new CSharpScriptEditor { Name = "ScriptEditor" };
+        _editor.FollowSource(workspace, () => workspace.Source, text => workspace.Source = text, error => workspace.Status = error);
 
         var toolbar = new WrapPanel { Name = "ScriptToolbar", Orientation = Orientation.Horizontal, Margin = new Thickness(4, 2) };
         toolbar.Children.Add(Command("ScriptBuild", Strings.Compile_Build, nameof(LocalSenderScriptWorkspaceVM.BuildCommand)));
@@ -153,24 +138,6 @@ public sealed class NativeScriptCompilationView : UserControl, IAsyncDisposable
         }
     }
 
-    private void EditorTextChanged(object? sender, EventArgs args)
-    {
-        if (_synchronizing) return;
-        _synchronizing = true;
-        try { _workspace.Source = _editor.Text; }
-        catch (ArgumentException error) { _workspace.Status = error.Message; }
-        finally { _synchronizing = false; }
-    }
-
-    private void WorkspaceChanged(object? sender, PropertyChangedEventArgs args)
-    {
-        if (_synchronizing || args.PropertyName != nameof(LocalSenderScriptWorkspaceVM.Source) ||
-            string.Equals(_editor.Text, _workspace.Source, StringComparison.Ordinal)) return;
-        _synchronizing = true;
-        try { _editor.Document.Text = _workspace.Source; }
-        finally { _synchronizing = false; }
-    }
-
     /// <summary>Stops the editor's background requests, then the workspace and its worker.</summary>
     public ValueTask DisposeAsync()
     {
@@ -181,8 +148,6 @@ public sealed class NativeScriptCompilationView : UserControl, IAsyncDisposable
     private async Task DisposeCoreAsync()
     {
         CloseRequested = null;
-        _editor.TextChanged -= EditorTextChanged;
-        _workspace.PropertyChanged -= WorkspaceChanged;
         _apply.Click -= ApplyClick;
         _errors.Dispose();
         try { await _editor.DisposeAsync(); }

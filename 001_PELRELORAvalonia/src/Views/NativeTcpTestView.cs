@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
@@ -10,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using PELRELOR.Avalonia.Properties;
-using PELRELOR.Script;
 using PELRELOR.ViewModel.ToolWindowViewModel;
 using Resource = PELRELOR.ViewModel.Properties.Resource;
 
@@ -27,7 +25,6 @@ public sealed class NativeTcpTestView : UserControl, IAsyncDisposable
     private readonly CSharpScriptEditor _editor;
     private readonly ScriptErrorList _errors;
     private readonly PelrelorTextEditor _log;
-    private bool _synchronizing;
     private Task? _disposeTask;
 
     /// <summary>Raised when the view asks its document to close.</summary>
@@ -37,20 +34,8 @@ public sealed class NativeTcpTestView : UserControl, IAsyncDisposable
     {
         _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
         DataContext = workspace;
-        _editor = new CSharpScriptEditor(
-            new RoslynScriptCompletionService(),
-            new RoslynScriptDiagnosticsService(uiCultureMessages: true),
-            new RoslynScriptQuickInfoService(),
-            new RoslynScriptSignatureHelpService(),
-            new RoslynScriptFoldingService())
-        {
-            Name = "TcpTestScriptEditor",
-            FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"),
-            FontSize = 13
-        };
-        _editor.Document.Text = workspace.Source;
-        _editor.TextChanged += EditorTextChanged;
-        workspace.PropertyChanged += WorkspaceChanged;
+        _editor = new CSharpScriptEditor { Name = "TcpTestScriptEditor" };
+        _editor.FollowSource(workspace, () => workspace.Source, text => workspace.Source = text, error => workspace.ErrorText = error);
 
         var toolbar = new WrapPanel { Name = "TcpTestToolbar", Orientation = Orientation.Horizontal, Margin = new Thickness(4, 2) };
         toolbar.Children.Add(Command("TcpTestBuild", Strings.Compile_Build, nameof(LocalTcpTestWorkspaceVM.BuildCommand)));
@@ -114,25 +99,6 @@ public sealed class NativeTcpTestView : UserControl, IAsyncDisposable
         return _workspace.InitializeAsync(cancellationToken);
     }
 
-    private void EditorTextChanged(object? sender, EventArgs args)
-    {
-        if (_synchronizing) return;
-        _synchronizing = true;
-        try { _workspace.Source = _editor.Text; }
-        catch (ArgumentException error) { _workspace.ErrorText = error.Message; }
-        finally { _synchronizing = false; }
-    }
-
-    /// <summary>New and Load replace the source in the workspace; the editor follows.</summary>
-    private void WorkspaceChanged(object? sender, PropertyChangedEventArgs args)
-    {
-        if (_synchronizing || args.PropertyName != nameof(LocalTcpTestWorkspaceVM.Source) ||
-            string.Equals(_editor.Text, _workspace.Source, StringComparison.Ordinal)) return;
-        _synchronizing = true;
-        try { _editor.Document.Text = _workspace.Source; }
-        finally { _synchronizing = false; }
-    }
-
     /// <summary>Stops the editor's background requests, then the workspace and any running test.</summary>
     public ValueTask DisposeAsync()
     {
@@ -143,8 +109,6 @@ public sealed class NativeTcpTestView : UserControl, IAsyncDisposable
     private async Task DisposeCoreAsync()
     {
         CloseRequested = null;
-        _editor.TextChanged -= EditorTextChanged;
-        _workspace.PropertyChanged -= WorkspaceChanged;
         _errors.Dispose();
         _log.Dispose();
         try { await _editor.DisposeAsync(); }

@@ -289,7 +289,7 @@ namespace PELRELOR.ViewModel.DialogViewModel
         /// The operation runs even when the previous one failed or was cancelled; the outcome is
         /// reported only through this operation's own completion, which is always set exactly once.
         /// </summary>
-        private static async Task RunAfterAsync(Task previous, Func<Task> operation, TaskCompletionSource completion)
+        internal static async Task RunAfterAsync(Task previous, Func<Task> operation, TaskCompletionSource completion)
         {
             try
             {

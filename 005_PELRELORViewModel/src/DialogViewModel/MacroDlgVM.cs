@@ -101,7 +101,7 @@ public sealed partial class MacroDlgVM : ObservableObject, IInitializable
 
         if (completion is not null)
         {
-            _ = RunAfterAsync(previous, LoadAsync, completion);
+            _ = CustomizingVM.RunAfterAsync(previous, LoadAsync, completion);
         }
 
         return current;
@@ -221,34 +221,8 @@ public sealed partial class MacroDlgVM : ObservableObject, IInitializable
             _pendingOperation = completion.Task;
         }
 
-        _ = RunAfterAsync(previous, operation, completion);
+        _ = CustomizingVM.RunAfterAsync(previous, operation, completion);
         return completion.Task;
-    }
-
-    private static async Task RunAfterAsync(Task previous, Func<Task> operation, TaskCompletionSource completion)
-    {
-        try
-        {
-            try
-            {
-                await previous;
-            }
-            catch (Exception)
-            {
-                // An earlier failure belongs to its own caller.
-            }
-
-            await operation();
-            completion.TrySetResult();
-        }
-        catch (OperationCanceledException ex)
-        {
-            completion.TrySetCanceled(ex.CancellationToken);
-        }
-        catch (Exception ex)
-        {
-            completion.TrySetException(ex);
-        }
     }
 
     private static MacroItem Copy(MacroItem item) => new()

@@ -1,15 +1,11 @@
 using System.Drawing;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using PELRELOR.ViewModel;
 using PELRELOR.ViewModel.DialogViewModel;
-using PELRELOR.ViewModel.DocumentViewModel;
 
 namespace PELRELOR.Tests.ViewModel;
 
 /// <summary>
-/// Auto-response macros (J12): stored by the macro settings and answered by a connection document.
+/// Auto-response macros (J12) as the macro settings store them; TcpSessionTests has a connection
+/// document answer them.
 /// </summary>
 public sealed class MacroTests : IDisposable
 {
@@ -17,45 +13,18 @@ public sealed class MacroTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    private async Task<MacroDlgVM> MacrosWithAsync(MacroItem macro)
+    [Fact]
+    public async Task SavedMacrosComeBackWithTheirColour()
     {
         var macros = new MacroDlgVM(_host.Configuration, _host);
         await macros.EnsureLoadedAsync();
         var draft = macros.CreateDraft();
-        draft.MacroList.Add(macro);
-        await macros.SaveDraftAsync(draft);
-        return macros;
-    }
-
-    [Fact]
-    public async Task MacroAnswersReceivedDataOnAConnection()
-    {
-        UiContextProvider.Initialize(_host);
-        var macros = await MacrosWithAsync(new MacroItem { Name = "ping", MonitoringText = "PING", ToSendTextOnFound = "PONG" });
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        await using var connection = new LocalConnectionVM("127.0.0.1", port, _host.Configuration, _host,
-            new CustomizingVM(_host.Configuration, null!), macros, _host);
-
-        await connection.ConnectAsync();
-        using var device = await listener.AcceptTcpClientAsync();
-        var stream = device.GetStream();
-        await stream.WriteAsync("boot\r\nPING\r\n"u8.ToArray());
-
-        var reply = new byte[6];
-        await stream.ReadExactlyAsync(reply).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("PONG\r\n", Encoding.ASCII.GetString(reply));
-    }
-
-    [Fact]
-    public async Task SavedMacrosComeBackWithTheirColour()
-    {
-        await MacrosWithAsync(new MacroItem
+        draft.MacroList.Add(new MacroItem
         {
             Name = "ok", MonitoringText = "OK", ToSendTextOnFound = "AT", AddNewLine = false,
             FoundTextForeground = Color.FromArgb(0x12, 0x34, 0x56), UseDefaultMonitoringFG = false
         });
+        await macros.SaveDraftAsync(draft);
 
         var reloaded = new MacroDlgVM(_host.Configuration, _host);
         await reloaded.EnsureLoadedAsync();
