@@ -1,8 +1,8 @@
 // Stand-in for the maker's CoTrace session relay: shares of a serial session, their participants,
 // settings and settlements, kept in memory; hands out client access URLs of the realtime hub and
 // relays chat, commands and changes into the session's groups. Billing is the plain stand-in's:
-// a share needs credits, which only the test-only grant gives. Written from PELRELOR's calls, not
-// the maker's code.
+// a share needs credits, which only a test's own in-process grant gives (no route does). Written
+// from PELRELOR's calls, not the maker's code.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
@@ -310,7 +310,7 @@ internal static class CoTraceRoutes
         {
             if (auth.UserOf(context) is not { } user) return Refusal.Unauthorized();
             if (body.Settings is null) return Refusal.BadRequest();
-            // Billing stand-in: sharing costs credits, and the balance is 0 until a test-only grant.
+            // Billing stand-in: sharing costs credits, and the balance is 0 unless a test grants credits in-process.
             if (ledger.Balance <= 0) return Refusal.NotEnoughCash();
             return Results.Json(store.Open(user, body));
         });

@@ -1,6 +1,7 @@
 // Stand-in for the maker's billing: the test user's credit balance and its history. A plain
-// billing stand-in that answers unpaid: nothing is ever bought here; only the test-only route
-// grants credits. Written from PELRELOR's calls, not the maker's code.
+// billing stand-in that answers unpaid: nothing is ever bought here, and no route grants credits;
+// only a test's own in-process call (BackendStub.GrantCredits) does. Written from PELRELOR's calls,
+// not the maker's code.
 using System.Text.Json;
 
 namespace PELRELOR.Backend.Stub;
@@ -95,18 +96,6 @@ internal static class CreditRoutes
                 customerEmail = AuthRoutes.Field(body, "customerEmail"),
                 verifiedAt = DateTime.UtcNow,
             });
-        });
-
-        // TEST-ONLY: the one way to credits, used by tests (and by hand in a try) to get past the
-        // credit checks. The app never calls it.
-        app.MapPost("/test/grant-credits", async (HttpRequest request, CreditLedger ledger) =>
-        {
-            var body = await AuthRoutes.ReadJsonAsync(request);
-            if (body.ValueKind != JsonValueKind.Object || !body.TryGetProperty("amount", out var value)
-                || !value.TryGetDecimal(out var amount) || amount <= 0)
-                return Refusal.BadRequest();
-            var balance = ledger.Grant(amount, new { product = "test-only grant", paid = 0m, granted = amount });
-            return Results.Json(new { balance });
         });
     }
 }

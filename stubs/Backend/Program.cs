@@ -54,10 +54,12 @@ internal sealed class StubEndpoints
 public sealed class BackendStub : IAsyncDisposable
 {
     private readonly WebApplication _app;
+    private readonly CreditLedger _ledger;
 
     private BackendStub(WebApplication app, StubEndpoints endpoints, X509Certificate2 certificate)
     {
         _app = app;
+        _ledger = app.Services.GetRequiredService<CreditLedger>();
         Certificate = certificate;
         HttpBaseUrl = $"http://{endpoints.Host}:{endpoints.HttpPort}/";
         HttpsBaseUrl = $"https://{endpoints.Host}:{endpoints.HttpsPort}/";
@@ -115,6 +117,13 @@ public sealed class BackendStub : IAsyncDisposable
         app.Services.GetRequiredService<CoTraceStore>();
         return new BackendStub(app, endpoints, certificate);
     }
+
+    /// <summary>
+    /// TEST-ONLY: adds credits to the test user's balance and returns the new balance. The one way
+    /// to credits; it is no route, so only a test holding this object can call it.
+    /// </summary>
+    public decimal GrantCredits(decimal amount) =>
+        _ledger.Grant(amount, new { product = "test-only grant", paid = 0m, granted = amount });
 
     /// <summary>Completes when the server is told to stop (Ctrl+C, SIGTERM).</summary>
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();

@@ -22,7 +22,7 @@ public sealed class AIAssistantTests
         await chat.SendMessageCommand.ExecuteAsync(null).WaitAsync(OnlineApp.Timeout);
         Assert.Equal(Resource.InsufficientCashError, chat.Messages[^1].Message);
 
-        await OnlineApp.GrantCreditsAsync(server, 10);
+        server.GrantCredits(10);
         chat.InputText = "Which port is open?";
         await chat.SendMessageCommand.ExecuteAsync(null).WaitAsync(OnlineApp.Timeout);
 

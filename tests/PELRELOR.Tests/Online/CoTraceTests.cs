@@ -30,9 +30,9 @@ public sealed class CoTraceTests
             command => { port.TrySetResult(command); return Task.CompletedTask; }, "/dev/ttyS9", "ttyS9");
         var options = new CoTraceOptions(AllowGuestCommand: true);
 
-        // Sharing costs credits; billing stays unpaid until the test-only grant.
+        // Sharing costs credits; billing stays unpaid until the test's own in-process grant.
         Assert.Equal("billing_rejected", (await host.StartAsync(options).WaitAsync(OnlineApp.Timeout)).Status);
-        await OnlineApp.GrantCreditsAsync(server, 10);
+        server.GrantCredits(10);
         var started = await host.StartAsync(options).WaitAsync(OnlineApp.Timeout);
         Assert.Equal("ok", started.Status);
 

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Lantevel.Client;
 using Lantevel.Client.Auth;
 using Lantevel.Client.Extensions;
@@ -67,13 +66,6 @@ internal sealed class OnlineApp : IAsyncDisposable
         using var login = keeper.BeginInteractiveLogin();
         return await keeper.LoginInteractivelyAsync(login, () => Get<IAuthenticationService>().LoginAsync(Provider.Google))
             .WaitAsync(Timeout);
-    }
-
-    /// <summary>The stand-in's test-only route: the one way to credits.</summary>
-    public static async Task GrantCreditsAsync(BackendStub server, decimal amount)
-    {
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync(server.HttpBaseUrl + "test/grant-credits", new { amount })).EnsureSuccessStatusCode();
     }
 
     public async ValueTask DisposeAsync()
