@@ -244,6 +244,11 @@ internal sealed class MainWindowPlacementTracker
 		var saved = MainWindowPlacement.Load(path);
 		if (saved is not null)
 			tracker.Apply(saved, screens ?? PlacementScreens.Of(window));
+		// With nothing saved the window opens maximized. It is asked for once the window is up:
+		// X11 keeps a state set before that as pending, so a saved normal state could not undo it,
+		// and with no window manager to apply it the window would count as maximized for good.
+		else
+			window.Opened += (_, _) => Dispatcher.UIThread.Post(() => window.WindowState = WindowState.Maximized, DispatcherPriority.Background);
 		// On macOS by default, a saved maximized state is opened Normal and then maximized after
 		// Opened.
 		if (maximizeOnceShown ?? OperatingSystem.IsMacOS())

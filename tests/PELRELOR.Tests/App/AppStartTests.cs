@@ -1,8 +1,12 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using PELRELOR.Avalonia;
+using PELRELOR.Avalonia.Services;
 using PELRELOR.Avalonia.ViewModels;
+using PELRELOR.Contracts;
+using PELRELOR.Tests.AppJobs;
 using AvaloniaApp = PELRELOR.Avalonia.App;
 
 namespace PELRELOR.Tests.App;
@@ -52,6 +56,54 @@ public sealed class AppStartTests
             // Exit releases App's SIGTERM handler, which would otherwise outlive the test.
             lifetime.Shutdown();
             Environment.SetEnvironmentVariable("PELRELOR_AVALONIA_DATA_ROOT", null);
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>
+    /// The window's place and size (issue 16): a first start opens maximized; the normal frame the
+    /// user leaves is written to main-window.json on close and the next start opens there.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task MainWindowOpensWhereItWasLeftAtTheLastClose()
+    {
+        var root = Directory.CreateTempSubdirectory("pelrelor-placement-").FullName;
+        try
+        {
+            async Task<MainWindow> OpenAsync(ShellApp app)
+            {
+                var window = new MainWindow(app.Shell, app.Get<AvaloniaDialogService>(), app.Get<AppConfiguration>());
+                window.Show();
+                await window.WorkspaceReady.WaitAsync(TimeSpan.FromSeconds(30));
+                global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                return window;
+            }
+
+            await using (var app = await ShellApp.StartAsync(root))
+            {
+                var window = await OpenAsync(app);
+                Assert.Equal(WindowState.Maximized, window.WindowState);
+                window.WindowState = WindowState.Normal;
+                window.Position = new PixelPoint(100, 80);
+                window.Width = 900;
+                window.Height = 700;
+                global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                var closed = new TaskCompletionSource();
+                window.Closed += (_, _) => closed.TrySetResult();
+                window.Close();
+                await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            }
+            Assert.True(File.Exists(Path.Combine(root, "main-window.json")));
+
+            await using (var app = await ShellApp.StartAsync(root))
+            {
+                var window = await OpenAsync(app);
+                Assert.Equal((WindowState.Normal, new PixelPoint(100, 80), new Size(900, 700)), (window.WindowState, window.Position, window.ClientSize));
+                window.Close();
+            }
+        }
+        finally
+        {
             Directory.Delete(root, true);
         }
     }
