@@ -265,7 +265,17 @@ internal sealed class WindowTabs : DockPanel
 /// </summary>
 internal sealed class WindowPresenter : Control
 {
-    public void Add(Control window) => VisualChildren.Add(window);
+    // A visual child added to a measured presenter is laid out only when the presenter is measured
+    // again: a window opened where a closed one stood would otherwise stay unmeasured and blank.
+    public void Add(Control window)
+    {
+        VisualChildren.Add(window);
+        InvalidateMeasure();
+    }
 
-    public void Remove(Control window) => VisualChildren.Remove(window);
+    public void Remove(Control window)
+    {
+        VisualChildren.Remove(window);
+        InvalidateMeasure();
+    }
 }

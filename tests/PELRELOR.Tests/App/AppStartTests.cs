@@ -2,11 +2,14 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using ActiproSoftware.UI.Avalonia.Controls.Docking;
 using PELRELOR.Avalonia;
 using PELRELOR.Avalonia.Services;
 using PELRELOR.Avalonia.ViewModels;
 using PELRELOR.Contracts;
 using PELRELOR.Tests.AppJobs;
+using PELRELOR.ViewModel.ToolWindowViewModel;
 using AvaloniaApp = PELRELOR.Avalonia.App;
 
 namespace PELRELOR.Tests.App;
@@ -60,6 +63,17 @@ public sealed class AppStartTests
         }
     }
 
+    /// <summary>The main window as App builds it, over a host started by the test, once its workspace has loaded.</summary>
+    private static async Task<MainWindow> OpenAsync(ShellApp app)
+    {
+        var window = new MainWindow(app.Shell, app.Get<AvaloniaDialogService>(), app.Get<AppConfiguration>(),
+            assistant: app.Get<AIAssistantVM>());
+        window.Show();
+        await window.WorkspaceReady.WaitAsync(TimeSpan.FromSeconds(30));
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
     /// <summary>
     /// The window's place and size (issue 16): a first start opens maximized; the normal frame the
     /// user leaves is written to main-window.json on close and the next start opens there.
@@ -70,15 +84,6 @@ public sealed class AppStartTests
         var root = Directory.CreateTempSubdirectory("pelrelor-placement-").FullName;
         try
         {
-            async Task<MainWindow> OpenAsync(ShellApp app)
-            {
-                var window = new MainWindow(app.Shell, app.Get<AvaloniaDialogService>(), app.Get<AppConfiguration>());
-                window.Show();
-                await window.WorkspaceReady.WaitAsync(TimeSpan.FromSeconds(30));
-                global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-                return window;
-            }
-
             await using (var app = await ShellApp.StartAsync(root))
             {
                 var window = await OpenAsync(app);
@@ -87,7 +92,7 @@ public sealed class AppStartTests
                 window.Position = new PixelPoint(100, 80);
                 window.Width = 900;
                 window.Height = 700;
-                global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                Dispatcher.UIThread.RunJobs();
                 var closed = new TaskCompletionSource();
                 window.Closed += (_, _) => closed.TrySetResult();
                 window.Close();
@@ -101,6 +106,34 @@ public sealed class AppStartTests
                 Assert.Equal((WindowState.Normal, new PixelPoint(100, 80), new Size(900, 700)), (window.WindowState, window.Position, window.ClientSize));
                 window.Close();
             }
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>
+    /// A tool window opened where a closed one stood (issue 17): CoTrace Collaboration opened after
+    /// Probe Copilot was closed in the same place is laid out and shows its content.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ToolWindowOpenedWhereAClosedOneStoodIsLaidOut()
+    {
+        var root = Directory.CreateTempSubdirectory("pelrelor-tools-").FullName;
+        try
+        {
+            await using var app = await ShellApp.StartAsync(root);
+            var window = await OpenAsync(app);
+            ToolWindow Tool(string id) => window.DockSite.ToolWindows.Single(tool => tool.SerializationId == id);
+            Tool("probe-copilot").Activate(true);
+            Dispatcher.UIThread.RunJobs();
+            Tool("probe-copilot").Close();
+            Tool("cotrace-collaboration").Activate(true);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(Tool("cotrace-collaboration").Bounds.Height > 0);
+            window.Close();
         }
         finally
         {
