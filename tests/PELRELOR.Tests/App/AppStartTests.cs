@@ -22,13 +22,25 @@ namespace PELRELOR.Tests.App;
 /// </summary>
 [CollectionDefinition(nameof(AppStartTests), DisableParallelization = true)]
 [Collection(nameof(AppStartTests))]
-public sealed class AppStartTests
+public sealed class AppStartTests : IDisposable
 {
+    private readonly string _root = Directory.CreateTempSubdirectory("pelrelor-app-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    /// <summary>Closes the window and waits until it has closed, which is when its shutdown has run.</summary>
+    private static async Task CloseAsync(Window window)
+    {
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Close();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+    }
+
     [AvaloniaFact]
     public async Task AppOpensTheMainWindowAndClosingItShutsDown()
     {
-        var root = Directory.CreateTempSubdirectory("pelrelor-app-").FullName;
-        Environment.SetEnvironmentVariable("PELRELOR_AVALONIA_DATA_ROOT", root);
+        Environment.SetEnvironmentVariable("PELRELOR_AVALONIA_DATA_ROOT", _root);
         var lifetime = new ClassicDesktopStyleApplicationLifetime();
         try
         {
@@ -47,19 +59,15 @@ public sealed class AppStartTests
             Assert.Contains(window.DockSite.DocumentWindows,
                 document => document.Content is WorkspaceDocumentVM { Kind: WorkspaceDocumentKind.Welcome });
 
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.TrySetResult();
-            window.Close();
-            await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            await CloseAsync(window);
             Assert.True(window.IsShutdownCompleted);
-            Assert.True(File.Exists(Path.Combine(root, "layout.xml")));
+            Assert.True(File.Exists(Path.Combine(_root, "layout.xml")));
         }
         finally
         {
             // Exit releases App's SIGTERM handler, which would otherwise outlive the test.
             lifetime.Shutdown();
             Environment.SetEnvironmentVariable("PELRELOR_AVALONIA_DATA_ROOT", null);
-            Directory.Delete(root, true);
         }
     }
 
@@ -81,35 +89,24 @@ public sealed class AppStartTests
     [AvaloniaFact]
     public async Task MainWindowOpensWhereItWasLeftAtTheLastClose()
     {
-        var root = Directory.CreateTempSubdirectory("pelrelor-placement-").FullName;
-        try
+        await using (var app = await ShellApp.StartAsync(_root))
         {
-            await using (var app = await ShellApp.StartAsync(root))
-            {
-                var window = await OpenAsync(app);
-                Assert.Equal(WindowState.Maximized, window.WindowState);
-                window.WindowState = WindowState.Normal;
-                window.Position = new PixelPoint(100, 80);
-                window.Width = 900;
-                window.Height = 700;
-                Dispatcher.UIThread.RunJobs();
-                var closed = new TaskCompletionSource();
-                window.Closed += (_, _) => closed.TrySetResult();
-                window.Close();
-                await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            }
-            Assert.True(File.Exists(Path.Combine(root, "main-window.json")));
-
-            await using (var app = await ShellApp.StartAsync(root))
-            {
-                var window = await OpenAsync(app);
-                Assert.Equal((WindowState.Normal, new PixelPoint(100, 80), new Size(900, 700)), (window.WindowState, window.Position, window.ClientSize));
-                window.Close();
-            }
+            var window = await OpenAsync(app);
+            Assert.Equal(WindowState.Maximized, window.WindowState);
+            window.WindowState = WindowState.Normal;
+            window.Position = new PixelPoint(100, 80);
+            window.Width = 900;
+            window.Height = 700;
+            Dispatcher.UIThread.RunJobs();
+            await CloseAsync(window);
         }
-        finally
+        Assert.True(File.Exists(Path.Combine(_root, "main-window.json")));
+
+        await using (var app = await ShellApp.StartAsync(_root))
         {
-            Directory.Delete(root, true);
+            var window = await OpenAsync(app);
+            Assert.Equal((WindowState.Normal, new PixelPoint(100, 80), new Size(900, 700)), (window.WindowState, window.Position, window.ClientSize));
+            window.Close();
         }
     }
 
@@ -120,24 +117,16 @@ public sealed class AppStartTests
     [AvaloniaFact]
     public async Task ToolWindowOpenedWhereAClosedOneStoodIsLaidOut()
     {
-        var root = Directory.CreateTempSubdirectory("pelrelor-tools-").FullName;
-        try
-        {
-            await using var app = await ShellApp.StartAsync(root);
-            var window = await OpenAsync(app);
-            ToolWindow Tool(string id) => window.DockSite.ToolWindows.Single(tool => tool.SerializationId == id);
-            Tool("probe-copilot").Activate(true);
-            Dispatcher.UIThread.RunJobs();
-            Tool("probe-copilot").Close();
-            Tool("cotrace-collaboration").Activate(true);
-            Dispatcher.UIThread.RunJobs();
+        await using var app = await ShellApp.StartAsync(_root);
+        var window = await OpenAsync(app);
+        ToolWindow Tool(string id) => window.DockSite.ToolWindows.Single(tool => tool.SerializationId == id);
+        Tool("probe-copilot").Activate(true);
+        Dispatcher.UIThread.RunJobs();
+        Tool("probe-copilot").Close();
+        Tool("cotrace-collaboration").Activate(true);
+        Dispatcher.UIThread.RunJobs();
 
-            Assert.True(Tool("cotrace-collaboration").Bounds.Height > 0);
-            window.Close();
-        }
-        finally
-        {
-            Directory.Delete(root, true);
-        }
+        Assert.True(Tool("cotrace-collaboration").Bounds.Height > 0);
+        window.Close();
     }
 }
