@@ -1382,7 +1382,8 @@ public sealed class AvaloniaDialogService : IDialogService, IDisposable, IAsyncD
         // set.
         foreach (var window in _ownedWindows.ToArray())
         {
-            if (skipWorkspaceDialogs && _workspaceDialogs.ContainsKey(window))
+            if (skipWorkspaceDialogs &&
+                (_workspaceDialogs.ContainsKey(window) || !_ownedPromptLifetimes.ContainsKey(window)))
                 continue;
             try
             {
