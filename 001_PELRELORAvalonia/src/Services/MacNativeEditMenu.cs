@@ -155,6 +155,16 @@ internal sealed class MacEditBar : IMacMenuBar
             _menus.Insert(_bar, _edit, 0);
         }
 
+        // Any menu moved in by an earlier takeover is taken off the bar, leaving only the Edit item.
+        for (var i = _menus.Count(_bar) - 1; i >= 0; i--)
+        {
+            var item = _menus.ItemAt(_bar, i);
+            if (item != 0 && item != _edit)
+            {
+                _menus.Remove(_bar, item);
+            }
+        }
+
         // The actions menu is moved, not copied, and inserted at 0, ahead of the Edit item.
         _menus.Remove(main, actions);
         _menus.Insert(_bar, actions, 0);
