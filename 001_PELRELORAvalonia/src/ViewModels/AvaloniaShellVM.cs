@@ -1643,8 +1643,14 @@ namespace PELRELOR.Avalonia.ViewModels
         {
             try
             {
-                await PrepareShutdownAsync().ConfigureAwait(false);
+                // A failed collaboration shutdown still lets core disposal release ports, documents
+                // and sessions; its failure is rethrown once that has run.
+                Exception? shutdownFailure = null;
+                try { await PrepareShutdownAsync().ConfigureAwait(false); }
+                catch (Exception failure) { shutdownFailure = failure; }
                 await DisposeOnUiThreadAsync().ConfigureAwait(false);
+                if (shutdownFailure is not null)
+                    ExceptionDispatchInfo.Capture(shutdownFailure).Throw();
                 completion.TrySetResult();
             }
             catch (Exception failure)
