@@ -67,7 +67,17 @@ public sealed class BinaryDiffView : UserControl
         Resources.ThemeDictionaries[ThemeVariant.Dark] = DiffPalette("#E8E8E8", "#E9E9EA", "#989A9D", "#BFC0C1");
         Resources.ThemeDictionaries[ThemeVariant.Light] = DiffPalette("#1A1A1B", "#191919", "#757577", "#484848");
         DataContextChanged += (_, _) => Rebuild();
-        DetachedFromVisualTree += (_, _) => { ResetByteSelection(); UnsubscribeDocument(); DisconnectScrollViewers(); };
+        DetachedFromVisualTree += (_, _) =>
+        {
+            var initialRows = _initialCursorRows;
+            _detachedSelection = _document is not null && SelectedByteOffset is { } offset
+                ? new DetachedByteSelection(_document, _document.Rows, _document.SelectedRow, _document.FoundDifferenceOffset, offset, _selectedFromSearch, ByteSelectionOffset is not null)
+                : null;
+            ResetByteSelection();
+            _initialCursorRows = initialRows;
+            UnsubscribeDocument();
+            DisconnectScrollViewers();
+        };
         AttachedToVisualTree += (_, _) => { ConnectScrollViewers(); SubscribeDocument(); };
     }
 

@@ -104,6 +104,19 @@ public sealed class BinaryViewTests : IDisposable
 
         Assert.Equal((1024L, 1500L), (diff.PageOffset, view.SelectedByteOffset));
         Assert.Equal("Difference found at 1500.", Named<TextBlock>((Control)((Flyout)options.Flyout!).Content!, "BinaryDiffSearchStatus").Text);
+
+        // A clicked byte, not its row's first, is still the cursor after the view leaves the tree
+        // and comes back, as on a tab switch.
+        ((Flyout)options.Flyout!).Hide();
+        Click(window.GetVisualDescendants().OfType<TextBlock>().Where(text => text.Name == "BinaryByteText").ElementAt(2));
+        var clicked = view.SelectedByteOffset;
+        Assert.NotEqual(diff.SelectedRow.Offset, clicked);
+        var content = window.Content;
+        window.Content = null;
+        Dispatcher.UIThread.RunJobs();
+        window.Content = content;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(clicked, window.GetVisualDescendants().OfType<BinaryDiffView>().Single().SelectedByteOffset);
         window.Close();
     }
 }
