@@ -27,7 +27,7 @@ public sealed partial class BinaryFileView : UserControl
     /// A comma-separated list lets the font system fall back to the next family when one is not
     /// installed, ending at the generic monospace family.
     /// </summary>
-    private static readonly FontFamily DefaultEditorFont = new("Comic Sans MS,Comic Sans,Consolas,Menlo,DejaVu Sans Mono,monospace");
+    private static readonly FontFamily DefaultEditorFont = new("Consolas,Menlo,DejaVu Sans Mono,monospace");
 
     public static readonly StyledProperty<FontFamily> EditorFontFamilyProperty = AvaloniaProperty.Register<
         BinaryFileView,
