@@ -408,7 +408,9 @@ public sealed class CSharpScriptSearchPanel : UserControl, IDisposable
                 return false;
             }
 
-            _last = new PelrelorEditorSelection(_editor.CaretOffset, 0);
+            _last = match.Length == 0
+                ? new PelrelorEditorSelection(_editor.CaretOffset, 0)
+                : null;
             _lastVersion = document.Version;
 
             // The record of zero-length replacements is kept only for empty matches. That is what
