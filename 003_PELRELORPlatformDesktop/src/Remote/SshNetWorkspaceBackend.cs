@@ -139,7 +139,8 @@ public sealed class SshNetWorkspaceBackend : ISshWorkspaceBackend, IAsyncDisposa
             }
             catch (Exception exception)
             {
-                operationFailure = exception;
+                // A budget failure takes priority over the cancellation it caused in the other reader.
+                operationFailure = budget.Failure ?? exception;
             }
 
             List<Exception> cleanup = [];
