@@ -77,18 +77,25 @@ public class DataSenderContainer
 
     public bool IsContains(bool hexMode)
     {
-        return Items.Where(s => s.HexMode == hexMode).Any();
+        return Items.Where(s => s.HexMode == hexMode && s.IsOpen).Any();
     }
 
     #region TW - Data Send
 
     /// <summary>
-    /// Saves without closing; an exception here escapes the async void handler.
+    /// Saves without closing; a failure is logged, since nothing awaits this async void handler.
     /// </summary>
     private async void DataSenderLostFocused(object? sender, EventArgs e)
     {
         if (sender is not DataSenderVM vm) return;
-        await vm.SaveAsync(false);
+        try
+        {
+            await vm.SaveAsync(false);
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "{Message}", ex.Message);
+        }
     }
 
     /// <summary>
@@ -105,8 +112,10 @@ public class DataSenderContainer
             if (vm.Data.Length == 0)
                 _toolWindowVM.Remove(vm);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            RemoveEventHandler(vm);
+            logger.LogError(ex, "{Message}", ex.Message);
         }
     }
 
