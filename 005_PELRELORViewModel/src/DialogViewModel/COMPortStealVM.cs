@@ -104,8 +104,8 @@ public partial class COMPortStealVM : ObservableValidator
     public void Ok()
     {
         // Every setting is copied to both ports before either one opens, so both share identical
-        // line settings. If the target fails to open, the source stays open and the error path
-        // runs.
+        // line settings. If the target fails to open, the source is closed again and the error
+        // path runs.
         try
         {
             SelectedSourceCOMPort.BaudRate = BaudRate;
@@ -119,7 +119,15 @@ public partial class COMPortStealVM : ObservableValidator
             SelectedTargetCOMPort.StopBit = StopBit;
             SelectedTargetCOMPort.Handshake = Handshake;
             SelectedSourceCOMPort.Open();
-            SelectedTargetCOMPort.Open();
+            try
+            {
+                SelectedTargetCOMPort.Open();
+            }
+            catch
+            {
+                SelectedSourceCOMPort.Close();
+                throw;
+            }
 
             // This is raised only after both Open calls return; handlers get the source port
             // first, then the target.
