@@ -47,9 +47,11 @@ public partial class FileDiffSelectorVM : ObservableObject
     /// selection" without a null path.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LeftFileName))]
     private string leftFileFullPath = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(RightFileName))]
     private string rightFileFullPath = string.Empty;
 
     partial void OnLeftFileFullPathChanged(string value)
