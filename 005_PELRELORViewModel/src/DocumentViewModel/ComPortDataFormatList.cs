@@ -38,13 +38,13 @@ public class ComPortDataFormatList : List<COMPortDataFormat>
     {
         foreach (string lineData in Helper.SplitByNewLine(curData))
         {
-            if (Count == 0) { Add(new COMPortDataFormat(lineData, COMPortDataFormat.FlowState.SenderIsComPort)); return; }
+            if (Count == 0) { Add(new COMPortDataFormat(lineData, COMPortDataFormat.FlowState.SenderIsComPort)); continue; }
 
             // An entry is finished once its Data holds '\n'. Otherwise the piece is appended, e.g.
             // "AB" plus "C" gives "ABC", and ReadingPoint steps back so that entry is rendered
             // again.
             if (this.Last().Data.Contains('\n')) { Add(new COMPortDataFormat(lineData, COMPortDataFormat.FlowState.SenderIsComPort)); }
-            else { this.Last().Data += lineData; ReadingPoint--; } // 이미 한줄이 입력되어 있으면 현재 받은 데이터를 추가합니다.
+            else { this.Last().Data += lineData; ReadingPoint = Math.Min(ReadingPoint, Count - 1); } // 이미 한줄이 입력되어 있으면 현재 받은 데이터를 추가합니다.
         }
     }
 
@@ -52,7 +52,7 @@ public class ComPortDataFormatList : List<COMPortDataFormat>
     {
         foreach (string lineData in Helper.SplitByNewLine(curData))
         {
-            if (Count == 0) { Add(new COMPortDataFormat(lineData, COMPortDataFormat.FlowState.SenderIsComPort)); return; }
+            if (Count == 0) { Add(new COMPortDataFormat(lineData, COMPortDataFormat.FlowState.SenderIsComPort)); continue; }
 
             // Here an unfinished line continues as a separate entry without time or direction.
             if (this.Last().Data.Contains('\n')) { Add(new COMPortDataFormat(lineData, COMPortDataFormat.FlowState.SenderIsComPort)); }
