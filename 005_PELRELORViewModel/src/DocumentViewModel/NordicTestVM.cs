@@ -188,15 +188,15 @@ namespace PELRELOR.ViewModel.DocumentViewModel
                 bytes = await SerialPortHelper.ReadWithTimeoutAsync(_mainCOMPort._serialPort, 10);
             }
 
-            // Shorter replies cannot hold the result code at index 2.
-            if (bytes.Length < 3)
+            // Shorter replies cannot hold the result code at index 3.
+            if (bytes.Length < 4)
             {
                 return false;
             }
 
-            // Index 2 is the result code after the frame byte and the 0x60 marker; any value other
-            // than 1 counts as failure, and such replies are not logged.
-            if (bytes[2] != 1)
+            // Index 3 is the result code after the frame byte, the 0x60 marker and the opcode; any
+            // value other than 1 counts as failure, and such replies are not logged.
+            if (bytes[3] != 1)
             {
                 return false;
             }
