@@ -189,7 +189,7 @@ public abstract partial class SerialDataDocumentVM : TextDocumentVM, IHasPort, I
 
 
     [LoggingOnExceptionAspect]
-    protected Task ProcessWriteMessageAsync(WriteMessage message)
+    protected async Task ProcessWriteMessageAsync(WriteMessage message)
     {
         try
         {
@@ -197,16 +197,16 @@ public abstract partial class SerialDataDocumentVM : TextDocumentVM, IHasPort, I
             // are dropped silently.
             if (message.Target is null || PortVM.PortName != message.Target.PortName)
             {
-                return Task.CompletedTask;
+                return;
             }
 
             if (!IsPortConnected)
             {
-                return Task.CompletedTask;
+                return;
             }
 
 
-            return InputDataToPortAsync(message.WriteData);
+            await InputDataToPortAsync(message.WriteData);
         }
         catch (Exception ex)
         {
@@ -216,7 +216,6 @@ public abstract partial class SerialDataDocumentVM : TextDocumentVM, IHasPort, I
                 logger?.CreateSystemLogger<LoggingOnExceptionAspect>().LogError(ex, "{Message}", string.Format(CultureInfo.CurrentCulture, Resource.ExceptionLog_MethodFailed, nameof(SerialDataDocumentVM), nameof(ProcessWriteMessageAsync), ex.Message));
             }
             catch { }
-            return Task.CompletedTask;
         }
     }
 
