@@ -53,8 +53,8 @@ public static class Helper
     }
 
     /// <summary>
-    /// Copies every public property from the file onto an existing instance, except properties
-    /// marked with the Newtonsoft JsonIgnore attribute.
+    /// Copies every public writable property from the file onto an existing instance, except
+    /// properties marked with the Newtonsoft JsonIgnore attribute.
     /// </summary>
     [LoggingOnExceptionAspect]
     public static async Task LoadFromJsonAsync<T>(this T obj, string fileFullPath)
@@ -62,7 +62,7 @@ public static class Helper
         T loadedObj = JsonConvert.DeserializeObject<T>(await File.ReadAllTextAsync(fileFullPath))!;
         foreach (var prop in typeof(T).GetProperties())
         {
-            if (prop.GetCustomAttribute(typeof(JsonIgnoreAttribute)) is null)
+            if (prop.CanWrite && prop.GetCustomAttribute(typeof(JsonIgnoreAttribute)) is null)
             {
                 var v = prop.GetValue(loadedObj);
                 prop.SetValue(obj, v);
