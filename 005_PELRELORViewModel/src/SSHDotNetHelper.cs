@@ -7,8 +7,8 @@ public static class SSHDotNetHelper
 {
     public static async Task<string> ExecuteOnNewShellAsync(this SshClient client, string command)
     {
-        // Each call opens a new shell stream, and that stream is not disposed here.
-        var shell = client.CreateShellStream("custom", 100, 60, 800, 600, 1024);
+        // Each call opens a new shell stream, which is disposed once the command completes.
+        using var shell = client.CreateShellStream("custom", 100, 60, 800, 600, 1024);
         return await shell.ExecuteCommandAsync(command);
     }
 
@@ -22,7 +22,7 @@ public static class SSHDotNetHelper
             await shell.WriteAsync(command.ToUTF8Array());
 
         string output = string.Empty;
-        while (shell.DataAvailable)
+        do
         {
             var buffer = new byte[2048];
             int bytesRead = await shell.ReadExAsync(buffer, 1000);
@@ -32,7 +32,7 @@ public static class SSHDotNetHelper
             var byteRead = buffer.Take(bytesRead).ToUTF8String();
             output += $"{byteRead}";
             await Task.Delay(100);
-        }
+        } while (shell.DataAvailable);
 
         return output;
     }
