@@ -444,6 +444,8 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
                 }
             }
 
+            ConnectedPortList.Add(comPort);
+
             // Auto-selection happens only when the list holds exactly one port; a name already
             // present returns early without selecting.
             if (ConnectedPortList.Count == 1)
@@ -535,6 +537,11 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
         [RelayCommand]
         public async Task OpenScript()
         {
+            if (SelectedScript == null)
+            {
+                return;
+            }
+
             string fullpath = Path.Combine(AppConfiguration.SendDataToSerialScriptDir, SelectedScript.Name);
 
             await File.ReadAllTextAsync(fullpath);
@@ -659,6 +666,11 @@ namespace PELRELOR.ViewModel.ToolWindowViewModel
         public void DeleteScript()
         {
             if (!DialogService.ShowWarningQuestion(Properties.Resource.QuestionDelete))
+            {
+                return;
+            }
+
+            if (SelectedScript == null)
             {
                 return;
             }
