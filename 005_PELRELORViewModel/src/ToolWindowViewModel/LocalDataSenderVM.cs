@@ -779,9 +779,19 @@ public sealed partial class LocalDataSenderVM : ObservableObject, IAsyncDisposab
                     {
                         throw new InvalidDataException(Resource.Tool_ScriptTooLong);
                     }
+                    // An earlier compile that is still running is already stale, so it is cancelled
+                    // and awaited before this script is applied.
+                    while (_scriptBuild is { } pending && Volatile.Read(ref _disposed) == 0 && revision == _scriptRevision)
+                    {
+                        pending.Cancellation.Cancel();
+                        await pending.Completion.Task;
+                    }
                     // ApplyScriptAsync takes its own revision, so its revision check later runs
                     // against that one.
-                    applied = await ApplyScriptAsync(Path.GetFileName(path), new string(buffer, 0, count), cancellation.Token);
+                    if (Volatile.Read(ref _disposed) == 0 && revision == _scriptRevision)
+                    {
+                        applied = await ApplyScriptAsync(Path.GetFileName(path), new string(buffer, 0, count), cancellation.Token);
+                    }
                 }
             }
             catch (Exception exception)

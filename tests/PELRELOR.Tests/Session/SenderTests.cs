@@ -92,7 +92,10 @@ public sealed class SenderTests : IDisposable
             }
             """);
 
+        // A file loaded while an earlier apply still compiles replaces that apply.
+        var earlier = sender.ApplyScriptAsync("earlier.cs", "public class SendSerialData { public byte[] BeforeSendSerialData(byte[] input) => input; }");
         Assert.True(await sender.LoadScriptAsync(script), sender.ScriptDiagnostics);
+        Assert.False(await earlier);
         sender.Common.Data = "abc";
         await sender.SendCommand.ExecuteAsync(null);
 
