@@ -285,6 +285,7 @@ public sealed partial class LocalMcpManagerVM : ObservableObject, IAsyncDisposab
                                 lock (_gate)
                                 {
                                     _reserved = false;
+                                    _operation = null;
                                 }
                             }
                         },
