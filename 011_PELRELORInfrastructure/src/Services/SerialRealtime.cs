@@ -90,6 +90,7 @@ public sealed class SerialRealtime : IRealtime
         _c.Connected += e =>
         {
             SelfFullUserId = e.UserId;
+            IsConnected = true;
             SelfParticipantId = ExtractUserId(SelfFullUserId ?? string.Empty);
             SelfRole = ExtractRole(SelfFullUserId ?? string.Empty);
             return Task.CompletedTask;
@@ -122,7 +123,7 @@ public sealed class SerialRealtime : IRealtime
         };
 
         await _c.StartAsync(ct);
-        // IsConnected is set only after StartAsync completes; if it throws, the flag stays false.
+        // The Connected handler also sets the flag, so it comes back after an automatic reconnect.
         IsConnected = true;
     }
 
