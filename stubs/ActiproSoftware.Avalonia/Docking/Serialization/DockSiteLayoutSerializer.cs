@@ -1,5 +1,5 @@
 // Stand-in for ActiproSoftware's Avalonia controls: the dock layout serializer, written from
-// PELRELOR's calls (MainWindow.2.axaml.cs save/restore/reset layout), not the vendor's code.
+// PELRELOR's calls (MainWindow.Workspace.axaml.cs save/restore/reset layout), not the vendor's code.
 using System.Globalization;
 using System.Xml.Linq;
 using Avalonia.Controls;

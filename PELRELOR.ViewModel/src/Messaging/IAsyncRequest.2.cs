@@ -1,3 +1,0 @@
-using System.Threading.Tasks;
-
-namespace PELRELOR.ViewModel.Messaging;
