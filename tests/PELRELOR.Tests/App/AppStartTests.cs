@@ -15,7 +15,7 @@ using AvaloniaApp = PELRELOR.Avalonia.App;
 namespace PELRELOR.Tests.App;
 
 /// <summary>
-/// The program starts (issue 8, J34): App builds the real service graph (ValidateOnBuild) and
+/// The program starts: App builds the real service graph (ValidateOnBuild) and
 /// opens the main window with its default tools and the start page, and closing the window runs
 /// the whole shutdown. Runs alone: App sets process-wide state (Ioc.Default, the UI dispatcher,
 /// a SIGTERM handler), and Ioc.Default takes one container per process.
@@ -83,7 +83,7 @@ public sealed class AppStartTests : IDisposable
     }
 
     /// <summary>
-    /// The window's place and size (issue 16): a first start opens maximized; the normal frame the
+    /// The window's place and size: a first start opens maximized; the normal frame the
     /// user leaves is written to main-window.json on close and the next start opens there.
     /// </summary>
     [AvaloniaFact]
@@ -111,7 +111,7 @@ public sealed class AppStartTests : IDisposable
     }
 
     /// <summary>
-    /// A tool window opened where a closed one stood (issue 17): CoTrace Collaboration opened after
+    /// A tool window opened where a closed one stood: CoTrace Collaboration opened after
     /// Probe Copilot was closed in the same place is laid out and shows its content.
     /// </summary>
     [AvaloniaFact]

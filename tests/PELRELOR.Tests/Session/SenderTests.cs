@@ -12,7 +12,7 @@ using Resource = PELRELOR.ViewModel.Properties.Resource;
 namespace PELRELOR.Tests.Session;
 
 /// <summary>
-/// Data senders (J8) and their pre-send script (J9), made as the shell makes them and pointed at
+/// Data senders and their pre-send script, made as the shell makes them and pointed at
 /// a connection the way it retargets senders when a session connects.
 /// </summary>
 public sealed class SenderTests : IDisposable

@@ -14,7 +14,7 @@ using Resource = PELRELOR.ViewModel.Properties.Resource;
 namespace PELRELOR.Tests.Session;
 
 /// <summary>
-/// A serial session (J1-J3, J5) on a socat pty pair, built as the shell's Connect serial does:
+/// A serial session on a socat pty pair, built as the shell's Connect serial does:
 /// a settings target COMPortVM for the typed port name inside a LocalConnectionVM.
 /// </summary>
 public sealed class SerialSessionTests : IDisposable

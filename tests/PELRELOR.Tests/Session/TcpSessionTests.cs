@@ -9,8 +9,8 @@ using PELRELOR.ViewModel.DocumentViewModel;
 namespace PELRELOR.Tests.Session;
 
 /// <summary>
-/// A TCP session (J4) to a listener on 127.0.0.1, as the shell's Connect TCP builds it: the
-/// transcript, a peer that hangs up, reconnecting, and macros (J12) answering lines split across reads.
+/// A TCP session to a listener on 127.0.0.1, as the shell's Connect TCP builds it: the
+/// transcript, a peer that hangs up, reconnecting, and macros answering lines split across reads.
 /// </summary>
 public sealed class TcpSessionTests : IDisposable
 {

@@ -10,7 +10,7 @@ using Resource = PELRELOR.ViewModel.Properties.Resource;
 namespace PELRELOR.Tests.Session;
 
 /// <summary>
-/// The TCP test runner (J11) as its document host makes it, running the default script in the
+/// The TCP test runner as its document host makes it, running the default script in the
 /// worker against a listener on 127.0.0.1.
 /// </summary>
 public sealed class TcpTestWorkspaceTests : IDisposable

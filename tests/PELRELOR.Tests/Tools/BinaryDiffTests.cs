@@ -5,7 +5,7 @@ using PELRELOR.ViewModel.DocumentViewModel;
 namespace PELRELOR.Tests.Tools;
 
 /// <summary>
-/// Binary diff (J18): two files opened as the shell opens them, walked with the view's commands,
+/// Binary diff: two files opened as the shell opens them, walked with the view's commands,
 /// and the block rules of the scanner behind "compare all".
 /// </summary>
 public sealed class BinaryDiffTests : IDisposable

@@ -3,7 +3,7 @@ using PELRELOR.ViewModel.ToolWindowViewModel;
 namespace PELRELOR.Tests.Tools;
 
 /// <summary>
-/// Encoder tool window (J14): text to UTF-7/8/32 hex and Base64, and hex back to text.
+/// Encoder tool window: text to UTF-7/8/32 hex and Base64, and hex back to text.
 /// </summary>
 public sealed class EncoderTests
 {

@@ -6,7 +6,7 @@ using PELRELOR.ViewModel.ToolWindowViewModel;
 namespace PELRELOR.Tests.Tools;
 
 /// <summary>
-/// View ▸ Log files (J15): the catalogue lists what the app's logger wrote, by category, and asks
+/// View ▸ Log files: the catalogue lists what the app's logger wrote, by category, and asks
 /// to open the chosen log.
 /// </summary>
 public sealed class LogCatalogTests : IDisposable

@@ -4,7 +4,7 @@ using PELRELOR.ViewModel.Models.MapModels;
 namespace PELRELOR.Tests.Tools;
 
 /// <summary>
-/// IAR map analysis (J19): a linker map in ILINK's text layout opened as File ▸ Open ▸ IAR map
+/// IAR map analysis: a linker map in ILINK's text layout opened as File ▸ Open ▸ IAR map
 /// file opens it.
 /// </summary>
 public sealed class MapAnalysisTests : IDisposable

@@ -4,7 +4,7 @@ using PELRELOR.ViewModel.DialogViewModel;
 namespace PELRELOR.Tests.Tools;
 
 /// <summary>
-/// Option ▸ Settings (J13): the settings page's draft applied through CustomizingVM, kept in the
+/// Option ▸ Settings: the settings page's draft applied through CustomizingVM, kept in the
 /// app's data folder across a restart.
 /// </summary>
 public sealed class SettingsTests : IDisposable

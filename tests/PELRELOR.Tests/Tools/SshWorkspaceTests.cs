@@ -6,7 +6,7 @@ using PELRELOR.ViewModel.DocumentViewModel;
 namespace PELRELOR.Tests.Tools;
 
 /// <summary>
-/// Session ▸ Open SSH/SFTP (J20) against the loopback sshd that .ci/run starts, through the
+/// Session ▸ Open SSH/SFTP against the loopback sshd that .ci/run starts, through the
 /// workspace and backend the SSH dialog is built from.
 /// </summary>
 public sealed class SshWorkspaceTests : IDisposable

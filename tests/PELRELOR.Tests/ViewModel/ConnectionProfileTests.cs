@@ -5,7 +5,7 @@ using PELRELOR.ViewModel.ToolWindowViewModel;
 namespace PELRELOR.Tests.ViewModel;
 
 /// <summary>
-/// Session Manager connection profiles (J7), kept in the app's data folder.
+/// Session Manager connection profiles, kept in the app's data folder.
 /// </summary>
 public sealed class ConnectionProfileTests : IDisposable
 {

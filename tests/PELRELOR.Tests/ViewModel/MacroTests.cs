@@ -4,7 +4,7 @@ using PELRELOR.ViewModel.DialogViewModel;
 namespace PELRELOR.Tests.ViewModel;
 
 /// <summary>
-/// Auto-response macros (J12) as the macro settings store them; TcpSessionTests has a connection
+/// Auto-response macros as the macro settings store them; TcpSessionTests has a connection
 /// document answer them.
 /// </summary>
 public sealed class MacroTests : IDisposable

@@ -3,7 +3,7 @@ using PELRELOR.ViewModel.DocumentViewModel;
 namespace PELRELOR.Tests.ViewModel;
 
 /// <summary>
-/// The hex editor's document (J17): edits over the paged file, undo/redo, search and Save As.
+/// The hex editor's document: edits over the paged file, undo/redo, search and Save As.
 /// </summary>
 public sealed class PagedBinaryFileTests : IDisposable
 {

@@ -14,7 +14,7 @@ using PELRELOR.ViewModel.DocumentViewModel;
 namespace PELRELOR.Tests.Views;
 
 /// <summary>
-/// The hex editor (J17) and the binary diff (J18) as the workspace shows them: files opened
+/// The hex editor and the binary diff as the workspace shows them: files opened
 /// through the shell, the document view built for them, and the user's clicks and keys on the
 /// headless UI thread. In the app-start collection, since the host sets process-wide state.
 /// </summary>

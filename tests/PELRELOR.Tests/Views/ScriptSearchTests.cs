@@ -6,7 +6,7 @@ using PELRELOR.Avalonia.Views;
 namespace PELRELOR.Tests.Views;
 
 /// <summary>
-/// Find and replace in the C# script editor (J10), through the editor's own search panel.
+/// Find and replace in the C# script editor, through the editor's own search panel.
 /// </summary>
 public sealed class ScriptSearchTests
 {
