@@ -61,7 +61,7 @@ public partial class MainWindow : Window, ITerminableWorkspace
         // These disposals start now but are awaited in the finally block, so they always complete
         // even if shell disposal throws.
         var mcpDispose = (_mcp is { } mcp ? mcp.DisposeAsync().AsTask() : Task.CompletedTask);
-        var controlSurfaceDispose = (_controlSurface is { } _cs ? _cs.DisposeAsync().AsTask() : Task.CompletedTask);
+        var controlSurfaceDispose = (_controlSurface is { } controlSurface ? controlSurface.DisposeAsync().AsTask() : Task.CompletedTask);
         try
         {
             try

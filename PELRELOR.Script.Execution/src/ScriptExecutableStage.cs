@@ -125,15 +125,15 @@ public sealed class ScriptExecutableStage
             throw new InvalidDataException("A public parameterless constructor is required.");
         // Any overload with the same name counts, so two overloads fail the exactly-one check even
         // if one has the right shape.
-        var candidates2 = type.GetMethods()
+        var methods = type.GetMethods()
             .Where(handle => metadata.StringComparer.Equals(
                 metadata.GetMethodDefinition(handle).Name,
                 methodName))
             .ToArray();
-        if (candidates2.Length != 1)
+        if (methods.Length != 1)
             throw new InvalidDataException(
                 $"Exactly one declared {methodName} method is required.");
-        var method = metadata.GetMethodDefinition(candidates2[0]);
+        var method = metadata.GetMethodDefinition(methods[0]);
         if (!IsPublicInstance(method))
             throw InvalidContract();
         var blob = ReadSignature(metadata, method);
@@ -173,7 +173,7 @@ public sealed class ScriptExecutableStage
             FullName(metadata, typeHandle),
             MetadataTokens.GetToken(typeHandle),
             MetadataTokens.GetToken(constructors[0]),
-            MetadataTokens.GetToken(candidates2[0]),
+            MetadataTokens.GetToken(methods[0]),
             returnsTask,
             metadata.AssemblyReferences.Any(handle => PackagedScriptSupport.IsSupportedName(
                 metadata.GetString(metadata.GetAssemblyReference(handle).Name))),

@@ -321,7 +321,7 @@ internal static partial class MacDesktopIntegration
 
 		var minimize = Item(MinimizeHeader, CommandKeys.Gesture(Key.M, KeyModifiers.None), () => Minimize(target));
 		var zoom = Item(ZoomHeader, null, () => Zoom(target));
-		var main2 = new NativeMenu
+		var menu = new NativeMenu
 		{
 			MacEditMenu.Create(editing ?? MacAppKitKeyRouting.Instance),
 			new NativeMenuItem(ViewHeader){ Menu = toolMenu },
@@ -332,7 +332,7 @@ internal static partial class MacDesktopIntegration
 		};
 		// The full-screen, minimize and zoom items are handed over with the menu so their header
 		// and enablement can be updated from outside.
-		return new MacMenuBar(main, target, main2, fullScreen, minimize, zoom);
+		return new MacMenuBar(main, target, menu, fullScreen, minimize, zoom);
 	}
 
 	static MacMenuBar GiveWindowMenus(

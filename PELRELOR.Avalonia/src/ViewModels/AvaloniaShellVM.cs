@@ -1300,23 +1300,23 @@ namespace PELRELOR.Avalonia.ViewModels
                 _serialSettingsTargets.Add(profile.PortName,
                     CreateSerialSettingsTarget(profile.PortName, settings));
             _independentSerialSettings.Add(profile.PortName);
-            var target2 = PortExplorer.AllPorts.FirstOrDefault(p =>
+            var explorerPort = PortExplorer.AllPorts.FirstOrDefault(p =>
                 SerialPortNameComparer.Equals(p.PortName, profile.PortName));
-            var selectionChanged = !ReferenceEquals(SelectedPort, target2);
+            var selectionChanged = !ReferenceEquals(SelectedPort, explorerPort);
             var nameChanged2 = !string.Equals(ProfileName, profile.Name, StringComparison.Ordinal);
             var manualChanged = !string.Equals(
                 ManualPortName, profile.PortName, StringComparison.Ordinal);
             var baudChanged = BaudRate != profile.BaudRate;
             if (selectionChanged && SelectedPort is not null)
                 SelectedPort.PropertyChanged -= SelectedPortChanged;
-            CommitSerialProfileInputs(target2, profile);
+            CommitSerialProfileInputs(explorerPort, profile);
             _connectionInputRevision++;
-            if (selectionChanged && target2 is not null)
-                target2.PropertyChanged += SelectedPortChanged;
+            if (selectionChanged && explorerPort is not null)
+                explorerPort.PropertyChanged += SelectedPortChanged;
             var revision = _connectionInputRevision;
-            if (target2 is not null && !IsLiveSerialTarget(target2))
+            if (explorerPort is not null && !IsLiveSerialTarget(explorerPort))
             {
-                ApplyClosedInventorySettings(target2, settings);
+                ApplyClosedInventorySettings(explorerPort, settings);
                 CompleteInventorySynchronization(profile.PortName, revision);
             }
             // The inventory sync above may run handlers that dispose the shell; no notifications

@@ -123,7 +123,7 @@ public sealed class SerialMonitorDecoder
         }
         // Units are only returned when their lengths add up to the decoded text, otherwise an
         // empty set is used.
-        var units2 = textOffset == decoded.Length ? units.ToArray() : [];
+        var shownUnits = textOffset == decoded.Length ? units.ToArray() : [];
         string decodedHex = Convert.ToHexString(bytes) + Environment.NewLine;
         string hexText = BoundedText.Suffix(decodedHex, maximumCharacters);
         int removedHex = decodedHex.Length - hexText.Length;
@@ -131,7 +131,7 @@ public sealed class SerialMonitorDecoder
         int removedBytes = Math.Min(bytes.Length, removedHex / 2);
         // A pending discontinuity is reported once, on the next chunk, and then cleared.
         bool gap = _gap; _gap = false;
-        return new(displayText, hexText, units2, bytes[removedBytes..].ToArray(), firstId + removedBytes,
+        return new(displayText, hexText, shownUnits, bytes[removedBytes..].ToArray(), firstId + removedBytes,
             removedBytes * 2 - removedHex, -removedHex, timestamp, source, true, gap || removedText != 0, sender);
     }
 }

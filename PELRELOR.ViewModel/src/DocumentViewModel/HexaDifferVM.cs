@@ -43,23 +43,23 @@ public partial class HexaDifferVM : DocumentVM
     private (string fileFullPath, bool isIntelHex) Load(string fileFullPath)
     {
         string extension = Path.GetExtension(fileFullPath);
-        string fileFullPath2 = fileFullPath;
+        string loadedPath = fileFullPath;
         bool isIntelHex = false;
         // Only a lowercase ".hex" extension is converted; the comparison is case-sensitive.
         if (extension == ".hex")
         {
             try
             {
-                fileFullPath2 = this._temporaryFiles.Convert(fileFullPath, this.tempFilePath);
+                loadedPath = this._temporaryFiles.Convert(fileFullPath, this.tempFilePath);
                 isIntelHex = true;
             }
             catch (Exception)
             {
-                this.dialogService.ShowError($"{fileFullPath2} {Resource.Vm_NotIntelHex}");
+                this.dialogService.ShowError($"{loadedPath} {Resource.Vm_NotIntelHex}");
             }
         }
 
-        return (fileFullPath2, isIntelHex);
+        return (loadedPath, isIntelHex);
     }
 
     [ObservableProperty]

@@ -81,7 +81,7 @@ namespace PELRELOR.ViewModel.DocumentViewModel
 
             // Stays true only if every chunk passed checksum and execute; when a piece is lost,
             // the method returns without setting it and without the completion message.
-            bool junkResult = true;
+            bool chunkResult = true;
             var sum = 0;
             // Each 4096-byte chunk becomes one data object that is created, filled, checksummed
             // and executed in order; the last chunk may be shorter.
@@ -134,18 +134,18 @@ namespace PELRELOR.ViewModel.DocumentViewModel
                 // unsent.
                 if (!await RequestChecksumAsync())
                 {
-                    junkResult = false;
+                    chunkResult = false;
                     break;
                 }
 
                 if (!await ExecuteDataObjectAsync())
                 {
-                    junkResult = false;
+                    chunkResult = false;
                     break;
                 }
             }
 
-            if (junkResult)
+            if (chunkResult)
             {
                 // 펌웨어 업로드 완료
                 await DisplayDataAsync(Resource.FirmwareUpdateComplete.ToEncodingArray(Encoding.UTF8));
