@@ -193,9 +193,9 @@ public sealed partial class BinaryFileView : UserControl
         foreach (var (name, text, target) in sections)
         {
             var toggle = new CheckBox { Name = name, Content = text, IsChecked = true };
-            // The footer toggle targets this whole view, so unticking it hides the entire control,
-            // not only a status bar.
-            toggle.IsCheckedChanged += (_, _) => target.IsVisible = toggle.IsChecked == true;
+            // The footer entry's target is this view and stands for the status bar, so only the
+            // bar is hidden, never the view itself.
+            toggle.IsCheckedChanged += (_, _) => (target == this ? _statusBar : target)?.IsVisible = toggle.IsChecked == true;
             options.Children.Add(toggle);
         }
     }

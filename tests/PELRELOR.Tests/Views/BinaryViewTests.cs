@@ -75,6 +75,14 @@ public sealed class BinaryViewTests : IDisposable
         expected[2] = 0xAB;
         Assert.Equal(expected, await File.ReadAllBytesAsync(target, TestContext.Current.CancellationToken));
         Assert.Equal(original, await File.ReadAllBytesAsync(path, TestContext.Current.CancellationToken));
+
+        // "Show status bar" in the view options hides the status bar alone, not the document.
+        var options = Named<Button>(window, "BinaryNavigationOptions");
+        Click(options);
+        Named<CheckBox>((Control)((Flyout)options.Flyout!).Content!, "BinaryShowFooter").IsChecked = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.GetVisualDescendants().OfType<BinaryFileView>().Single().IsVisible);
+        Assert.False(Named<Border>(window, "BinaryStatusBar").IsVisible);
         window.Close();
     }
 
