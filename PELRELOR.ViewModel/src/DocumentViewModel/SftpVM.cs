@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 
 using PELRELOR.Common.Collections;
 using PELRELOR.Model.Entities;
+using PELRELOR.Shared.Services;
 
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -35,9 +36,15 @@ namespace PELRELOR.ViewModel.DocumentViewModel
         public partial string OverlayMessage { get; set; } = string.Empty;
         public bool ShowHiddenFiles { get; set; } = true;
 
-        public SftpVM(SSHConnectionData target) : base(target.UniqueString)
+        /// <summary>
+        /// Asks the user whether the server's host key may be trusted before the password is sent.
+        /// </summary>
+        public IDialogService DialogService { get; }
+
+        public SftpVM(SSHConnectionData target, IDialogService dialogService) : base(target.UniqueString)
         {
             Target = target;
+            DialogService = dialogService;
         }
 
         public async Task InitializeAsync()
@@ -52,6 +59,12 @@ namespace PELRELOR.ViewModel.DocumentViewModel
                 return;
             }
             using SftpClient client = new(Target.Host, (int)Target.Port, Target.UserName, password);
+            // The key is trusted only when the user accepts its fingerprint, so the password is
+            // never sent to a server whose key nobody has seen. The question runs inside the
+            // blocking Connect, on its worker thread.
+            client.HostKeyReceived += (_, args) => args.CanTrust = DialogService.ShowWarningQuestion(string.Format(
+                CultureInfo.CurrentCulture, Resource.Conn_SftpHostKeyTrustQuestion,
+                Target.UserName, Target.Host, Target.Port, args.HostKeyName, args.FingerPrintSHA256));
             // Set before connecting starts so the overlay is visible during the blocking Connect
             // call.
             OverlayMessage = string.Format(CultureInfo.CurrentCulture, Resource.Conn_SftpConnectingOverlay, Target.UniqueString);

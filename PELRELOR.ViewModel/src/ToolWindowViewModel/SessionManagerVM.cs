@@ -134,7 +134,7 @@ public partial class SessionManagerVM : ToolWindowVM
 
             // Each Connect call creates a new document view model, so connecting twice to the same
             // target opens two documents.
-            var sftpVM = new SftpVM(target);
+            var sftpVM = new SftpVM(target, DialogService);
 
             WeakReferenceMessenger.Default.Send(new DocumentStateChangedMessage(sftpVM, true));
         }

@@ -10,7 +10,7 @@ namespace PELRELOR.Tests.Model;
 /// </summary>
 public sealed class SshConnectionDataTests
 {
-    private static byte[] EncryptLegacy(string password)
+    internal static byte[] EncryptLegacy(string password)
     {
         using var aes = Aes.Create();
         aes.Key = Encoding.UTF8.GetBytes("KEY_PLACEHOLDER".PadRight(16, '#'));

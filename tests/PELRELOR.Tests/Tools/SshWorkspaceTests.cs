@@ -1,5 +1,10 @@
+using System.Reflection;
 using PELRELOR.Contracts.Remote;
+using PELRELOR.Model.Entities;
 using PELRELOR.Platform.Desktop.Remote;
+using PELRELOR.Shared.Services;
+using PELRELOR.Tests.App;
+using PELRELOR.Tests.Model;
 using PELRELOR.Tests.ViewModel;
 using PELRELOR.ViewModel.DocumentViewModel;
 
@@ -7,8 +12,10 @@ namespace PELRELOR.Tests.Tools;
 
 /// <summary>
 /// Session ▸ Open SSH/SFTP against the loopback sshd that .ci/run starts, through the
-/// workspace and backend the SSH dialog is built from.
+/// workspace and backend the SSH dialog is built from, and the saved-host SFTP document. In the
+/// app-start collection, since a refused SFTP connection posts its error to any app's dialogs.
 /// </summary>
+[Collection(nameof(AppStartTests))]
 public sealed class SshWorkspaceTests : IDisposable
 {
     private readonly ViewModelTestHost _host = new();
@@ -32,6 +39,20 @@ public sealed class SshWorkspaceTests : IDisposable
         {
             Shown.Add(candidate);
             return Task.FromResult(trust);
+        }
+    }
+
+    /// <summary>The SFTP document's host-key question, answered as the user clicks it; keeps the questions asked.</summary>
+    public class HostKeyQuestion : DispatchProxy
+    {
+        public bool Trust { get; set; }
+        public List<string> Asked { get; } = [];
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Assert.Equal(nameof(IDialogService.ShowWarningQuestion), targetMethod?.Name);
+            Asked.Add((string)args![0]!);
+            return Trust;
         }
     }
 
@@ -92,5 +113,27 @@ public sealed class SshWorkspaceTests : IDisposable
         var error = await Assert.ThrowsAsync<SshHostKeyChangedException>(() => backend.ExecuteCommandAsync(
             stale, SshExplicitAuthentication.WithPassword(password), "true", TestContext.Current.CancellationToken));
         Assert.Equal("The server's host key differs from the one approved before; the connection was refused.", error.Message);
+    }
+
+    [Fact]
+    public async Task SftpDocumentListsTheServerOnlyOnceItsHostKeyIsTrusted()
+    {
+        var (host, port, user, password) = Server();
+        var target = new SSHConnectionData
+        {
+            Host = host, Port = (ushort)port, UserName = user, PasswordEncrypted = SshConnectionDataTests.EncryptLegacy(password)
+        };
+        foreach (var trust in new[] { false, true })
+        {
+            var dialogs = DispatchProxy.Create<IDialogService, HostKeyQuestion>();
+            var question = (HostKeyQuestion)(object)dialogs;
+            question.Trust = trust;
+            var sftp = new SftpVM(target, dialogs);
+
+            await sftp.InitializeAsync();
+
+            Assert.StartsWith($"{user}@{host}:{port} sent a ", Assert.Single(question.Asked));
+            Assert.Equal(trust, sftp.Items.Any(item => item.Name == "docs" && item.IsDirectory));
+        }
     }
 }
